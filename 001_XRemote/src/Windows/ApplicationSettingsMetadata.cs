@@ -1,0 +1,35 @@
+namespace XRemote.Windows;
+
+public enum AppliedSettingState
+{
+    Applied,
+    NotSupported,
+    Failed,
+    PartiallyApplied,
+    Ignored,
+    Unverified,
+}
+
+/// <summary>
+/// Reason is optional and may be null.
+/// </summary>
+public sealed record AppliedSettingObservation(
+    string SettingPath,
+    AppliedSettingState State,
+    string? Reason = null);
+
+public enum AppliedSettingsStage
+{
+    BeforeConnect,
+    DuringConnect,
+    AfterConnect,
+    AfterDisconnect,
+    AfterApplicationRestart,
+}
+
+/// <summary>
+/// Ties each set of observations to the connection stage at which it was taken.
+/// </summary>
+public sealed record AppliedSettingsSnapshot(
+    AppliedSettingsStage Stage,
+    IReadOnlyList<AppliedSettingObservation> Settings);

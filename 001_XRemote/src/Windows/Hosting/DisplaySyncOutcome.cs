@@ -1,0 +1,16 @@
+using XRemote.Generated.MSTSCLib;
+using XRemote.Windows.Events;
+using XRemote.Windows.Interop;
+using XRemote.Windows.Rdp;
+
+namespace XRemote.Windows.Hosting;
+
+/// <summary>
+/// Rejected differs from NotApplicable: the display update was tried and refused.
+/// </summary>
+public enum DisplaySyncOutcome
+{
+    Synced,
+    NotApplicable,
+    Rejected
+}

@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+
+namespace XRemote.Windows;
+
+/// <summary>
+/// One property assignment on a named interface of the RDP ActiveX control.
+/// </summary>
+public sealed record ActiveXPropertyAssignment(string Interface, string Property, object Value);
+
+/// <summary>
+/// A session option that cannot be applied through the ActiveX control, with the
+/// reason and, where known, the path of the setting it came from.
+/// </summary>
+public sealed record UnsupportedRdpSetting(RdpFeature Feature, string Reason, string? SettingPath = null);
+
+/// <summary>
+/// The result of mapping session options onto ActiveX properties.
+/// </summary>
+public sealed record ActiveXMappingResult(
+    IReadOnlyList<ActiveXPropertyAssignment> Assignments,
+    IReadOnlyList<UnsupportedRdpSetting> Unsupported,
+    IReadOnlySet<string>? HandledOptionPaths = null)
+{
+    /// <summary>
+    /// Any single unsupported setting blocks the connection, even when every other option maps.
+    /// Assignments and HandledOptionPaths are not consulted, so an empty mapping with nothing
+    /// unsupported still counts as connectable.
+    /// </summary>
+    public bool CanConnect => Unsupported.Count == 0;
+}
+
+/// <summary>Why an ActiveX session could not be established.</summary>
+public enum ActiveXSessionFailure
+{
+    /// <summary>
+    /// None is the default value, and it pairs with a successful result.
+    /// </summary>
+    None,
+    RdpControlClassMissing,
+    PluginMissing,
+    InterfaceMissing,
+    OutgoingConnectionForbidden,
+    ControlNotConnectable,
+    ConnectionTimedOut,
+    Unexpected,
+}
+
+/// <summary>
+/// The outcome of binding options to the ActiveX control and connecting.
+/// </summary>
+public sealed record ActiveXSessionResult(
+    bool Succeeded,
+    ActiveXSessionFailure Failure = ActiveXSessionFailure.None,
+    int? NativeError = null,
+    ActiveXPropertyAssignment? FailedAssignment = null,
+    string? FailureReason = null)
+{
+    /// <summary>
+    /// One shared instance, with no failure kind, native error, assignment or reason set.
+    /// </summary>
+    public static ActiveXSessionResult Success { get; } = new(Succeeded: true);
+}

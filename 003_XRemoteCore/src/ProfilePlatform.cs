@@ -1,0 +1,10 @@
+namespace XRemote.Core;
+
+/// <summary>
+/// Platform a saved remote profile targets: Windows or Android.
+/// </summary>
+public enum ProfilePlatform
+{
+    Windows,
+    Android
+}

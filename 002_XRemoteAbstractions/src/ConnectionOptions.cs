@@ -8,9 +8,9 @@ public sealed record ConnectionOptions
     /// </summary>
     public DisplayOptions Display { get; init; } = new();
     public RedirectionOptions Redirection { get; init; } = new();
-    public GatewayOptions Gateway { get; init; } = new();
+    public GatewayOptions? Gateway { get; init; }
     public SecurityOptions Security { get; init; } = new();
     public ExperienceOptions Experience { get; init; } = new();
     public SessionOptions Session { get; init; } = new();
-    public RemoteApplicationOptions RemoteApplication { get; init; } = new();
+    public RemoteApplicationOptions? RemoteApplication { get; init; }
 }

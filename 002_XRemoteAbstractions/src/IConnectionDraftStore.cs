@@ -8,7 +8,7 @@ namespace XRemote.Abstractions;
 /// </summary>
 public interface IConnectionDraftStore
 {
-    Task<Result<ConnectionDraft>> LoadAsync(
+    Task<Result<ConnectionDraft?>> LoadAsync(
         CancellationToken cancellationToken = default);
 
     Task<Result<bool>> SaveAsync(

@@ -45,10 +45,10 @@ public sealed class JsonConnectionDraftStore : IConnectionDraftStore, IDisposabl
             return Result<ConnectionDraft?>.Success(document.Draft);
         }
         catch (JsonException) { return Corrupt(); }
-        catch (IOException) { return Result<ConnectionDraft?>.Fail(FailureKind.AuthenticationStore,
+        catch (IOException) { return Result<ConnectionDraft?>.Fail(FailureKind.LocalApiFailure,
             "마지막 연결 입력을 읽을 수 없습니다."); }
         catch (UnauthorizedAccessException) { return Result<ConnectionDraft?>.Fail(
-            FailureKind.AuthenticationStore, "마지막 연결 입력 접근이 거부되었습니다."); }
+            FailureKind.LocalApiFailure, "마지막 연결 입력 접근이 거부되었습니다."); }
         finally { gate.Release(); }
     }
     public async Task<Result<bool>> SaveAsync(ConnectionDraft draft,
@@ -57,7 +57,7 @@ public sealed class JsonConnectionDraftStore : IConnectionDraftStore, IDisposabl
         ArgumentNullException.ThrowIfNull(draft);
         // Checked before waiting on the gate, so out-of-range input fails without queuing behind
         // other callers.
-        if (!IsValid(draft)) return Result<bool>.Fail(FailureKind.Unknown, "마지막 연결 입력이 허용 범위를 벗어났습니다.");
+        if (!IsValid(draft)) return Result<bool>.Fail(FailureKind.InvalidInput, "마지막 연결 입력이 허용 범위를 벗어났습니다.");
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
@@ -80,10 +80,10 @@ public sealed class JsonConnectionDraftStore : IConnectionDraftStore, IDisposabl
                 return Result<bool>.Success(true);
             }
             catch (OperationCanceledException) { throw; }
-            catch (IOException) { return Result<bool>.Fail(FailureKind.AuthenticationStore,
+            catch (IOException) { return Result<bool>.Fail(FailureKind.LocalApiFailure,
                 "마지막 연결 입력을 기록할 수 없습니다."); }
             catch (UnauthorizedAccessException) { return Result<bool>.Fail(
-                FailureKind.AuthenticationStore, "마지막 연결 입력 쓰기가 거부되었습니다."); }
+                FailureKind.LocalApiFailure, "마지막 연결 입력 쓰기가 거부되었습니다."); }
             finally { if (File.Exists(temporary)) File.Delete(temporary); }
         }
         finally { gate.Release(); }
@@ -102,7 +102,7 @@ public sealed class JsonConnectionDraftStore : IConnectionDraftStore, IDisposabl
     private static bool Safe(string? value, int maximum) =>
         value is not null && value.Length <= maximum && !value.Any(char.IsControl);
     private static Result<ConnectionDraft?> Corrupt() =>
-        Result<ConnectionDraft?>.Fail(FailureKind.ProfileStore, "마지막 연결 입력 저장소가 손상되었습니다.");
+        Result<ConnectionDraft?>.Fail(FailureKind.DataCorrupt, "마지막 연결 입력 저장소가 손상되었습니다.");
     public void Dispose() => gate.Dispose();
     public sealed class DraftDocument
     {

@@ -66,7 +66,7 @@ public sealed class JsonProfileStore : IProfileStore, IDisposable
         // LoadAsync rejects duplicate ids, so at most one profile can match.
         var profile = listed.Value.SingleOrDefault(p => p.ProfileId == profileId);
         return profile is null
-            ? Result<ConnectionProfile>.Fail(FailureKind.NotFound, "프로필을 찾을 수 없습니다.")
+            ? Result<ConnectionProfile>.Fail(FailureKind.ProfileNotFound, "프로필을 찾을 수 없습니다.")
             : Result<ConnectionProfile>.Success(profile);
     }
 
@@ -119,7 +119,7 @@ public sealed class JsonProfileStore : IProfileStore, IDisposable
             var profile = loaded.Value.Profiles.SingleOrDefault(p => p.ProfileId == profileId);
             if (profile is null)
             {
-                return Result<bool>.Fail(FailureKind.NotFound, "프로필을 찾을 수 없습니다.");
+                return Result<bool>.Fail(FailureKind.ProfileNotFound, "프로필을 찾을 수 없습니다.");
             }
             // Without an expected timestamp the profile is removed whatever its current
             // UpdatedAtUtc.
@@ -148,7 +148,7 @@ public sealed class JsonProfileStore : IProfileStore, IDisposable
             // Another version is reported as unsupported, and because SaveAsync and DeleteAsync
             // stop on a failed load, such a file is never overwritten.
             if (document.StoreVersion != StoreVersion)
-                return Result<ProfileDocument>.Fail(FailureKind.Unsupported,
+                return Result<ProfileDocument>.Fail(FailureKind.SchemaUnsupported,
                     "지원하지 않는 저장소 스키마입니다.");
             // History is cleared before the structural check, but the cleared copy is written only
             // if the whole document passes it.
@@ -182,10 +182,10 @@ public sealed class JsonProfileStore : IProfileStore, IDisposable
             return Result<ProfileDocument>.Success(document);
         }
         catch (JsonException) { return Corrupt(); }
-        catch (IOException) { return Result<ProfileDocument>.Fail(FailureKind.AuthenticationStore,
+        catch (IOException) { return Result<ProfileDocument>.Fail(FailureKind.LocalApiFailure,
             "프로필 저장소를 읽을 수 없습니다."); }
         catch (UnauthorizedAccessException) { return Result<ProfileDocument>.Fail(
-            FailureKind.AuthenticationStore, "프로필 저장소 접근이 거부되었습니다."); }
+            FailureKind.LocalApiFailure, "프로필 저장소 접근이 거부되었습니다."); }
     }
 
     private async Task<Result<bool>> WriteAsync(ProfileDocument document,
@@ -213,15 +213,15 @@ public sealed class JsonProfileStore : IProfileStore, IDisposable
             return Result<bool>.Success(true);
         }
         catch (OperationCanceledException) { throw; }
-        catch (IOException) { return Result<bool>.Fail(FailureKind.AuthenticationStore,
+        catch (IOException) { return Result<bool>.Fail(FailureKind.LocalApiFailure,
             "프로필 저장소를 원자적으로 기록할 수 없습니다."); }
         catch (UnauthorizedAccessException) { return Result<bool>.Fail(
-            FailureKind.AuthenticationStore, "프로필 저장소 쓰기가 거부되었습니다."); }
+            FailureKind.LocalApiFailure, "프로필 저장소 쓰기가 거부되었습니다."); }
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
 
     private static Result<ProfileDocument> Corrupt() => Result<ProfileDocument>.Fail(
-        FailureKind.ProfileStore, "프로필 저장소가 손상되었습니다.");
+        FailureKind.DataCorrupt, "프로필 저장소가 손상되었습니다.");
 
     public void Dispose() => _gate.Dispose();
 }

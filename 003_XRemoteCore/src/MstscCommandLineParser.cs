@@ -273,7 +273,7 @@ public static class MstscCommandLineParser
         {
             Kind = seen.Contains("?") ? MstscCommandKind.Help
                 : seen.Contains("l") ? MstscCommandKind.ListMonitors
-                : editRequested ? MstscCommandKind.EditConnectionFile
+                : editRequested ? MstscCommandKind.Edit
                 : shadowSessionId is null ? MstscCommandKind.Connect : MstscCommandKind.Shadow,
             Endpoint = endpointResult?.Value,
             GatewayEndpoint = gatewayResult?.Value,
@@ -341,5 +341,5 @@ public static class MstscCommandLineParser
         || argument.StartsWith("-p:", StringComparison.OrdinalIgnoreCase);
 
     private static Result<MstscCommand> Invalid(string message) =>
-        Result<MstscCommand>.Fail(FailureKind.InvalidConfiguration, message);
+        Result<MstscCommand>.Fail(FailureKind.InvalidInput, message);
 }

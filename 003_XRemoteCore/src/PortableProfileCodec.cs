@@ -27,7 +27,7 @@ public static class PortableProfileCodec
     {
         ArgumentNullException.ThrowIfNull(profile);
         Result<ConnectionProfile> validated = ProfileValidator.Validate(profile); if (!validated.IsSuccess) return Result<string>.Fail(validated.Failure!.Value, validated.Message);
-        IReadOnlyList<RdpFileEntry> unknown = unknownRdpEntries ?? []; if (!ValidUnknown(unknown)) return Result<string>.Fail(FailureKind.Validation, "보존 RDP 설정이 안전한 이동 형식 범위를 벗어났습니다.");
+        IReadOnlyList<RdpFileEntry> unknown = unknownRdpEntries ?? []; if (!ValidUnknown(unknown)) return Result<string>.Fail(FailureKind.InvalidInput, "보존 RDP 설정이 안전한 이동 형식 범위를 벗어났습니다.");
         // The report is built from the profile before redaction, so it still records which
         // credential references are being removed.
         var items = Report(profile, target, profile.CredentialReference is not null, profile.Options.Gateway?.CredentialReference is not null);
@@ -37,11 +37,11 @@ public static class PortableProfileCodec
         string text = JsonSerializer.Serialize(new Envelope { Format = Format, Version = Version, Profile = redacted, UnknownRdpEntries = [.. unknown], Compatibility = new(target, items) }, Json);
         // This is the same character limit that Import checks, so any exported document passes
         // Import's length check.
-        return text.Length > MaximumLength ? Result<string>.Fail(FailureKind.Validation, "이동 프로필이 허용 크기를 초과했습니다.") : Result<string>.Success(text);
+        return text.Length > MaximumLength ? Result<string>.Fail(FailureKind.InvalidInput, "이동 프로필이 허용 크기를 초과했습니다.") : Result<string>.Success(text);
     }
     public static Result<PortableProfile> Import(string content, ProfilePlatform target)
     {
-        if (string.IsNullOrWhiteSpace(content) || content.Length > MaximumLength) return Result<PortableProfile>.Fail(FailureKind.Validation, "이동 프로필이 없거나 허용 크기를 초과했습니다.");
+        if (string.IsNullOrWhiteSpace(content) || content.Length > MaximumLength) return Result<PortableProfile>.Fail(FailureKind.InvalidInput, "이동 프로필이 없거나 허용 크기를 초과했습니다.");
         try
         {
             Envelope? envelope = JsonSerializer.Deserialize<Envelope>(content, Json);
@@ -83,7 +83,7 @@ public static class PortableProfileCodec
     /// </summary>
     private static bool ValidUnknown(IReadOnlyList<RdpFileEntry> entries) =>
         entries is not null && entries.Count <= 256 && entries.All(entry => entry.Key.Length is > 0 and <= 256 && entry.Key.All(character => !char.IsControl(character)) && entry.Type is 's' or 'i' or 'b' && entry.Value.Length <= 8 * 1024 && entry.Value.All(character => character is not ('\0' or '\n' or '\r')) && !RdpFileCodec.IsSensitivePropertyKey(entry.Key));
-    private static Result<PortableProfile> Invalid() => Result<PortableProfile>.Fail(FailureKind.Corrupted, "이동 프로필 형식 또는 설정이 올바르지 않습니다.");
+    private static Result<PortableProfile> Invalid() => Result<PortableProfile>.Fail(FailureKind.DataCorrupt, "이동 프로필 형식 또는 설정이 올바르지 않습니다.");
 
 
     private sealed record Envelope

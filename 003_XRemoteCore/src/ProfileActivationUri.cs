@@ -14,5 +14,5 @@ public static class ProfileActivationUri
         if (raw.Length != 37 || raw[0] != '/' || !Guid.TryParseExact(raw[1..], "D", out Guid id) || id == Guid.Empty) return Invalid();
         return Result<Guid>.Success(id);
     }
-    private static Result<Guid> Invalid() => Result<Guid>.Fail(FailureKind.Validation, "프로필 URI는 xremote://profile/{guid} 형식의 기존 프로필 선택만 허용합니다.");
+    private static Result<Guid> Invalid() => Result<Guid>.Fail(FailureKind.InvalidInput, "프로필 URI는 xremote://profile/{guid} 형식의 기존 프로필 선택만 허용합니다.");
 }

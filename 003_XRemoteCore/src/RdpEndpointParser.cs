@@ -23,4 +23,4 @@ var port=uri.Port is -1?3389:uri.Port;
 var displayHost=address?.AddressFamily is AddressFamily.InterNetworkV6?$"[{normalizedHost}]":normalizedHost;
 var canonical=port==3389?$"rdp://{displayHost}":$"rdp://{displayHost}:{port}";
 return Result<RdpEndpoint>.Success(new RdpEndpoint{CanonicalUri=canonical,Host=normalizedHost,Port=port});}
-private static Result<RdpEndpoint> Invalid(string message)=>Result<RdpEndpoint>.Fail(FailureKind.Validation,message);}
+private static Result<RdpEndpoint> Invalid(string message)=>Result<RdpEndpoint>.Fail(FailureKind.InvalidInput,message);}

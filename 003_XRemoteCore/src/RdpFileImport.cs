@@ -17,7 +17,7 @@ public sealed record RdpFileImport
 
     public bool AdministrativeSession { get; init; }
 
-    public int GatewayUsageMethod { get; init; }
+    public RdpGatewayUsageMethod GatewayUsageMethod { get; init; }
 
     /// <summary>
     /// Empty by default, so readers can enumerate without null checks.

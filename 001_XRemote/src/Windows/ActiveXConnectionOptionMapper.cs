@@ -319,7 +319,7 @@ public sealed class ActiveXConnectionOptionMapper
                 // therefore produces two entries with different paths.
                 if (options.Gateway.CredentialSource == GatewayCredentialSource.Stored && string.IsNullOrWhiteSpace(options.Gateway.CredentialReference))
                     unsupported.Add(new(RdpFeature.GatewayCredentialPolicy, "저장된 Gateway 자격 증명을 선택했지만 별도 Gateway 자격 증명 참조가 없습니다. Gateway Windows 보안 입력을 실행하세요.", nameof(options.Gateway)+"."+nameof(options.Gateway.CredentialReference)));
-                if (options.Gateway.CredentialSource == GatewayCredentialSource.CurrentSession)
+                if (options.Gateway.CredentialSource == GatewayCredentialSource.UseRemoteSession)
                     unsupported.Add(new(RdpFeature.GatewayCredentialPolicy, "원격 세션 자격 증명 공유는 IMsRdpClientTransportSettings의 인증 방식 속성만으로 안전하게 증명할 수 없어 적용하지 않았습니다.", nameof(options.Gateway)+"."+nameof(options.Gateway.CredentialSource)));
                 if (options.Gateway.CredentialSource == GatewayCredentialSource.SmartCard && options.Gateway.AuthenticationMethod != GatewayAuthenticationMethod.SmartCard)
                     unsupported.Add(new(RdpFeature.GatewayCredentialPolicy, "Gateway 스마트 카드 자격 증명 원본에는 SmartCard 인증 방식을 함께 선택해야 합니다.", nameof(options.Gateway)+"."+nameof(options.Gateway.AuthenticationMethod)));
@@ -432,7 +432,7 @@ public sealed class ActiveXConnectionOptionMapper
     {
         GatewayAuthenticationMethod.Password => 0,
         GatewayAuthenticationMethod.SmartCard => 1,
-        GatewayAuthenticationMethod.Negotiate => 4,
+        GatewayAuthenticationMethod.Prompt => 4,
         _ => throw new ArgumentOutOfRangeException(nameof(method)),
     };
 

@@ -29,9 +29,9 @@ public sealed class RedactedDiagnosticBundleProvider : IDiagnosticBundleProvider
                 "audit",
                 "entry",
                 [
-                    new XRemote.Core.Diagnostics.DiagnosticField("state", context.SessionActive ? "active" : "inactive", XRemote.Core.Diagnostics.DiagnosticSensitivity.PublicSafe),
-                    new XRemote.Core.Diagnostics.DiagnosticField("attempt", context.Reconnecting ? 1 : 0, XRemote.Core.Diagnostics.DiagnosticSensitivity.PublicSafe),
-                    new XRemote.Core.Diagnostics.DiagnosticField("count", context.CapabilityCount, XRemote.Core.Diagnostics.DiagnosticSensitivity.PublicSafe)
+                    new XRemote.Core.Diagnostics.DiagnosticField("state", context.SessionActive ? "active" : "inactive", XRemote.Core.Diagnostics.DiagnosticSensitivity.Public),
+                    new XRemote.Core.Diagnostics.DiagnosticField("attempt", context.Reconnecting ? 1 : 0, XRemote.Core.Diagnostics.DiagnosticSensitivity.Public),
+                    new XRemote.Core.Diagnostics.DiagnosticField("count", context.CapabilityCount, XRemote.Core.Diagnostics.DiagnosticSensitivity.Public)
                 ]));
             return builder.Build();
         }, cancellationToken);

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using System.Windows.Input;
-using ZalnoRel.Report.Client;
+using XLab.Report.Client;
 using XRemote.App.Reporting;
 
 namespace XRemote.App.ViewModels;

@@ -17,7 +17,7 @@ public sealed class ProfileEditorViewModel : INotifyPropertyChanged
     private string startProgram = string.Empty;
     private bool gatewayEnabled, gatewayAutoDetect;
     private string gatewayEndpoint = string.Empty;
-    private ConnectionType connectionType = ConnectionType.AutoDetect;
+    private ConnectionType connectionType = ConnectionType.Automatic;
     private bool detectBandwidthAutomatically = true;
     private bool visualStyles = true;
     private bool remoteAppEnabled;
@@ -226,7 +226,7 @@ public sealed class ProfileEditorViewModel : INotifyPropertyChanged
     public bool DynamicResolution { get; set; } = true;
     public bool Clipboard { get; set; } = true;
     public AudioPlaybackMode AudioPlaybackMode { get; set; }
-    public AudioCaptureMode AudioCaptureMode { get; set; } = AudioCaptureMode.Redirect;
+    public AudioCaptureMode AudioCaptureMode { get; set; } = AudioCaptureMode.RedirectToRemote;
     public bool Printers { get; set; }
     public bool SmartCards { get; set; }
     public bool Drives
@@ -374,7 +374,7 @@ public sealed class ProfileEditorViewModel : INotifyPropertyChanged
     /// Effect toggles are locked only when both the connection type and the bandwidth setting are
     /// automatic.
     /// </summary>
-    public bool IsExperienceEffectEditingEnabled => ConnectionType != ConnectionType.AutoDetect || !DetectBandwidthAutomatically;
+    public bool IsExperienceEffectEditingEnabled => ConnectionType != ConnectionType.Automatic || !DetectBandwidthAutomatically;
     public string ExperiencePresetHint => IsExperienceEffectEditingEnabled
         ? "속도 프리셋이 Microsoft 권장 시각 효과 조합을 적용합니다. 이후 각 항목을 조정할 수 있습니다."
         : "연결 품질 자동 감지 중에는 클라이언트가 네트워크 상태에 맞춰 시각 효과를 선택합니다.";
@@ -476,7 +476,7 @@ public sealed class ProfileEditorViewModel : INotifyPropertyChanged
         ? "Gateway 주소가 올바르지 않습니다. DNS 이름 또는 호스트[:포트] 형식으로 입력하세요."
         : null;
     public string GatewayUserNameHint { get; set; } = string.Empty;
-    public GatewayAuthenticationMethod GatewayAuthentication { get; set; } = GatewayAuthenticationMethod.NtlmPassword;
+    public GatewayAuthenticationMethod GatewayAuthentication { get; set; } = GatewayAuthenticationMethod.Password;
     public string? GatewayCredentialReference { get; set; }
     public bool HasStoredGatewayCredential => !string.IsNullOrWhiteSpace(GatewayCredentialReference);
     public string GatewayCredentialStatus => HasStoredGatewayCredential
@@ -510,7 +510,7 @@ public sealed class ProfileEditorViewModel : INotifyPropertyChanged
     public string? SecurityModeError => RemoteCredentialGuard && RestrictedAdmin
         ? "Remote Credential Guard와 제한 관리 모드는 동시에 사용할 수 없습니다."
         : null;
-    public ServerAuthenticationFailure ServerAuthenticationFailure { get; set; } = ServerAuthenticationFailure.WarnBeforeContinuing;
+    public ServerAuthenticationFailure ServerAuthenticationFailure { get; set; } = ServerAuthenticationFailure.Warn;
     public bool RemoteAppEnabled
     {
         get => remoteAppEnabled;
@@ -667,8 +667,8 @@ public sealed class ProfileEditorViewModel : INotifyPropertyChanged
             GatewayUserNameHint = options.Gateway?.UserNameHint ?? "",
             GatewayCredentialReference = options.Gateway?.CredentialReference,
             GatewayBypassLocal = options.Gateway?.BypassForLocalAddresses ?? false,
-            GatewayAuthentication = options.Gateway?.AuthenticationMethod ?? GatewayAuthenticationMethod.NtlmPassword,
-            GatewayCredentialSource = options.Gateway?.CredentialSource ?? GatewayCredentialSource.Smartcard,
+            GatewayAuthentication = options.Gateway?.AuthenticationMethod ?? GatewayAuthenticationMethod.Password,
+            GatewayCredentialSource = options.Gateway?.CredentialSource ?? GatewayCredentialSource.SmartCard,
             GatewayPromptOnce = options.Gateway?.PromptCredentialOnce ?? false,
             RemoteAppEnabled = options.RemoteApplication is not null,
             RemoteAppProgram = options.RemoteApplication?.Program ?? "",
@@ -727,13 +727,13 @@ public sealed class ProfileEditorViewModel : INotifyPropertyChanged
     private void ApplyExperiencePreset(ConnectionType value)
     {
         // AutoDetect only re-enables bandwidth detection and leaves the effect flags as they are.
-        if (value == ConnectionType.AutoDetect)
+        if (value == ConnectionType.Automatic)
         {
             DetectBandwidthAutomatically = true;
             return;
         }
         DetectBandwidthAutomatically = false;
-        bool theme = value >= ConnectionType.Broadband;
+        bool theme = value >= ConnectionType.LowSpeedBroadband;
         bool wallpaper = value >= ConnectionType.Lan;
         bool animations = value >= ConnectionType.Wan;
         DesktopWallpaper = wallpaper;

@@ -226,7 +226,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             // A command that names a connection file but arrives without its content is reported
             // as a startup failure rather than ignored.
             if (file is null) { await ApplyStartupFailureAsync("시작 RDP 파일을 읽지 못했습니다."); return; }
-            await ImportSelectionAsync(file, command.Kind == MstscCommandKind.EditFile ? "RDP 파일 편집" : "RDP 파일 가져오기");
+            await ImportSelectionAsync(file, command.Kind == MstscCommandKind.Edit ? "RDP 파일 편집" : "RDP 파일 가져오기");
             return;
         }
         if (command.Kind == MstscCommandKind.Connect && command.Endpoint is { } endpoint)
@@ -496,8 +496,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         unknown[profileId] = import.UnknownEntries;
         var signature = import.SecurityInfo.SignatureState switch
         {
-            RdpFileSignatureState.None => "서명되지 않은 RDP 파일입니다.",
-            RdpFileSignatureState.UnsupportedPresent => "서명 필드는 있으나 게시자 검증은 지원되지 않습니다.",
+            RdpFileSignatureState.Unsigned => "서명되지 않은 RDP 파일입니다.",
+            RdpFileSignatureState.PresentUnverified => "서명 필드는 있으나 게시자 검증은 지원되지 않습니다.",
             _ => "RDP 서명 필드가 손상되었거나 불완전합니다."
         };
         // Import warnings replace the default review text when any are present.

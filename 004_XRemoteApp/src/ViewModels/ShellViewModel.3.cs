@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using ZalnoRel.Report.Client;
+using XLab.Report.Client;
 using XRemote.Abstractions;
 using XRemote.App.Platform;
 using XRemote.App.Windowing;
@@ -66,7 +66,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
 
                 // Only a conflict is worth retrying: the loop rereads the latest revision and
                 // tries once more, at most two saves in all.
-                if (saved.Failure != FailureKind.StorageConflict)
+                if (saved.Failure != FailureKind.Conflict)
                 {
                     break;
                 }
@@ -258,7 +258,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                         {
                             break;
                         }
-                        if (stored.Failure != FailureKind.StorageConflict)
+                        if (stored.Failure != FailureKind.Conflict)
                         {
                             break;
                         }
@@ -404,7 +404,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                     break;
                 }
 
-                if (saved.Failure != FailureKind.StorageConflict)
+                if (saved.Failure != FailureKind.Conflict)
                 {
                     break;
                 }
@@ -654,7 +654,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                 {
                     await ui.InvokeAsync(() => ConnectionState = "연결 요청 취소됨");
                     await CompleteRecentAsync(
-                        ConnectionAttemptOutcome.Canceled);
+                        ConnectionAttemptOutcome.Cancelled);
                     return;
                 }
 
@@ -693,7 +693,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             {
                 await ui.InvokeAsync(() => ConnectionState = "연결 요청 취소됨");
                 await CompleteRecentAsync(
-                    ConnectionAttemptOutcome.Canceled);
+                    ConnectionAttemptOutcome.Cancelled);
                 return;
             }
             catch (Exception) when (!lifetime.IsCancellationRequested)

@@ -59,7 +59,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                 CredentialReference = e.GatewayAutoDetect ? null : e.GatewayCredentialReference,
                 BypassForLocalAddresses = !e.GatewayAutoDetect && e.GatewayBypassLocal,
                 AuthenticationMethod = e.GatewayAuthentication,
-                CredentialSource = e.GatewayAutoDetect ? GatewayCredentialSource.Identical : e.GatewayCredentialSource,
+                CredentialSource = e.GatewayAutoDetect ? GatewayCredentialSource.UseRemoteSession : e.GatewayCredentialSource,
                 PromptCredentialOnce = !e.GatewayAutoDetect && e.GatewayPromptOnce,
             };
         }
@@ -429,7 +429,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
     {
         // A re-prompt happens only when the credential was rejected before login and the user did
         // not ask to disconnect.
-        if (value.Failure != FailureKind.CredentialRejected || attemptLoggedIn || disconnectRequestedByUser) return null;
+        if (value.Failure != FailureKind.AuthenticationFailed || attemptLoggedIn || disconnectRequestedByUser) return null;
         var profile = attemptProfile;
         if (profile?.CredentialReference is not { Length: > 0 }) return null;
         var security = profile.Options.Security;

@@ -101,16 +101,16 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
     {
         // RDP credentials may target a profile other than the selected one; gateway credentials
         // always come from the selected profile.
-        ConnectionProfile? profile = kind == PlatformCredentialKind.Rdp
+        ConnectionProfile? profile = kind == PlatformCredentialKind.Host
             ? CredentialTargetProfile ?? SelectedProfile?.Profile
             : SelectedProfile?.Profile;
-        string? reference = kind != PlatformCredentialKind.Rdp
+        string? reference = kind != PlatformCredentialKind.Host
             ? profile?.Options.Gateway?.CredentialReference
             : profile?.CredentialReference;
         if (profile is null || string.IsNullOrWhiteSpace(reference)) return;
         if (!await confirmation.ConfirmAsync(
             "원격 데스크톱 연결",
-            kind == PlatformCredentialKind.Rdp
+            kind == PlatformCredentialKind.Host
                 ? "이 컴퓨터에 대해 저장된 자격 증명을 삭제하시겠습니까?"
                 : "RD Gateway에 대해 저장된 자격 증명을 삭제하시겠습니까?",
             "예",
@@ -119,7 +119,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             return;
         }
 
-        ConnectionProfile updated = kind != PlatformCredentialKind.Rdp
+        ConnectionProfile updated = kind != PlatformCredentialKind.Host
             ? profile with
             {
                 Options = profile.Options with
@@ -129,7 +129,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                         // With the reference cleared, the gateway falls back to prompting for
                         // credentials.
                         CredentialReference = null,
-                        CredentialSource = GatewayCredentialSource.Prompt
+                        CredentialSource = GatewayCredentialSource.Ask
                     }
                 },
                 UpdatedAtUtc = DateTimeOffset.UtcNow

@@ -2,7 +2,7 @@ using System.ComponentModel;
 using System.IO.Compression;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
-using ZalnoRel.Report.Client;
+using XLab.Report.Client;
 using XRemote.Abstractions;
 using XRemote.App.Platform;
 using XRemote.App.Settings;
@@ -102,7 +102,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                     {
                         UserNameHint = result.UserNameHint,
                         CredentialReference = result.CredentialReference,
-                        CredentialSource = GatewayCredentialSource.Saved,
+                        CredentialSource = GatewayCredentialSource.Stored,
                     }
                 },
                 UpdatedAtUtc = DateTimeOffset.UtcNow

@@ -20,7 +20,7 @@ public static class WindowsShadowLauncher
         // The arguments built below carry no port, so any port other than 3389 is refused.
         if (endpoint.Port != 3389)
         {
-            return Result<WindowsShadowLaunchPlan>.Fail(FailureKind.Unsupported, "세션 Shadow: mstsc shadow 모드는 비기본 RDP 포트를 명시적으로 지원하지 않습니다.");
+            return Result<WindowsShadowLaunchPlan>.Fail(FailureKind.CapabilityUnsupported, "세션 Shadow: mstsc shadow 모드는 비기본 RDP 포트를 명시적으로 지원하지 않습니다.");
         }
 
         // An IPv6 literal holds colons, so it is bracketed to keep mstsc from reading its tail as
@@ -44,11 +44,11 @@ public static class WindowsShadowLauncher
             foreach (var argument in plan.Value.Arguments) start.ArgumentList.Add(argument);
             var process = Process.Start(start);
             // Success yields the new process id without waiting for the client to exit.
-            return process is null ? Result<int>.Fail(FailureKind.TransportUnavailable, "세션 Shadow: Windows mstsc 프로세스를 시작하지 못했습니다.") : Result<int>.Success(process.Id);
+            return process is null ? Result<int>.Fail(FailureKind.NetworkUnavailable, "세션 Shadow: Windows mstsc 프로세스를 시작하지 못했습니다.") : Result<int>.Success(process.Id);
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
-            return Result<int>.Fail(FailureKind.TransportUnavailable, "세션 Shadow: Windows mstsc 프로세스를 시작할 수 없습니다.");
+            return Result<int>.Fail(FailureKind.NetworkUnavailable, "세션 Shadow: Windows mstsc 프로세스를 시작할 수 없습니다.");
         }
     }
 }

@@ -244,9 +244,9 @@ public sealed class ActiveXConnectionOptionMapper
         AddExplicitUnsupported(options.Display.MaximizeToCurrentDisplays, RdpFeature.MaximizeToCurrentDisplays, nameof(options.Display) + "." + nameof(options.Display.MaximizeToCurrentDisplays), unsupported,
             "최대화한 화면들로 전체 화면을 만드는 maximizetocurrentdisplays는 mstsc 클라이언트 창 동작이며 공개 MsTscAx ActiveX setter가 없어 적용하지 않습니다. .rdp 값은 그대로 보존됩니다.");
         // The camera block runs only when something differs from the defaults: a camera list,
-        // encoding turned off, or a quality other than Medium. A default configuration adds
+        // encoding turned off, or a quality other than the default HighCompression. A default configuration adds
         // neither an assignment nor an unsupported entry.
-        if (options.Redirection.Cameras.Count > 0 || options.Redirection.EncodeRedirectedVideo == false || options.Redirection.VideoCaptureEncodingQuality != VideoCaptureEncodingQuality.Medium)
+        if (options.Redirection.Cameras.Count > 0 || options.Redirection.EncodeRedirectedVideo == false || options.Redirection.VideoCaptureEncodingQuality != VideoCaptureEncodingQuality.HighCompression)
         {
             // As with dynamic resolution, only RequiresRuntimeProbe applies the camera request.
             // Every other capability state records the request under the Cameras path.
@@ -346,7 +346,7 @@ public sealed class ActiveXConnectionOptionMapper
                     assignments.Add(new("ITSRemoteProgram", "RemoteApplicationArgs", options.RemoteApplication.CommandLine));
                 // Every command-line policy other than AllowNone is reported as unsupported, even
                 // when CommandLine is assigned as RemoteApplicationArgs.
-                if (options.RemoteApplication.CommandLineSetting != RemoteApplicationCommandLineSetting.AllowNone)
+                if (options.RemoteApplication.CommandLineSetting != 0)
                     unsupported.Add(new(RdpFeature.RemoteAppMetadata,
                         "ITSRemoteProgram2는 RemoteApplicationArgs만 제공하고 .rdp 명령줄 허용 정책 값을 제공하지 않습니다.",
                         nameof(options.RemoteApplication) + "." +

@@ -2,8 +2,6 @@ using XRemote.Generated.MSTSCLib;
 using XRemote.Windows.Events;
 using XRemote.Windows.Hosting;
 using XRemote.Windows.Interop;
-using XRemote.Windows.Lifecycle;
-using XRemote.Windows.Rdp;
 
 namespace XRemote.Windows;
 

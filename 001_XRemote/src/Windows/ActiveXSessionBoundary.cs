@@ -6,7 +6,7 @@ using XRemote.Windows.Hosting;
 
 /// <summary>
 /// Owns one client adapter and sends every adapter call through the STA dispatcher. Prepare only
-/// runs from Idle and nothing here sets Idle again, so an instance connects at most once.
+/// runs from Created and nothing here sets Created again, so an instance connects at most once.
 /// </summary>
 public sealed class ActiveXSessionBoundary : IAsyncDisposable
 {
@@ -38,6 +38,7 @@ public sealed class ActiveXSessionBoundary : IAsyncDisposable
     // Sizes are packed high=width and low=height.
     private long _requestedSize;
 
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     public ActiveXSessionBoundary()
         : this(new ActiveXStaDispatcher(),
                new AtlRdpActiveXHostAdapterFactory(ActiveXClientGeneration.MsRdpClient11))
@@ -81,7 +82,7 @@ public sealed class ActiveXSessionBoundary : IAsyncDisposable
             throw new InvalidOperationException(
                 "Unsupported settings must be resolved before COM activation.");
         }
-        if (State != ActiveXSessionState.Idle)
+        if (State != ActiveXSessionState.Created)
             throw new InvalidOperationException($"Cannot prepare from {State}.");
         _mapping = mapping;
         SetState(ActiveXSessionState.Prepared);

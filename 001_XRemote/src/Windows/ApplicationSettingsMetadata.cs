@@ -1,15 +1,5 @@
 namespace XRemote.Windows;
 
-public enum AppliedSettingState
-{
-    Applied,
-    NotSupported,
-    Failed,
-    PartiallyApplied,
-    Ignored,
-    Unverified,
-}
-
 /// <summary>
 /// Reason is optional and may be null.
 /// </summary>
@@ -17,15 +7,6 @@ public sealed record AppliedSettingObservation(
     string SettingPath,
     AppliedSettingState State,
     string? Reason = null);
-
-public enum AppliedSettingsStage
-{
-    BeforeConnect,
-    DuringConnect,
-    AfterConnect,
-    AfterDisconnect,
-    AfterApplicationRestart,
-}
 
 /// <summary>
 /// Ties each set of observations to the connection stage at which it was taken.

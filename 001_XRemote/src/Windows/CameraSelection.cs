@@ -1,12 +1,5 @@
 namespace XRemote.Windows;
 
-public enum CameraSelectionKind
-{
-    SymbolicLink,
-    InstanceId,
-    All,
-}
-
 public sealed record CameraSelection(
     CameraSelectionKind Kind,
     string Value)

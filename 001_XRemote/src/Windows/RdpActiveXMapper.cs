@@ -29,34 +29,28 @@ public sealed record ActiveXMappingResult(
     public bool CanConnect => Unsupported.Count == 0;
 }
 
-/// <summary>Why an ActiveX session could not be established.</summary>
-public enum ActiveXSessionFailure
-{
-    /// <summary>
-    /// None is the default value, and it pairs with a successful result.
-    /// </summary>
-    None,
-    RdpControlClassMissing,
-    PluginMissing,
-    InterfaceMissing,
-    OutgoingConnectionForbidden,
-    ControlNotConnectable,
-    ConnectionTimedOut,
-    Unexpected,
-}
-
 /// <summary>
 /// The outcome of binding options to the ActiveX control and connecting.
 /// </summary>
-public sealed record ActiveXSessionResult(
-    bool Succeeded,
-    ActiveXSessionFailure Failure = ActiveXSessionFailure.None,
-    int? NativeError = null,
-    ActiveXPropertyAssignment? FailedAssignment = null,
-    string? FailureReason = null)
+public sealed record ActiveXSessionResult
 {
+    public ActiveXSessionResult(
+        bool success,
+        ActiveXSessionFailure failure = ActiveXSessionFailure.None,
+        int? nativeError = null,
+        ActiveXPropertyAssignment? propertyAssignment = null,
+        string? failureReason = null) =>
+        (Succeeded, Failure, NativeError, FailedAssignment, FailureReason) =
+            (success, failure, nativeError, propertyAssignment, failureReason);
+
+    public bool Succeeded { get; init; }
+    public ActiveXSessionFailure Failure { get; init; }
+    public int? NativeError { get; init; }
+    public ActiveXPropertyAssignment? FailedAssignment { get; init; }
+    public string? FailureReason { get; init; }
+
     /// <summary>
     /// One shared instance, with no failure kind, native error, assignment or reason set.
     /// </summary>
-    public static ActiveXSessionResult Success { get; } = new(Succeeded: true);
+    public static ActiveXSessionResult Success { get; } = new(success: true);
 }

@@ -59,7 +59,7 @@ public sealed class WindowsRdpCapabilities
 		Set(values, RdpFeatureSupport.RequiresRuntimeProbe, RdpFeature.SessionShadowDelegation);
 		// Thresholds are cumulative and compare enum order, so a later generation inherits every
 		// earlier block; a later Set for the same feature overwrites an earlier one.
-		if (generation >= ActiveXClientGeneration.SevenFirst)
+		if (generation >= ActiveXClientGeneration.MsRdpClient7)
 		{
 			Set(values, RdpFeatureSupport.Supported, RdpFeature.NetworkLevelAuthentication, RdpFeature.CredSsp, RdpFeature.ClipboardRedirection,
 				RdpFeature.DriveRedirection, RdpFeature.PrinterRedirection, RdpFeature.SmartCardRedirection, RdpFeature.AudioPlayback, RdpFeature.FullScreen);
@@ -68,12 +68,12 @@ public sealed class WindowsRdpCapabilities
 				RdpFeature.RemoteSecureAttentionReplacement);
 			Set(values, RdpFeatureSupport.Supported, RdpFeature.StaticVirtualChannels);
 		}
-		if (generation >= ActiveXClientGeneration.EightFirst)
+		if (generation >= ActiveXClientGeneration.MsRdpClient8)
 		{
 			Set(values, RdpFeatureSupport.Supported, RdpFeature.Gateway, RdpFeature.AudioCapture, RdpFeature.MultiMonitor, RdpFeature.RemoteApp);
 			Set(values, RdpFeatureSupport.Supported, RdpFeature.PlugAndPlayRedirection, RdpFeature.GatewayCredentialPolicy);
 		}
-		if (generation >= ActiveXClientGeneration.EightSecond)
+		if (generation >= ActiveXClientGeneration.MsRdpClient9)
 		{
 			// These features are marked for a runtime probe rather than claimed as supported, even
 			// on newer generations.
@@ -81,15 +81,15 @@ public sealed class WindowsRdpCapabilities
 			Set(values, RdpFeatureSupport.Supported, RdpFeature.SelectedMonitors);
 			Set(values, RdpFeatureSupport.RequiresRuntimeProbe, RdpFeature.LocationRedirection, RdpFeature.WebAuthnRedirection, RdpFeature.RemoteAppMetadata);
 		}
-		if (generation >= ActiveXClientGeneration.TenFirst)
+		if (generation >= ActiveXClientGeneration.MsRdpClient10)
 		{
 			Set(values, RdpFeatureSupport.Supported, RdpFeature.RemoteCredentialGuard, RdpFeature.RestrictedAdmin);
 		}
-		if (generation >= ActiveXClientGeneration.NineFirst)
+		if (generation >= ActiveXClientGeneration.MsRdpClient9)
 		{
 			Set(values, RdpFeatureSupport.RequiresRuntimeProbe, RdpFeature.DynamicResolution);
 		}
-		if (generation >= ActiveXClientGeneration.ElevenFirst)
+		if (generation >= ActiveXClientGeneration.MsRdpClient11)
 		{
 			Set(values, RdpFeatureSupport.RequiresRuntimeProbe, RdpFeature.CameraRedirection);
 		}

@@ -3,6 +3,12 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Text.Json;
 using XRemote.Windows.Interop;
 namespace XRemote.Windows.Audit;
+/// <summary>One interface of the installed control's type library, with its member names.</summary>
+public sealed record ActiveXRuntimeInterfaceEvidence(string Name, string InterfaceId, IReadOnlyList<string> Members);
+/// <summary>What the audit found; a failed audit has Succeeded false and names its failure.</summary>
+public sealed record ActiveXRuntimeAuditResult(
+    bool Succeeded, string OsVersion, int OsBuild, ActiveXClientGeneration Generation, string TypeLibraryVersion,
+    IReadOnlyList<ActiveXRuntimeInterfaceEvidence> Interfaces, IReadOnlyList<ActiveXRuntimeInventoryEvidence> Inventory, bool Truncated, string? Failure);
 public sealed record ActiveXRuntimeInventoryEvidence(
     string Feature, string Interface, string Member, bool InterfaceObserved, bool MemberObserved, string Disposition);
 public sealed partial class ActiveXRuntimeAuditor
@@ -11,6 +17,7 @@ public sealed partial class ActiveXRuntimeAuditor
     /// 256 * 1024 is 262,144 bytes of UTF-8 JSON.
     /// </summary>
     public const int MaximumInterfaces = 512, MaximumMembers = 4096, MaximumJsonBytes = 256 * 1024;
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     public ActiveXRuntimeAuditResult Audit()
     {
         // Declared outside the try so the finally can release it on every path.
@@ -55,6 +62,7 @@ public sealed partial class ActiveXRuntimeAuditor
         if (bytes.Length > MaximumJsonBytes) throw new InvalidOperationException("Bounded ActiveX audit exceeded its invariant.");
         return bytes;
     }
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static IReadOnlyList<ActiveXRuntimeInterfaceEvidence> ReadInterfaces(ITypeLib library, out bool truncated)
     {
         var values = new List<ActiveXRuntimeInterfaceEvidence>(); int members = 0; truncated = false;

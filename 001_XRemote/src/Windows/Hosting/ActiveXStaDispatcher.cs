@@ -6,6 +6,7 @@ namespace XRemote.Windows.Hosting;
 /// <summary>
 /// STA thread and Windows message loop for ActiveX ownership.
 /// </summary>
+[System.Runtime.Versioning.SupportedOSPlatform("windows")]
 public sealed class ActiveXStaDispatcher : IActiveXStaDispatcher, IAsyncDisposable
 {
     private readonly BlockingCollection<Action> _queue = new();

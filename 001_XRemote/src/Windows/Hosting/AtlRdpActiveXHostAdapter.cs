@@ -2,9 +2,11 @@ using System.Runtime.InteropServices;
 using XRemote.Windows.Events;
 using XRemote.Windows.Interop;
 using XRemote.Generated.MSTSCLib;
+using XRemote.Diagnostics;
 
 namespace XRemote.Windows.Hosting;
 
+[System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal sealed partial class AtlRdpActiveXHostAdapter : IActiveXHostAdapter
 {
     private nint _window;
@@ -166,8 +168,8 @@ internal sealed partial class AtlRdpActiveXHostAdapter : IActiveXHostAdapter
         string path, object expected, object? actual) =>
         new(path,
             Equivalent(expected, actual)
-                ? AppliedSettingState.Matches
-                : AppliedSettingState.Differs);
+                ? AppliedSettingState.Match
+                : AppliedSettingState.Different);
 
     /// <summary>
     /// Controls may report booleans as short or int and numbers in another width, so values are
@@ -397,7 +399,7 @@ internal sealed partial class AtlRdpActiveXHostAdapter : IActiveXHostAdapter
                         nativeError: setPasswordResult,
                         propertyAssignment: new ActiveXPropertyAssignment(
                             "IMsRdpClientNonScriptable2",
-                            "put_ClearTextPassword"));
+                            "put_ClearTextPassword", string.Empty));
                 }
             });
 
@@ -552,10 +554,10 @@ internal sealed partial class AtlRdpActiveXHostAdapter : IActiveXHostAdapter
         try
         {
             var client = (IMsRdpClient)_control;
-            // RequestClose is reported as Sent only when it returns zero; a control without
+            // RequestClose is reported as CanProceed only when it returns zero; a control without
             // IMsRdpClient is Unsupported.
             return (int)client.RequestClose() == 0
-                ? ActiveXCloseRequestStatus.Sent
+                ? ActiveXCloseRequestStatus.CanProceed
                 : ActiveXCloseRequestStatus.Failed;
         }
         catch (COMException)
@@ -694,20 +696,20 @@ internal sealed partial class AtlRdpActiveXHostAdapter : IActiveXHostAdapter
             // current devices.
             collection.Rescan();
             collection.EncodeVideo = request.EncodeVideo;
-            collection.EncodingQuality = request.EncodingQuality;
+            collection.EncodingQuality = (CameraRedirEncodingQuality)request.EncodingQuality;
 
             foreach (var operation in operations)
             {
-                if (operation.Kind == CameraRedirectionOperationKind.IgnoreAll)
+                if (operation.Kind == CameraRedirectionOperationKind.ClearCollection)
                 {
                     collection.RedirectByDefault = false;
                     // Turning off the default alone leaves already listed cameras redirected, so
                     // each one is cleared explicitly.
                     for (uint index = 0; index < collection.Count; index++)
                     {
-                        var camera = collection[index];
-                        try { camera.Redirected = false; }
-                        finally { if (Marshal.IsComObject(camera)) Marshal.FinalReleaseComObject(camera); }
+                        var listed = collection[index];
+                        try { listed.Redirected = false; }
+                        finally { if (Marshal.IsComObject(listed)) Marshal.FinalReleaseComObject(listed); }
                     }
                     continue;
                 }

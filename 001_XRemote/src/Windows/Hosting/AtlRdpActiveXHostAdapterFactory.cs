@@ -6,6 +6,7 @@ namespace XRemote.Windows.Hosting;
 /// <summary>
 /// Creates supported immutable RDP ActiveX CLSIDs inside ATL's v1 host.
 /// </summary>
+[System.Runtime.Versioning.SupportedOSPlatform("windows")]
 public sealed class AtlRdpActiveXHostAdapterFactory : IActiveXHostAdapterFactory
 {
     private readonly string _classId;

@@ -1,7 +1,6 @@
 using XRemote.Generated.MSTSCLib;
 using XRemote.Windows.Events;
 using XRemote.Windows.Interop;
-using XRemote.Windows.Rdp;
 
 namespace XRemote.Windows.Hosting;
 

@@ -1,4 +1,4 @@
-using XRemote.Windows.Taskbar;
+using XRemote.Windows.Events;
 
 namespace XRemote.Windows.Hosting;
 
@@ -10,12 +10,37 @@ public enum ActiveXCloseRequestStatus
     CanProceed,
     WaitForEvents,
     Unsupported,
-    Failed
+    Failed,
+    AlreadyClosed
 }
 
 public interface IActiveXCredentialHandoff
 {
     ValueTask<bool> MakeAvailableAsync(IWindowsCredentialReference reference, CancellationToken cancellationToken);
+}
+
+/// <summary>
+/// One hosted RDP control. Every member is called on the STA that created it, through
+/// ActiveXSessionBoundary.
+/// </summary>
+public interface IActiveXHostAdapter : IDisposable
+{
+    event EventHandler<WindowsRdpEvent>? RdpEvent;
+    event EventHandler<WindowsVirtualChannelMessage>? VirtualChannelDataReceived;
+    event EventHandler<AppliedSettingsSnapshot>? AppliedSettingsObserved;
+    nint NativeHandle { get; }
+    ActiveXSessionResult Configure(IReadOnlyList<ActiveXPropertyAssignment> assignments);
+    ActiveXSessionResult SetAutoLogonPassword(ITransientSecret secret);
+    ActiveXSessionResult Connect();
+    void Disconnect();
+    void Resize(int pixelWidth, int pixelHeight);
+    DisplaySyncOutcome SyncDisplaySettings(int pixelWidth, int pixelHeight, bool reportFailure);
+    ActiveXSessionResult SetDynamicResolution(bool enabled);
+    void Focus();
+    ActiveXSessionResult SetFullScreen(bool enabled);
+    ActiveXSessionResult SendOnVirtualChannel(string channelName, string data);
+    ActiveXSessionResult StartRemoteProgram(RemoteProgramLaunchRequest request);
+    ActiveXCloseRequestStatus RequestGracefulClose();
 }
 
 public interface IActiveXHostAdapterFactory

@@ -28,3 +28,20 @@ internal interface IMsRdpExtendedSettings
     [return: MarshalAs(UnmanagedType.Struct)]
     object get_Property([MarshalAs(UnmanagedType.BStr)] string propertyName);
 }
+
+/// <summary>
+/// Only the boolean setters the adapter calls are declared, as put methods in the style above.
+/// </summary>
+[ComImport]
+[Guid("4F6996D5-D7B1-412C-B0FF-063718566907")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IMsRdpClientNonScriptable5
+{
+    void put_UseMultimon([MarshalAs(UnmanagedType.VariantBool)] bool value);
+
+    void put_DisableConnectionBar([MarshalAs(UnmanagedType.VariantBool)] bool value);
+
+    void put_PromptForCredentials([MarshalAs(UnmanagedType.VariantBool)] bool value);
+
+    void put_AllowPromptingForCredentials([MarshalAs(UnmanagedType.VariantBool)] bool value);
+}

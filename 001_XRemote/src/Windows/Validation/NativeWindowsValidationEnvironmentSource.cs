@@ -4,6 +4,7 @@ namespace XRemote.Windows.Validation;
 /// <summary>
 /// Each probe that cannot read its source reports zero rather than failing the whole discovery.
 /// </summary>
+[System.Runtime.Versioning.SupportedOSPlatform("windows")]
 sealed class NativeWindowsValidationEnvironmentSource : IWindowsValidationEnvironmentSource {
     public ManualValidationEnvironment Discover() {
         var version = Environment.OSVersion.Version;
@@ -11,7 +12,7 @@ sealed class NativeWindowsValidationEnvironmentSource : IWindowsValidationEnviro
         var monitors = new WindowsMonitorEnumerator(null).List();
         var drives = DriveInfo.GetDrives();
         var runtime = new ActiveXRuntimeAuditor().Audit();
-        // A failed monitor enumeration counts as zero monitors. CameraBackend is true only when
+        // A failed monitor enumeration counts as zero monitors. CameraApiObserved is true only when
         // the runtime audit lists the camera collection interface by exact name.
         return new(version.ToString(), version.Build, axGeneration, monitors.IsSuccess ? monitors.Value.Count : 0, drives.Count(value => value.DriveType == DriveType.Fixed), drives.Count(value => value.DriveType == DriveType.Removable), RegistryValueCount(Microsoft.Win32.RegistryHive.CurrentUser, @"Software\Microsoft\Windows NT\CurrentVersion\Devices"), RegistryValueCount(Microsoft.Win32.RegistryHive.LocalMachine, @"HARDWARE\DEVICEMAP\SERIALCOMM"), waveInGetNumDevs(), waveOutGetNumDevs(), runtime.Interfaces.Any(value => value.Name == "IMsRdpCameraRedirConfigCollection"));
     }

@@ -1,10 +1,8 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 namespace XRemote.Windows.Validation;
-public sealed record ManualValidationEnvironment(string OsVersion, int OsBuild, ActiveXClientGeneration ControlGeneration, int MonitorCount, int FixedDriveCount, int RemovableDriveCount, int PrinterCount, int SerialPortCount, uint WaveInCount, uint WaveOutCount, bool CameraBackend);
 public sealed record ManualValidationOutcome(string Id, ManualValidationStatus Status, string EvidenceSha256, string? ReasonCode = null);
 public sealed record ManualValidationArtifact(int SchemaVersion, ManualValidationEnvironment Environment, IReadOnlyList<ManualValidationItem> Items, bool Truncated = false);
-public interface IWindowsValidationEnvironmentSource { ManualValidationEnvironment Discover(); }
 /// <summary>Builds operator checklists and merges hash-bound manual results without fabricating device assertions.</summary>
 public sealed class WindowsManualValidationRunner(IWindowsValidationEnvironmentSource? source = null) {
     /// <summary>

@@ -1,6 +1,5 @@
 using System.Runtime.Versioning;
 using XRemote.Windows.Events;
-using XRemote.Windows.State;
 
 namespace XRemote.Windows.Validation;
 

@@ -20,7 +20,10 @@ public sealed record PlatformCredentialPromptResult(
     public bool IsSaved => Status == PlatformCredentialPromptStatus.Saved;
 }
 
-public sealed record PlatformCredentialDeleteResult(bool Succeeded, string Message);
+public sealed record PlatformCredentialDeleteResult(bool Succeeded, string Message)
+{
+    public static PlatformCredentialDeleteResult Success { get; } = new(true, "자격 증명을 삭제했습니다.");
+}
 
 /// <summary>
 /// Fallback that performs no I/O and answers every request with null, false or a failure result.
@@ -45,4 +48,7 @@ public sealed class UnavailableProfileInteractions : IProfileFilePicker, IUserCo
         => Task.FromResult(new PlatformCredentialPromptResult(PlatformCredentialPromptStatus.Failed, "이 플랫폼에서는 보안 자격 증명 입력을 지원하지 않습니다."));
     public Task<PlatformCredentialDeleteResult> DeleteReferenceAsync(string credentialReference, CancellationToken cancellationToken)
         => Task.FromResult(new PlatformCredentialDeleteResult(false, "이 플랫폼에서는 자격 증명 정리를 지원하지 않습니다."));
+    public Task<bool> HasWindowsSavedHostCredentialAsync(string host, CancellationToken cancellationToken) => Task.FromResult(false);
+    public Task<PlatformCredentialDeleteResult> DeleteWindowsSavedHostCredentialAsync(string host, CancellationToken cancellationToken)
+        => Task.FromResult(new PlatformCredentialDeleteResult(false, "이 플랫폼에서는 Windows 자격 증명 정리를 지원하지 않습니다."));
 }

@@ -706,7 +706,7 @@ public sealed class ProfileEditorViewModel : INotifyPropertyChanged
     /// empty ones dropped, so " A ; B ;;C" gives [A, B, C]. The count limit is checked only after
     /// every entry passes the length and control-character test.
     /// </summary>
-    private static bool TryDelimited(string? text, char separator, int maximumCount, int maximumLength, out SettingList<string> values)
+    internal static bool TryDelimited(string? text, char separator, int maximumCount, int maximumLength, out SettingList<string> values)
     {
         values = [];
         if (string.IsNullOrWhiteSpace(text)) return true;
@@ -797,6 +797,17 @@ public sealed class ProfileEditorViewModel : INotifyPropertyChanged
         ExpectedUpdatedAtUtc = expectedUpdatedAtUtc;
         Raise(nameof(HasStoredCredential));
         Raise(nameof(HostCredentialStatus));
+    }
+    /// <summary>
+    /// A monitor choice made outside the form is stored as a full-screen layout over exactly those
+    /// monitors, the same shape a saved choice takes.
+    /// </summary>
+    public void ApplyMonitorSelection(IEnumerable<int> monitorIds)
+    {
+        FullScreen = true;
+        SpanMonitors = false;
+        UseAllMonitors = true;
+        SelectedMonitors = string.Join(',', monitorIds);
     }
     private void Raise([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new(propertyName));
 }

@@ -362,7 +362,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             // early and leaves them in place.
             await DeleteCredentialStagingAsync(Editor);
             var list = await store.ListAsync(lifetime.Token);
-            if (list.IsSuccess) Load(list.Value!);
+            if (list.IsSuccess) Load(list);
             NoticeMessage = NeedsCredentialBeforeConnect(built.Value!)
                 ? "프로필을 저장했습니다. 연결 전에 그리드에서 암호를 입력하세요."
                 : "프로필을 저장했습니다.";
@@ -404,7 +404,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         }
         await BusyAsync(async () =>
         {
-            var deleted = await store.DeleteAsync(p.ProfileId, lifetime.Token);
+            var deleted = await store.DeleteAsync(p.ProfileId, cancellationToken: lifetime.Token);
             if (deleted.IsSuccess)
             {
                 // Credential cleanup runs only after the store confirms the deletion; the list is
@@ -414,7 +414,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             }
             else ValidationMessage = deleted.Message;
             var list = await store.ListAsync(lifetime.Token);
-            if (list.IsSuccess) Load(list.Value!);
+            if (list.IsSuccess) Load(list);
         });
     }
 

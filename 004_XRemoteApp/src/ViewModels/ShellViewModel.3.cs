@@ -5,7 +5,6 @@ using System.Threading;
 using XLab.Report.Client;
 using XRemote.Abstractions;
 using XRemote.App.Platform;
-using XRemote.App.Windowing;
 
 namespace XRemote.App.ViewModels;
 
@@ -112,7 +111,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                 {
                     Editor.BindIdentity(
                         retired.ProfileId, null, retired.UpdatedAtUtc,
-                        hasCredential: true);
+                        windowsManagesHostCredential: true);
                 }
 
                 RaiseCompactCredentialState();
@@ -242,8 +241,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                                 Gateway = latestProfile.Options.Gateway is { } gateway
                                     ? gateway with
                                     {
-                                        CredentialReference = null,
-                                        WindowsManagesCredential = false
+                                        CredentialReference = null
                                     }
                                     : null
                             },
@@ -523,7 +521,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             }
             else if (HasEditorConnectionInput())
             {
-                var built = Build(Editor, requireSecretReferences: true);
+                var built = Build(Editor, generateDisplayName: true);
                 if (!built.IsSuccess)
                 {
                     ValidationMessage = built.Message;

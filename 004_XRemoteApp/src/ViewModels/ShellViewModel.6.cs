@@ -5,9 +5,6 @@ using System.Text.Json;
 using XLab.Report.Client;
 using XRemote.Abstractions;
 using XRemote.App.Platform;
-using XRemote.App.Settings;
-using XRemote.Core.Abstractions;
-using XRemote.Core.Profiles;
 using AvalonDispatcher = Avalonia.Threading.Dispatcher;
 
 namespace XRemote.App.ViewModels;
@@ -16,8 +13,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
 {
     // Asks for a host or gateway credential and stores its reference on the profile. An unsaved form
     // with connection input is saved first so the credential has a profile to belong to.
-    private async Task<ConnectionProfile?> PromptForCredentialAsync(
-        ConnectionProfile? connecting, PlatformCredentialKind kind, string reason)
+    private async Task<ConnectionProfile?> RequestCredentialCoreAsync(
+        PlatformCredentialKind kind, ConnectionProfile? connecting = null, string? reason = null)
     {
         var known = connecting is null
             ? null
@@ -34,7 +31,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             var built = Build(Editor, true);
             if (!built.IsSuccess)
             {
-                await ui.InvokeAsync(() => Status = UserText.Validation);
+                await ui.InvokeAsync(() => ValidationMessage = built.Message);
                 return null;
             }
 
@@ -226,14 +223,9 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                     {
                         lock (profilesGate)
                         {
-                            // The saved profile and its app details are applied under profilesGate
-                            // so readers of the list never see a profile paired with stale
-                            // details.
+                            // The saved profile is applied under profilesGate so readers of the list
+                            // never see it half applied.
                             OnSaved(stored);
-                            if (descriptors.TryGetValue(stored.ProfileId, out var descriptor))
-                            {
-                                ApplyAppDetails(descriptor);
-                            }
                         }
                         CommitEditorState();
                     });

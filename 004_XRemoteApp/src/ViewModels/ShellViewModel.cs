@@ -105,7 +105,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
     private string? sessionTabTitle;
     private string? sessionHost;
     private int editorRevision;
-    private (ProfileEditorViewModel, int, bool)? editorConnectValidity;
+    private (ProfileEditorViewModel Editor, int Revision, bool Valid)? editorConnectValidity;
     private AsyncDelegateCommand[] refreshableCommands;
     private ConnectionProfile? attemptProfile;
     private bool attemptLoggedIn;
@@ -244,7 +244,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
 
         // Cleared before connecting so that the disconnect caused by reconnecting is not treated
         // as one the user asked for.
-        DisconnectRequestedByUser = false;
+        disconnectRequestedByUser = false;
         await ConnectSecureAsync(CancellationToken.None);
     }
 

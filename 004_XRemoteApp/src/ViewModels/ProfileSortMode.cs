@@ -1,0 +1,7 @@
+namespace XRemote.App.ViewModels;
+
+public enum ProfileSortMode
+{
+    Name,
+    Recent,
+}

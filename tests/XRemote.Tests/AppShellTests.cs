@@ -1,0 +1,309 @@
+using System.Windows.Input;
+using XRemote.Abstractions;
+using XRemote.App.Platform;
+using XRemote.App.ViewModels;
+using XRemote.Core;
+
+namespace XRemote.Tests;
+
+/// <summary>
+/// The connection window's jobs through ShellViewModel as App creates it, over real JSON stores on
+/// temporary files; only the platform ports are doubles.
+/// </summary>
+public sealed class AppShellTests : IAsyncLifetime
+{
+    private readonly string directory = Path.Combine(Path.GetTempPath(), "xremote-shell-" + Guid.NewGuid().ToString("N"));
+    private readonly Files files = new();
+    private readonly Confirm confirm = new();
+    private readonly Errors errors = new();
+    private readonly Surface surface = new();
+    private JsonProfileStore store = null!;
+    private ShellViewModel vm = null!;
+
+    private string ProfilesPath => Path.Combine(directory, "profiles.json");
+    private string DraftPath => Path.Combine(directory, "draft.json");
+
+    public Task InitializeAsync()
+    {
+        Directory.CreateDirectory(directory);
+        store = new JsonProfileStore(ProfilesPath);
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (vm is not null) await vm.DisposeAsync();
+        store.Dispose();
+        Directory.Delete(directory, true);
+    }
+
+    private async Task<ShellViewModel> StartAsync()
+    {
+        vm = new ShellViewModel(store, sessionSurface: surface, filePicker: files, confirmation: confirm,
+            draftStore: new JsonConnectionDraftStore(DraftPath), connectionErrorPresenter: errors, uiDispatcher: new InlineUi())
+        { DisposesStores = false };
+        await vm.InitializeAsync();
+        return vm;
+    }
+
+    private static ConnectionProfile Profile(string name, string host, DateTimeOffset? recent = null, string? credential = null) => new()
+    {
+        ProfileId = Guid.NewGuid(),
+        DisplayName = name,
+        Endpoint = RdpEndpointParser.Parse("rdp://" + host).Value!,
+        CredentialReference = credential,
+        UpdatedAtUtc = DateTimeOffset.UtcNow,
+        RecentConnection = recent is null ? null : new ConnectionHistory { AttemptedAtUtc = recent.Value, Outcome = ConnectionAttemptOutcome.Succeeded },
+    };
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
+        Assert.True(condition());
+    }
+
+    private async Task Run(ICommand command, object? parameter = null)
+    {
+        command.Execute(parameter);
+        await Until(() => !vm.IsBusy);
+    }
+
+    private async Task<IReadOnlyList<ConnectionProfile>> Stored() => (await store.ListAsync()).Value!;
+
+    [Fact]
+    public async Task StartListsProfilesRestoresInputAndShowsCapabilities()
+    {
+        await store.SaveAsync(Profile("Office", "office.example.com"));
+        await new JsonConnectionDraftStore(DraftPath).SaveAsync(new ConnectionDraft { EndpointInput = "typed.example.com", RecentEndpoints = ["a.example.com", "b.example.com"] });
+
+        await StartAsync();
+
+        Assert.Equal("Office", Assert.Single(vm.Profiles).DisplayName);
+        Assert.Equal("typed.example.com", vm.EndpointInput);
+        Assert.Equal(["a.example.com", "b.example.com"], vm.RecentEndpoints);
+        Assert.Equal("마지막 연결 입력 복원됨", vm.ConnectionState);
+        Assert.Equal(2, vm.CapabilityItems.Count);
+        Assert.Equal("Test · 1.0 · Fake", vm.CapabilityEnvironment);
+    }
+
+    [Fact]
+    public async Task SaveCreatesProfileRefusesStaleSaveAndInvalidField()
+    {
+        await StartAsync();
+        vm.NewProfileCommand.Execute(null);
+        vm.Editor.DisplayName = "Office";
+        vm.Editor.Endpoint = "office.example.com";
+        await Run(vm.SaveProfileCommand);
+        Assert.Equal("프로필을 저장했습니다.", vm.NoticeMessage);
+        var saved = Assert.Single(await Stored());
+
+        vm.EditProfileCommand.Execute(null);
+        await store.SaveAsync(saved with { DisplayName = "Elsewhere", UpdatedAtUtc = saved.UpdatedAtUtc.AddSeconds(1) }, saved.UpdatedAtUtc);
+        vm.Editor.Width = 1600;
+        await Run(vm.SaveProfileCommand);
+        Assert.Equal("프로필이 다른 작업에서 변경되었습니다.", vm.ValidationMessage);
+        Assert.Equal("Elsewhere", Assert.Single(await Stored()).DisplayName);
+
+        vm.Editor.Width = 100;
+        vm.SaveProfileCommand.Execute(null);
+        Assert.Equal("화면 설정 값이 지원 범위를 벗어났습니다.", vm.ValidationMessage);
+        Assert.Equal("데스크톱 너비", vm.ValidationFocusTarget);
+        Assert.Equal(1, vm.SelectedSettingsTabIndex);
+    }
+
+    [Fact]
+    public async Task DuplicateCopiesNoIdentityAndDeleteNeedsConfirmation()
+    {
+        await store.SaveAsync(Profile("Office", "office.example.com", credential: "xremote:ref"));
+        await StartAsync();
+
+        vm.DuplicateProfileCommand.Execute(null);
+        Assert.Null(vm.Editor.ProfileId);
+        Assert.Null(vm.Editor.CredentialReference);
+        await Run(vm.SaveProfileCommand);
+        var copy = Assert.Single(await Stored(), p => p.DisplayName == "Office 복사본");
+        Assert.Null(copy.CredentialReference);
+
+        vm.SelectedProfile = vm.Profiles.Single(p => p.DisplayName == "Office 복사본");
+        await Run(vm.DeleteProfileCommand);
+        Assert.Equal("프로필 삭제 취소됨", vm.ConnectionState);
+        Assert.Equal(2, (await Stored()).Count);
+
+        confirm.Answer = true;
+        await Run(vm.DeleteProfileCommand);
+        Assert.Equal("Office", Assert.Single(await Stored()).DisplayName);
+        Assert.Equal("Office", Assert.Single(vm.Profiles).DisplayName);
+    }
+
+    [Fact]
+    public async Task SearchSortsAndFiltersRecent()
+    {
+        var now = DateTimeOffset.UtcNow;
+        await store.SaveAsync(Profile("Bravo", "b.example.com", now.AddDays(-2)));
+        await store.SaveAsync(Profile("alpha", "a.example.com"));
+        await store.SaveAsync(Profile("Charlie", "c.example.com", now.AddDays(-1)));
+        await StartAsync();
+
+        Assert.Equal(["alpha", "Bravo", "Charlie"], vm.Profiles.Select(p => p.DisplayName));
+        vm.SortMode = ProfileSortMode.Recent;
+        Assert.Equal(["Charlie", "Bravo", "alpha"], vm.Profiles.Select(p => p.DisplayName));
+        vm.RecentOnly = true;
+        Assert.Equal(["Charlie", "Bravo"], vm.Profiles.Select(p => p.DisplayName));
+        vm.SearchText = "HA";
+        Assert.Equal("Charlie", Assert.Single(vm.Profiles).DisplayName);
+    }
+
+    [Fact]
+    public async Task ImportShowsWarningsKeepsUnknownEntriesAndExports()
+    {
+        await StartAsync();
+        files.Open = new RdpFileSelection("work.rdp", "full address:s:work.example.com:3390\r\npassword 51:b:00FF\r\nfuture setting:s:keep me\r\n");
+
+        vm.ImportRdpCommand.Execute(null);
+        await Until(() => vm.ConnectionState == "RDP 파일 가져옴 · 저장 전 검토 필요");
+        Assert.Equal("work", vm.Editor.DisplayName);
+        Assert.Equal("work.example.com:3390", vm.Editor.Endpoint);
+        Assert.Contains("민감한 설정 password 51", vm.NoticeMessage);
+
+        await Run(vm.SaveProfileCommand);
+        vm.ExportRdpCommand.Execute(null);
+        await Until(() => files.Saved.Count == 1);
+        Assert.Equal("work.rdp", files.Saved[0].Name);
+        Assert.Contains("full address:s:work.example.com:3390", files.Saved[0].Content);
+        Assert.Contains("future setting:s:keep me", files.Saved[0].Content);
+        Assert.DoesNotContain("password", files.Saved[0].Content);
+    }
+
+    [Fact]
+    public async Task RecentComputersAreRememberedRemovedAndSavedWithTheDraft()
+    {
+        await StartAsync();
+        surface.ConnectResult = PlatformSessionResult.Failure("연결할 수 없습니다.");
+        vm.EndpointInput = "host-a.example.com";
+        await Run(vm.ConnectCommand);
+        Assert.Equal(["host-a.example.com"], vm.RecentEndpoints);
+        var drafts = new JsonConnectionDraftStore(DraftPath);
+        await Until(() => drafts.LoadAsync().Result.Value?.RecentEndpoints.Count == 1);
+
+        vm.RemoveRecentEndpointCommand.Execute("HOST-A.example.com");
+        Assert.Empty(vm.RecentEndpoints);
+        await vm.DisposeAsync();
+        Assert.Empty((await drafts.LoadAsync()).Value!.RecentEndpoints);
+    }
+
+    [Fact]
+    public async Task CapabilitiesFilterExportAndBundleNeedsConsent()
+    {
+        await StartAsync();
+        vm.CapabilitySearch = "usb";
+        Assert.Equal("USB", Assert.Single(vm.CapabilityItems).Feature);
+        vm.CapabilitySearch = "";
+        vm.CapabilityFilter = PlatformCapabilityDisposition.Supported;
+        Assert.Equal("Drives", Assert.Single(vm.CapabilityItems).Feature);
+
+        vm.ExportCapabilityReportCommand.Execute(null);
+        await Until(() => files.Saved.Count == 1);
+        Assert.Equal("xremote-capabilities.json", files.Saved[0].Name);
+        Assert.Contains("\"feature\": \"USB\"", files.Saved[0].Content);
+
+        await Run(vm.ExportDiagnosticBundleCommand);
+        Assert.Equal("진단 번들 내보내기 취소됨 · 파일 생성 안 함", vm.ConnectionState);
+        Assert.Single(files.Saved);
+        confirm.Answer = true;
+        await Run(vm.ExportDiagnosticBundleCommand);
+        Assert.Equal("xremote-diagnostics.json", files.Saved[1].Name);
+    }
+
+    [Fact]
+    public async Task SessionEventsSetStateHistoryAndTheErrorDialog()
+    {
+        await store.SaveAsync(Profile("Office", "office.example.com"));
+        await StartAsync();
+
+        vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
+        await Until(() => vm.ConnectionState == "원격 컴퓨터 응답 대기 중");
+        Assert.True(vm.IsConnectionPending);
+        surface.Raise(PlatformSessionEventKind.Connected);
+        surface.Raise(PlatformSessionEventKind.LoginCompleted);
+        Assert.True(vm.IsSessionActive);
+        Assert.False(vm.IsConnectionPending);
+        Assert.Equal("Office (office.example.com) - 원격 데스크톱 연결", vm.WindowTitle);
+        await Until(() => vm.Profiles[0].Profile.RecentConnection?.Outcome == ConnectionAttemptOutcome.Succeeded);
+        surface.Raise(PlatformSessionEventKind.Disconnected, FailureKind.RemoteDisconnected, "원격 세션이 종료되었습니다.");
+        Assert.False(vm.IsSessionActive);
+        Assert.Equal("원격 세션이 종료되었습니다.", vm.ConnectionState);
+        Assert.Empty(errors.Shown);
+
+        vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
+        await Until(() => vm.IsConnectionPending && !vm.IsBusy);
+        surface.Raise(PlatformSessionEventKind.Disconnected, FailureKind.NetworkUnavailable, "네트워크 연결이 끊어졌습니다.");
+        Assert.False(vm.IsConnectionPending);
+        await Until(() => errors.Shown.Count == 1);
+        Assert.Contains("대상: rdp://office.example.com", errors.Shown[0].Details);
+        await Until(() => (Stored().Result)[0].RecentConnection?.Outcome == ConnectionAttemptOutcome.Failed);
+    }
+
+    private sealed class InlineUi : IUiDispatcher
+    {
+        public Task InvokeAsync(Action action)
+        {
+            action();
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class Files : IProfileFilePicker
+    {
+        public RdpFileSelection? Open;
+        public List<(string Name, string Content)> Saved { get; } = [];
+        public Task<RdpFileSelection?> OpenRdpFileAsync(CancellationToken cancellationToken) => Task.FromResult(Open);
+        public Task<bool> SaveRdpFileAsync(string suggestedFileName, string content, CancellationToken cancellationToken) => Save(suggestedFileName, content);
+        public Task<bool> SaveDiagnosticReportAsync(string suggestedFileName, string content, CancellationToken cancellationToken) => Save(suggestedFileName, content);
+
+        private Task<bool> Save(string name, string content)
+        {
+            lock (Saved) Saved.Add((name, content));
+            return Task.FromResult(true);
+        }
+    }
+
+    private sealed class Confirm : IUserConfirmation
+    {
+        public bool Answer;
+        public Task<bool> ConfirmAsync(string title, string message, string confirmButtonText, CancellationToken cancellationToken) => Task.FromResult(Answer);
+    }
+
+    private sealed class Errors : IConnectionErrorPresenter
+    {
+        public List<ConnectionErrorReport> Shown { get; } = [];
+        public Task ShowAsync(ConnectionErrorReport report, CancellationToken cancellationToken)
+        {
+            Shown.Add(report);
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class Surface : IPlatformSessionSurface
+    {
+        public PlatformSessionResult ConnectResult = PlatformSessionResult.Success();
+        public event EventHandler<PlatformSessionEvent>? SessionEvent;
+        public bool IsSupported => true;
+        public string UnsupportedMessage => string.Empty;
+        public nint CreateNativeControl(nint parentHandle) => 0;
+        public void DestroyNativeControl(nint controlHandle) { }
+        public void Resize(int pixelWidth, int pixelHeight) { }
+        public void Focus() { }
+        public ValueTask<PlatformSessionResult> ConnectAsync(ConnectionProfile profile, CancellationToken cancellationToken) => ValueTask.FromResult(ConnectResult);
+        public ValueTask DisconnectAsync(CancellationToken cancellationToken) => ValueTask.CompletedTask;
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+
+        public PlatformCapabilityReport GetCapabilityReport() => new("Test", "1.0", "Fake",
+        [
+            new("Drives", PlatformCapabilityDisposition.Supported, "드라이브 리디렉션"),
+            new("USB", PlatformCapabilityDisposition.Unsupported, "이 엔진은 지원하지 않습니다."),
+        ]);
+
+        public void Raise(PlatformSessionEventKind kind, FailureKind? failure = null, string message = "") =>
+            SessionEvent?.Invoke(this, new PlatformSessionEvent(Guid.Empty, kind, message, failure));
+    }
+}

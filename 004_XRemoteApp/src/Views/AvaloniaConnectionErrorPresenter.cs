@@ -11,7 +11,7 @@ public sealed class AvaloniaConnectionErrorPresenter : IConnectionErrorPresenter
     public Task ShowAsync(ConnectionErrorReport report, CancellationToken cancellationToken) =>
         Dispatcher.UIThread.InvokeAsync(async () =>
         {
-            var close = new Button { Content = "확인", HorizontalAlignment = HorizontalAlignment.Right, MinWidth = 88 };
+            var close = new Button { Content = "확인", HorizontalAlignment = HorizontalAlignment.Right, HorizontalContentAlignment = HorizontalAlignment.Center, MinWidth = 88 };
             close.Classes.Add("primary");
             var panel = new StackPanel
             {

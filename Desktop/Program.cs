@@ -27,6 +27,28 @@ internal static class Program
         App.App.ConfigureProfileInteractions(() => new AvaloniaProfileFilePicker(), () => new AvaloniaUserConfirmation());
         App.App.ConfigureConnectionErrorPresenter(() => new AvaloniaConnectionErrorPresenter());
         App.App.ConfigureReporting(() => reporting, () => new AvaloniaTextClipboard(), () => new AvaloniaFeedbackImagePicker());
+        // Credentials and monitors: the Windows classes over the native APIs on Windows, over the
+        // stand-ins (stubs/WindowsPlatform) elsewhere. Drives only where there are drive letters.
+        var credentialVault = OperatingSystem.IsWindows()
+            ? new XRemote.Windows.Credentials.CredentialManagerVault()
+            : new XRemote.Windows.Credentials.CredentialManagerVault(new XRemote.WindowsPlatform.FileCredentialStore(dataFolder));
+        var credentialDialog = OperatingSystem.IsWindows()
+            ? new XRemote.Windows.Credentials.CredUiCredentialPrompt(credentialVault)
+            : new XRemote.Windows.Credentials.CredUiCredentialPrompt(new XRemote.WindowsPlatform.AvaloniaCredentialDialog(), credentialVault);
+        App.App.ConfigureCredentialPrompt(() => new XRemote.Windows.Credentials.WindowsPlatformCredentialPrompt(credentialVault, credentialDialog));
+        var monitorInventory = new XRemote.Windows.Displays.WindowsMonitorInventory(new XRemote.Windows.Displays.WindowsMonitorEnumerator(
+            OperatingSystem.IsWindows() ? null : new XRemote.WindowsPlatform.DesktopMonitorSource()));
+        App.App.ConfigureMonitorInventory(() => monitorInventory);
+        App.App.ConfigureStartupHandler(new XRemote.Windows.WindowsStartupHandler(args, monitorInventory).RunAsync);
+        if (OperatingSystem.IsWindows()) App.App.ConfigureLocalDriveInventory(() => new XRemote.Windows.WindowsLocalDriveInventory());
+
+        // The session surface: the Windows RDP ActiveX control on Windows, its stand-in
+        // (stubs/RdpControl) elsewhere; each tab gets its own.
+        App.App.ConfigureSessionSurface(() => new XRemote.Windows.WindowsRdpSessionSurface(
+            () => OperatingSystem.IsWindows() ? new XRemote.Windows.Hosting.ActiveXStaDispatcher() : new RdpControl.RdpControlDispatcher(),
+            OperatingSystem.IsWindows() ? new XRemote.Windows.Hosting.AtlRdpActiveXHostAdapterFactory() : new RdpControl.RdpControlAdapterFactory(),
+            OperatingSystem.IsWindows() ? new XRemote.Windows.WindowsRegistryActiveXRegistrationSource() : new RdpControl.RdpControlRegistration(),
+            credentialVault));
 
         return AppBuilder.Configure<App.App>()
             .UsePlatformDetect()

@@ -676,7 +676,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                         return;
                     }
 
-                    if (keepPending)
+                    // The session may already have reported back and ended the pending state.
+                    if (keepPending && ReferenceEquals(connectionCancellation, operation))
                     {
                         ConnectionState = "원격 컴퓨터 응답 대기 중";
                     }

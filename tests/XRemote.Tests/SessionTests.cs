@@ -1,0 +1,227 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Windows.Input;
+using RdpControl;
+using XRemote.Abstractions;
+using XRemote.App.Platform;
+using XRemote.App.ViewModels;
+using XRemote.Core;
+using XRemote.Windows;
+using XRemote.Windows.Hosting;
+
+namespace XRemote.Tests;
+
+/// <summary>
+/// Sessions through ShellViewModel and the Windows session surface over the RDP control stand-in,
+/// as the program joins them; a TcpListener on 127.0.0.1 stands in for the remote computer.
+/// </summary>
+public sealed class SessionTests : IAsyncLifetime
+{
+    private readonly string directory = Path.Combine(Path.GetTempPath(), "xremote-session-" + Guid.NewGuid().ToString("N"));
+    private readonly TcpListener remote = new(IPAddress.Loopback, 0);
+    private readonly Ports ports = new();
+    private Func<IActiveXStaDispatcher> sta = () => new RdpControlDispatcher();
+    private JsonProfileStore store = null!;
+    private ShellViewModel vm = null!;
+
+    private int port;
+
+    public async Task InitializeAsync()
+    {
+        Directory.CreateDirectory(directory);
+        store = new JsonProfileStore(Path.Combine(directory, "profiles.json"));
+        remote.Start();
+        port = ((IPEndPoint)remote.LocalEndpoint).Port;
+        await store.SaveAsync(new ConnectionProfile
+        {
+            ProfileId = Guid.NewGuid(), DisplayName = "Lab", Endpoint = RdpEndpointParser.Parse($"rdp://127.0.0.1:{port}").Value!, UpdatedAtUtc = DateTimeOffset.UtcNow,
+        });
+        var surface = new WindowsRdpSessionSurface(() => sta(), new RdpControlAdapterFactory(), new RdpControlRegistration());
+        // The session host hands the surface its window; here any non-zero handle stands in.
+        surface.CreateNativeControl(1);
+        vm = new ShellViewModel(store, sessionSurface: surface, filePicker: ports, confirmation: ports,
+            draftStore: new JsonConnectionDraftStore(Path.Combine(directory, "draft.json")), connectionErrorPresenter: ports, uiDispatcher: ports)
+        { DisposesStores = false };
+        await vm.InitializeAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await vm.DisposeAsync();
+        remote.Stop();
+        store.Dispose();
+        Directory.Delete(directory, true);
+    }
+
+    private async Task<TcpClient> ConnectedAsync()
+    {
+        vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
+        var accepted = await remote.AcceptTcpClientAsync();
+        await Until(() => vm.IsSessionActive && vm.ConnectionState == "연결됨");
+        return accepted;
+    }
+
+    private async Task<ConnectionAttemptOutcome?> History() => (await store.ListAsync()).Value!.Single().RecentConnection?.Outcome;
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
+        Assert.True(condition());
+    }
+
+    private async Task Run(ICommand command)
+    {
+        command.Execute(null);
+        await Until(() => !vm.IsBusy);
+    }
+
+    private static async Task<int> ReadAsync(TcpClient client) => await client.GetStream().ReadAsync(new byte[16]).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+
+    [Fact]
+    public async Task ConnectToListeningComputerGoesFromPendingToActive()
+    {
+        var wasPending = false;
+        vm.PropertyChanged += (_, _) => wasPending |= vm.IsConnectionPending;
+        using var accepted = await ConnectedAsync();
+
+        Assert.True(wasPending);
+        Assert.False(vm.IsConnectionPending);
+        Assert.Equal("Lab", vm.SessionTabTitle);
+        Assert.Equal($"Lab (127.0.0.1:{port}) - 원격 데스크톱 연결", vm.WindowTitle);
+        await Until(() => History().Result == ConnectionAttemptOutcome.Succeeded);
+        Assert.Equal("연결됨", vm.ConnectionState);
+    }
+
+    [Fact]
+    public async Task ClosedPortFailsWithNetworkMessageDialogAndHistory()
+    {
+        remote.Stop();
+        vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
+
+        await Until(() => ports.Shown.Count == 1);
+        Assert.Equal("네트워크 연결이 끊어졌습니다. 네트워크 상태를 확인한 뒤 다시 연결하세요.", vm.ConnectionState);
+        Assert.Contains("분류: NetworkUnavailable", ports.Shown[0].Details);
+        Assert.Contains("오류 코드: 516", ports.Shown[0].Details);
+        Assert.False(vm.IsSessionActive || vm.IsConnectionPending);
+        await Until(() => History().Result == ConnectionAttemptOutcome.Failed);
+    }
+
+    [Fact]
+    public async Task CancelDisconnectAndRemoteCloseShowNoError()
+    {
+        sta = () => new BusySta();
+        vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
+        await Until(() => vm.IsConnectionPending);
+        vm.CancelOperationCommand.Execute(null);
+        await Until(() => vm.ConnectionState == "연결 요청 취소됨" && !vm.IsConnectionPending);
+        await Until(() => History().Result == ConnectionAttemptOutcome.Cancelled);
+
+        sta = () => new RdpControlDispatcher();
+        using (var accepted = await ConnectedAsync())
+        {
+            await Run(vm.DisconnectCommand);
+            Assert.Equal("연결 해제됨", vm.ConnectionState);
+            Assert.False(vm.IsSessionActive);
+            Assert.Equal(0, await ReadAsync(accepted));
+        }
+
+        using (var accepted = await ConnectedAsync())
+            accepted.Client.Shutdown(SocketShutdown.Both);
+        await Until(() => !vm.IsSessionActive);
+        Assert.Equal("원격 세션이 종료되었습니다.", vm.ConnectionState);
+        Assert.Equal(ConnectionAttemptOutcome.Succeeded, await History());
+        Assert.Empty(ports.Shown);
+    }
+
+    [Fact]
+    public async Task FullScreenTogglesAndClosingAsksThenEndsTheSession()
+    {
+        using var accepted = await ConnectedAsync();
+        vm.ToggleFullScreenCommand.Execute(null);
+        await Until(() => vm.IsFullScreen && vm.ConnectionState == "전체 화면으로 전환했습니다.");
+        vm.ToggleFullScreenCommand.Execute(null);
+        await Until(() => !vm.IsFullScreen && vm.ConnectionState == "창 모드로 돌아왔습니다.");
+
+        Assert.False(await vm.RequestWindowCloseAsync(closingTab: true));
+        Assert.True(vm.IsSessionActive);
+        ports.Answer = true;
+        Assert.True(await vm.RequestWindowCloseAsync(closingTab: true));
+        Assert.Equal(0, await ReadAsync(accepted));
+        await Until(() => !vm.IsSessionActive && vm.ConnectionState == "연결 해제됨");
+        Assert.Empty(ports.Shown);
+    }
+
+    [Fact]
+    public async Task OptionTheEngineCannotHonourIsRefusedBeforeConnecting()
+    {
+        vm.EndpointInput = $"127.0.0.1:{port}";
+        vm.Editor.DisableConnectionSharing = true;
+        await Run(vm.ConnectCommand);
+
+        Assert.StartsWith("이 연결 설정은 Windows 원격 데스크톱 엔진에서 적용할 수 없어", vm.ConnectionState);
+        Assert.Contains("Session.DisableConnectionSharing: RDP ActiveX MsRdpClient11에서 지원되지 않습니다.", vm.ConnectionState);
+        Assert.Single(ports.Shown);
+        Assert.False(remote.Pending());
+        Assert.False(vm.IsSessionActive || vm.IsConnectionPending);
+    }
+
+    [Fact]
+    public async Task CapabilityListAndExportComeFromTheWindowsMap()
+    {
+        Assert.EndsWith("RDP ActiveX MsRdpClient11", vm.CapabilityEnvironment);
+        Assert.Equal(Enum.GetValues<RdpFeature>().Length, vm.CapabilityItems.Count);
+        Assert.Equal(PlatformCapabilityDisposition.Supported, vm.CapabilityItems.Single(item => item.Feature == "FullScreen").Disposition);
+        Assert.Equal(PlatformCapabilityDisposition.Unsupported, vm.CapabilityItems.Single(item => item.Feature == "SpanMonitors").Disposition);
+        vm.CapabilitySearch = "camera";
+        Assert.Equal(PlatformCapabilityDisposition.RequiresRuntimeProbe, Assert.Single(vm.CapabilityItems).Disposition);
+
+        vm.ExportCapabilityReportCommand.Execute(null);
+        await Until(() => ports.Saved.Count == 1);
+        Assert.Contains("\"feature\": \"UsbRedirection\"", ports.Saved[0]);
+    }
+
+    /// <summary>An apartment still busy with earlier work: the first call waits until it is cancelled.</summary>
+    private sealed class BusySta : IActiveXStaDispatcher
+    {
+        private readonly RdpControlDispatcher inner = new();
+        private int busy = 1;
+
+        public async ValueTask<T> InvokeAsync<T>(Func<T> action, CancellationToken cancellationToken)
+        {
+            if (Interlocked.Exchange(ref busy, 0) == 1) await Task.Delay(Timeout.Infinite, cancellationToken);
+            return await inner.InvokeAsync(action, cancellationToken);
+        }
+
+        public ValueTask DisposeAsync() => inner.DisposeAsync();
+    }
+
+    private sealed class Ports : IUiDispatcher, IUserConfirmation, IConnectionErrorPresenter, IProfileFilePicker
+    {
+        public bool Answer;
+        public List<ConnectionErrorReport> Shown { get; } = [];
+        public List<string> Saved { get; } = [];
+
+        public Task InvokeAsync(Action action)
+        {
+            action();
+            return Task.CompletedTask;
+        }
+
+        public Task<bool> ConfirmAsync(string title, string message, string confirmButtonText, CancellationToken cancellationToken) => Task.FromResult(Answer);
+
+        public Task ShowAsync(ConnectionErrorReport report, CancellationToken cancellationToken)
+        {
+            lock (Shown) Shown.Add(report);
+            return Task.CompletedTask;
+        }
+
+        public Task<RdpFileSelection?> OpenRdpFileAsync(CancellationToken cancellationToken) => Task.FromResult<RdpFileSelection?>(null);
+        public Task<bool> SaveRdpFileAsync(string suggestedFileName, string content, CancellationToken cancellationToken) => Task.FromResult(false);
+
+        public Task<bool> SaveDiagnosticReportAsync(string suggestedFileName, string content, CancellationToken cancellationToken)
+        {
+            Saved.Add(content);
+            return Task.FromResult(true);
+        }
+    }
+}

@@ -1,0 +1,300 @@
+using System.Runtime.InteropServices;
+using System.Text;
+using XRemote.Abstractions;
+using XRemote.App.Platform;
+using XRemote.App.ViewModels;
+using XRemote.Core;
+using XRemote.Windows;
+using XRemote.Windows.Credentials;
+using XRemote.Windows.Displays;
+
+namespace XRemote.Tests;
+
+/// <summary>
+/// Credentials, monitors and drives through ShellViewModel and the Windows classes behind the App's
+/// ports; only the native seams (Credential Manager, credential dialog, display enumeration, drive
+/// roots) and the session surface are doubles.
+/// </summary>
+public sealed class CredentialTests : IAsyncLifetime
+{
+    private readonly string directory = Path.Combine(Path.GetTempPath(), "xremote-cred-" + Guid.NewGuid().ToString("N"));
+    private readonly CredStore native = new();
+    private readonly Dialog dialog = new();
+    private readonly Surface surface = new();
+    private readonly Confirm confirm = new();
+    private CredentialManagerVault vault = null!;
+    private JsonProfileStore store = null!;
+    private ShellViewModel vm = null!;
+
+    public Task InitializeAsync()
+    {
+        Directory.CreateDirectory(directory);
+        store = new JsonProfileStore(Path.Combine(directory, "profiles.json"));
+        vault = new CredentialManagerVault(native);
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (vm is not null) await vm.DisposeAsync();
+        store.Dispose();
+        Directory.Delete(directory, true);
+    }
+
+    private async Task StartAsync(IMonitorInventory? monitors = null, ILocalDriveInventory? drives = null)
+    {
+        vm = new ShellViewModel(store, sessionSurface: surface, confirmation: confirm, uiDispatcher: new InlineUi(),
+            credentialPrompt: new WindowsPlatformCredentialPrompt(vault, new CredUiCredentialPrompt(dialog, vault)),
+            monitorInventory: monitors, localDriveInventory: drives) { DisposesStores = false };
+        await vm.InitializeAsync();
+    }
+
+    private static ConnectionProfile Profile(string name, string host, string? credential = null, DisplayOptions? display = null) => new()
+    {
+        ProfileId = Guid.NewGuid(),
+        DisplayName = name,
+        Endpoint = RdpEndpointParser.Parse("rdp://" + host).Value!,
+        CredentialReference = credential,
+        Options = new ConnectionOptions { Display = display ?? new DisplayOptions() },
+        UpdatedAtUtc = DateTimeOffset.UtcNow,
+    };
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
+        Assert.True(condition());
+    }
+
+    private async Task<ConnectionProfile> Stored(string name) => (await store.ListAsync()).Value!.Single(p => p.DisplayName == name);
+
+    private void Edit(string name)
+    {
+        vm.SelectedProfile = vm.Profiles.Single(p => p.DisplayName == name);
+        vm.EditProfileCommand.Execute(null);
+    }
+
+    private string Store(string target, uint type, string password)
+    {
+        using var secret = TransientSecretBuffer.Copy(password.AsSpan());
+        Assert.True(vault.Write(target, type, "bob", secret, 2).IsSuccess);
+        return target;
+    }
+
+    private static string Text(ITransientSecret secret)
+    {
+        var text = string.Empty;
+        secret.UseBytes(bytes => text = Encoding.Unicode.GetString(bytes));
+        return text;
+    }
+
+    [Fact]
+    public async Task ConnectThatNeedsAPasswordStoresItAndTheProfileKeepsOnlyTheReference()
+    {
+        await store.SaveAsync(Profile("Office", "office.example.com"));
+        await StartAsync();
+
+        vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
+        await Until(() => surface.Connected.Count == 1);
+
+        var saved = await Stored("Office");
+        Assert.Equal("alice", saved.UserNameHint);
+        Assert.Equal(saved.CredentialReference, surface.Connected[0].CredentialReference);
+        var target = CredentialTarget.Parse(saved.CredentialReference!);
+        Assert.Equal((saved.ProfileId, CredentialKind.Host), (target.ProfileId, target.Kind));
+        // The session surface hands this secret to the engine (UseAutoLogonSecret).
+        using var secret = await vault.AcquireAsync(target, default);
+        Assert.Equal("pw1", Text(secret));
+        Assert.DoesNotContain("pw1", File.ReadAllText(Path.Combine(directory, "profiles.json")));
+    }
+
+    [Fact]
+    public async Task DeleteKeepsASharedCredentialAndResetClearsXRemoteAndWindowsEntries()
+    {
+        var shared = Store(CredentialTarget.Host(Guid.NewGuid()).Value, CredentialManagerVault.GenericType, "pw");
+        Store(CredentialManagerVault.TermsrvTarget("b.example.com"), CredentialManagerVault.DomainPasswordType, "pw");
+        await store.SaveAsync(Profile("A", "a.example.com", shared));
+        await store.SaveAsync(Profile("B", "b.example.com", shared));
+        await StartAsync();
+        confirm.Answer = true;
+
+        Edit("A");
+        vm.DeleteCredentialCommand.Execute(null);
+        await Until(() => Stored("A").Result.CredentialReference is null && !vm.IsBusy);
+        Assert.Equal(2, native.Items.Count);
+
+        Edit("B");
+        vm.ResetSignInCommand.Execute(null);
+        await Until(() => vm.ConnectionState == "로그인 정보 초기화됨" && !vm.IsBusy);
+        Assert.True((await Stored("B")).WindowsManagesHostCredential);
+        Assert.Empty(native.Items);
+    }
+
+    [Fact]
+    public async Task RejectedStoredCredentialAsksAgainAndReconnects()
+    {
+        var old = Store(CredentialTarget.Host(Guid.NewGuid()).Value, CredentialManagerVault.GenericType, "wrong");
+        await store.SaveAsync(Profile("Office", "office.example.com", old));
+        await StartAsync();
+
+        vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
+        await Until(() => surface.Connected.Count == 1 && !vm.IsBusy);
+        surface.Raise(PlatformSessionEventKind.Disconnected, FailureKind.AuthenticationFailed);
+        await Until(() => surface.Connected.Count == 2);
+
+        var fresh = surface.Connected[1].CredentialReference!;
+        Assert.NotEqual(old, fresh);
+        Assert.Equal(fresh, (await Stored("Office")).CredentialReference);
+        await Until(() => native.Items.Count == 1);
+        using var secret = await vault.AcquireAsync(CredentialTarget.Parse(fresh), default);
+        Assert.Equal("pw1", Text(secret));
+    }
+
+    [Fact]
+    public async Task TouchingMonitorsSpanFullScreenAndANonTouchingSelectionIsRefused()
+    {
+        var monitors = new WindowsMonitorInventory(new WindowsMonitorEnumerator(new Monitors(
+            new(0, 0, 0, 1920, 1080, true, @"\\.\DISPLAY1"), new(1, 1920, 0, 3840, 1080, false, @"\\.\DISPLAY2"), new(2, -1280, -2000, 0, -976, false, @"\\.\DISPLAY3"))));
+        var full = new DisplayOptions { FullScreen = true, UseAllMonitors = true };
+        await store.SaveAsync(Profile("Apart", "apart.example.com", display: full with { SelectedMonitors = [0, 2] }));
+        await store.SaveAsync(Profile("Office", "office.example.com", display: full));
+        await StartAsync(monitors);
+        Assert.Equal([0, 1, 2], vm.AvailableMonitors.Select(m => m.Id));
+        Assert.Equal(-976, vm.AvailableMonitors[2].Monitor.Bottom);
+
+        Edit("Office");
+        Assert.All(vm.AvailableMonitors, m => Assert.True(m.IsSelected));
+        vm.AvailableMonitors[2].IsSelected = false;
+        vm.SaveProfileCommand.Execute(null);
+        await Until(() => Stored("Office").Result.Options.Display.SelectedMonitors.Count == 2 && !vm.IsBusy);
+        vm.ConnectProfileCommand.Execute(vm.Profiles.Single(p => p.DisplayName == "Office"));
+        await Until(() => surface.Connected.Count == 1 && !vm.IsBusy);
+        Assert.Equal(new MonitorSelectionBounds(0, 0, 3840, 1080), vm.FullScreenSpanBounds);
+
+        surface.Raise(PlatformSessionEventKind.Disconnected, FailureKind.RemoteDisconnected);
+        vm.ConnectProfileCommand.Execute(vm.Profiles.Single(p => p.DisplayName == "Apart"));
+        await Until(() => surface.Connected.Count == 2 && !vm.IsBusy);
+        Assert.Null(vm.FullScreenSpanBounds);
+        Assert.Equal("저장한 모니터들이 지금 서로 맞닿아 있지 않아 이 화면 하나로 연결합니다.", vm.NoticeMessage);
+    }
+
+    [Fact]
+    public async Task DriveRootsAreListedAndASelectionIsSaved()
+    {
+        await store.SaveAsync(Profile("Office", "office.example.com"));
+        await StartAsync(drives: new WindowsLocalDriveInventory(() => [@"C:\", @"D:\", "/"]));
+        Assert.Equal([@"C:\", @"D:\"], vm.AvailableDrives.Select(d => d.Root));
+
+        Edit("Office");
+        vm.AvailableDrives[1].IsSelected = true;
+        vm.SaveProfileCommand.Execute(null);
+        await Until(() => Stored("Office").Result.Options.Redirection.SelectedDrives.Count == 1);
+        Assert.Equal(@"D:\", Assert.Single((await Stored("Office")).Options.Redirection.SelectedDrives));
+    }
+
+    /// <summary>Credential Manager: entries by target and type, read back as one CREDENTIALW.</summary>
+    private sealed class CredStore : ICredentialNativeApi
+    {
+        public readonly Dictionary<(string Target, uint Type), (string User, byte[] Blob)> Items = [];
+
+        public bool Write(ref NativeCredential credential, uint flags)
+        {
+            var blob = new byte[credential.CredentialBlobSize];
+            Marshal.Copy(credential.CredentialBlob, blob, 0, blob.Length);
+            lock (Items) Items[(Marshal.PtrToStringUni(credential.TargetName)!, credential.Type)] = (Marshal.PtrToStringUni(credential.UserName)!, blob);
+            return true;
+        }
+
+        public bool Read(string target, uint type, uint flags, out nint credential)
+        {
+            credential = 0;
+            (string User, byte[] Blob) item;
+            lock (Items) if (!Items.TryGetValue((target, type), out item)) return false;
+            var blob = Marshal.AllocHGlobal(item.Blob.Length);
+            Marshal.Copy(item.Blob, 0, blob, item.Blob.Length);
+            credential = Marshal.AllocHGlobal(Marshal.SizeOf<NativeCredential>());
+            Marshal.StructureToPtr(new NativeCredential { Type = type, UserName = Marshal.StringToHGlobalUni(item.User), CredentialBlob = blob, CredentialBlobSize = (uint)item.Blob.Length }, credential, false);
+            return true;
+        }
+
+        public bool Delete(string target, uint type, uint flags) { lock (Items) return Items.Remove((target, type)); }
+
+        public void Free(nint buffer)
+        {
+            var credential = Marshal.PtrToStructure<NativeCredential>(buffer);
+            Marshal.FreeHGlobal(credential.UserName);
+            Marshal.FreeHGlobal(credential.CredentialBlob);
+            Marshal.FreeHGlobal(buffer);
+        }
+
+        public int GetLastError() => 1168;
+    }
+
+    /// <summary>The credential dialog: answers alice / pw1, unpacked the way credui sizes its buffers.</summary>
+    private sealed class Dialog : ICredentialPromptNativeApi
+    {
+        public int Prompt(ref NativeCredUiInfo info, uint authenticationError, ref uint authenticationPackage, nint inputBuffer, uint inputSize, out nint outputBuffer, out uint outputSize, ref bool save, uint flags)
+        {
+            outputBuffer = Marshal.AllocHGlobal(4);
+            outputSize = 4;
+            return 0;
+        }
+
+        public bool Unpack(uint flags, nint authenticationBuffer, uint authenticationBufferSize, nint userName, ref uint userNameLength, nint domain, ref uint domainLength, nint password, ref uint passwordLength)
+        {
+            var fits = userName != 0 && userNameLength >= 6 && passwordLength >= 4;
+            (userNameLength, domainLength, passwordLength) = (6, 1, 4);
+            if (!fits) return false;
+            Marshal.Copy("alice\0".ToCharArray(), 0, userName, 6);
+            Marshal.Copy("\0".ToCharArray(), 0, domain, 1);
+            Marshal.Copy("pw1\0".ToCharArray(), 0, password, 4);
+            return true;
+        }
+
+        public void Free(nint buffer) => Marshal.FreeHGlobal(buffer);
+        public int GetLastError() => 122;
+    }
+
+    private sealed class Monitors(params WindowsMonitorSnapshot[] monitors) : IWindowsMonitorSource
+    {
+        public IReadOnlyList<WindowsMonitorSnapshot> Enumerate() => monitors;
+    }
+
+    private sealed class InlineUi : IUiDispatcher
+    {
+        public Task InvokeAsync(Action action)
+        {
+            action();
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class Confirm : IUserConfirmation
+    {
+        public bool Answer;
+        public Task<bool> ConfirmAsync(string title, string message, string confirmButtonText, CancellationToken cancellationToken) => Task.FromResult(Answer);
+    }
+
+    private sealed class Surface : IPlatformSessionSurface
+    {
+        public List<ConnectionProfile> Connected { get; } = [];
+        public event EventHandler<PlatformSessionEvent>? SessionEvent;
+        public bool IsSupported => true;
+        public string UnsupportedMessage => string.Empty;
+        public nint CreateNativeControl(nint parentHandle) => 0;
+        public void DestroyNativeControl(nint controlHandle) { }
+        public void Resize(int pixelWidth, int pixelHeight) { }
+        public void Focus() { }
+        public ValueTask DisconnectAsync(CancellationToken cancellationToken) => ValueTask.CompletedTask;
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+        public PlatformCapabilityReport GetCapabilityReport() => new("Test", "1.0", "Fake", []);
+
+        public ValueTask<PlatformSessionResult> ConnectAsync(ConnectionProfile profile, CancellationToken cancellationToken)
+        {
+            lock (Connected) Connected.Add(profile);
+            return ValueTask.FromResult(PlatformSessionResult.Success());
+        }
+
+        public void Raise(PlatformSessionEventKind kind, FailureKind failure) =>
+            SessionEvent?.Invoke(this, new PlatformSessionEvent(Guid.Empty, kind, "연결이 끊어졌습니다.", failure));
+    }
+}

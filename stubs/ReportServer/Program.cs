@@ -3,9 +3,8 @@
 // message, "log" file, "image" files, the product key in the X-Product-Key header), refuses it
 // without a product key, stores what it received in its own folder and answers a new receipt id.
 //
-// Usage: ReportServer [--port 5080] [--dir report-uploads] [--key KEY]
-// or the variables XLAB_REPORT_SERVER_PORT, XLAB_REPORT_SERVER_DIR, XLAB_REPORT_PRODUCT_KEY.
-// With a key given, any other key is refused (403); without one, any non-blank key is taken.
+// Usage: ReportServer [--port 5080] [--dir report-uploads]
+// or the variables XLAB_REPORT_SERVER_PORT, XLAB_REPORT_SERVER_DIR.
 using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -14,7 +13,6 @@ using System.Text.Json;
 
 var port = int.Parse(Option("--port", "XLAB_REPORT_SERVER_PORT") ?? "5080");
 var root = Path.GetFullPath(Option("--dir", "XLAB_REPORT_SERVER_DIR") ?? "report-uploads");
-var expectedKey = Option("--key", "XLAB_REPORT_PRODUCT_KEY");
 const long MaximumBodyBytes = 100L * 1024 * 1024;
 
 Directory.CreateDirectory(root);
@@ -43,11 +41,6 @@ async Task HandleAsync(HttpListenerContext context)
         if (string.IsNullOrWhiteSpace(key))
         {
             await AnswerAsync(context, 401, "product key missing");
-            return;
-        }
-        if (!string.IsNullOrEmpty(expectedKey) && key != expectedKey)
-        {
-            await AnswerAsync(context, 403, "product key not accepted");
             return;
         }
         var boundary = request.ContentType is { } type

@@ -6,9 +6,9 @@ using XRemote.Core;
 namespace XRemote.Desktop;
 
 /// <summary>
-/// The start: the stores and services are configured on App before the desktop lifetime runs.
-/// The command line and the platform (the Windows session surface, credential prompt, monitor and
-/// drive inventories) are joined by their own issues; until then App's own fallbacks answer.
+/// The start: the stores, services, command line and platform (the Windows session surface,
+/// credential prompt, monitor and drive inventories) are configured on App before the desktop
+/// lifetime runs. Where Windows is absent the same Windows classes run over the stand-ins in stubs/.
 /// </summary>
 internal static class Program
 {

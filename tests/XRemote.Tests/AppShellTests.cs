@@ -243,6 +243,24 @@ public sealed class AppShellTests : IAsyncLifetime
         await Until(() => (Stored().Result)[0].RecentConnection?.Outcome == ConnectionAttemptOutcome.Failed);
     }
 
+    [Fact]
+    public async Task TabsOpenSwitchAndCloseEachWithItsOwnProfilePane()
+    {
+        await store.SaveAsync(Profile("Office", "office.example.com"));
+        var workspace = new WorkspaceViewModel(() => new ShellViewModel(store, sessionSurface: new Surface(),
+            confirmation: confirm, uiDispatcher: new InlineUi()) { DisposesStores = false }, await StartAsync());
+
+        var second = workspace.OpenTab(null);
+        await Until(() => second.Shell.Profiles.Count == 1);
+        Assert.Equal(2, workspace.Tabs.Count);
+        Assert.Same(second.Shell, workspace.ActiveShell);
+        workspace.Activate(workspace.Tabs[0]);
+        Assert.Same(vm, workspace.ActiveShell);
+        Assert.True(await workspace.CloseTabAsync(second));
+        Assert.Same(vm, Assert.Single(workspace.Tabs).Shell);
+        Assert.False(await workspace.CloseTabAsync(workspace.Tabs[0]));
+    }
+
     private sealed class InlineUi : IUiDispatcher
     {
         public Task InvokeAsync(Action action)

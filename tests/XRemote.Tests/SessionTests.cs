@@ -56,7 +56,7 @@ public sealed class SessionTests : IAsyncLifetime
     private async Task<TcpClient> ConnectedAsync()
     {
         vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
-        var accepted = await remote.AcceptTcpClientAsync();
+        var accepted = await remote.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
         await Until(() => vm.IsSessionActive && vm.ConnectionState == "연결됨");
         return accepted;
     }
@@ -113,7 +113,7 @@ public sealed class SessionTests : IAsyncLifetime
         vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
         await Until(() => vm.IsConnectionPending);
         vm.CancelOperationCommand.Execute(null);
-        await Until(() => vm.ConnectionState == "연결 요청 취소됨" && !vm.IsConnectionPending);
+        await Until(() => vm.ConnectionState == "연결 요청 취소됨" && !vm.IsConnectionPending && !vm.IsBusy);
         await Until(() => History().Result == ConnectionAttemptOutcome.Cancelled);
 
         sta = () => new RdpControlDispatcher();
@@ -180,7 +180,7 @@ public sealed class SessionTests : IAsyncLifetime
         Assert.Contains("\"feature\": \"UsbRedirection\"", ports.Saved[0]);
     }
 
-    /// <summary>An apartment still busy with earlier work: the first call waits until it is cancelled.</summary>
+    /// <summary>An apartment still busy with earlier work: the first cancellable call waits until it is cancelled.</summary>
     private sealed class BusySta : IActiveXStaDispatcher
     {
         private readonly RdpControlDispatcher inner = new();
@@ -188,7 +188,7 @@ public sealed class SessionTests : IAsyncLifetime
 
         public async ValueTask<T> InvokeAsync<T>(Func<T> action, CancellationToken cancellationToken)
         {
-            if (Interlocked.Exchange(ref busy, 0) == 1) await Task.Delay(Timeout.Infinite, cancellationToken);
+            if (cancellationToken.CanBeCanceled && Interlocked.Exchange(ref busy, 0) == 1) await Task.Delay(Timeout.Infinite, cancellationToken);
             return await inner.InvokeAsync(action, cancellationToken);
         }
 

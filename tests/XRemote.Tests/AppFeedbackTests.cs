@@ -73,15 +73,6 @@ public sealed class AppFeedbackTests : IDisposable
         crashed.Dispose();
     }
 
-    private sealed class InlineUi : IUiDispatcher
-    {
-        public Task InvokeAsync(Action action)
-        {
-            action();
-            return Task.CompletedTask;
-        }
-    }
-
     private sealed class NoClipboard : ITextClipboard
     {
         public Task SetTextAsync(string text) => Task.CompletedTask;

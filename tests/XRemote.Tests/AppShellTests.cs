@@ -261,15 +261,6 @@ public sealed class AppShellTests : IAsyncLifetime
         Assert.False(await workspace.CloseTabAsync(workspace.Tabs[0]));
     }
 
-    private sealed class InlineUi : IUiDispatcher
-    {
-        public Task InvokeAsync(Action action)
-        {
-            action();
-            return Task.CompletedTask;
-        }
-    }
-
     private sealed class Files : IProfileFilePicker
     {
         public RdpFileSelection? Open;
@@ -285,12 +276,6 @@ public sealed class AppShellTests : IAsyncLifetime
         }
     }
 
-    private sealed class Confirm : IUserConfirmation
-    {
-        public bool Answer;
-        public Task<bool> ConfirmAsync(string title, string message, string confirmButtonText, CancellationToken cancellationToken) => Task.FromResult(Answer);
-    }
-
     private sealed class Errors : IConnectionErrorPresenter
     {
         public List<ConnectionErrorReport> Shown { get; } = [];
@@ -299,29 +284,5 @@ public sealed class AppShellTests : IAsyncLifetime
             Shown.Add(report);
             return Task.CompletedTask;
         }
-    }
-
-    private sealed class Surface : IPlatformSessionSurface
-    {
-        public PlatformSessionResult ConnectResult = PlatformSessionResult.Success();
-        public event EventHandler<PlatformSessionEvent>? SessionEvent;
-        public bool IsSupported => true;
-        public string UnsupportedMessage => string.Empty;
-        public nint CreateNativeControl(nint parentHandle) => 0;
-        public void DestroyNativeControl(nint controlHandle) { }
-        public void Resize(int pixelWidth, int pixelHeight) { }
-        public void Focus() { }
-        public ValueTask<PlatformSessionResult> ConnectAsync(ConnectionProfile profile, CancellationToken cancellationToken) => ValueTask.FromResult(ConnectResult);
-        public ValueTask DisconnectAsync(CancellationToken cancellationToken) => ValueTask.CompletedTask;
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-
-        public PlatformCapabilityReport GetCapabilityReport() => new("Test", "1.0", "Fake",
-        [
-            new("Drives", PlatformCapabilityDisposition.Supported, "드라이브 리디렉션"),
-            new("USB", PlatformCapabilityDisposition.Unsupported, "이 엔진은 지원하지 않습니다."),
-        ]);
-
-        public void Raise(PlatformSessionEventKind kind, FailureKind? failure = null, string message = "") =>
-            SessionEvent?.Invoke(this, new PlatformSessionEvent(Guid.Empty, kind, message, failure));
     }
 }

@@ -258,43 +258,4 @@ public sealed class CredentialTests : IAsyncLifetime
     {
         public IReadOnlyList<WindowsMonitorSnapshot> Enumerate() => monitors;
     }
-
-    private sealed class InlineUi : IUiDispatcher
-    {
-        public Task InvokeAsync(Action action)
-        {
-            action();
-            return Task.CompletedTask;
-        }
-    }
-
-    private sealed class Confirm : IUserConfirmation
-    {
-        public bool Answer;
-        public Task<bool> ConfirmAsync(string title, string message, string confirmButtonText, CancellationToken cancellationToken) => Task.FromResult(Answer);
-    }
-
-    private sealed class Surface : IPlatformSessionSurface
-    {
-        public List<ConnectionProfile> Connected { get; } = [];
-        public event EventHandler<PlatformSessionEvent>? SessionEvent;
-        public bool IsSupported => true;
-        public string UnsupportedMessage => string.Empty;
-        public nint CreateNativeControl(nint parentHandle) => 0;
-        public void DestroyNativeControl(nint controlHandle) { }
-        public void Resize(int pixelWidth, int pixelHeight) { }
-        public void Focus() { }
-        public ValueTask DisconnectAsync(CancellationToken cancellationToken) => ValueTask.CompletedTask;
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-        public PlatformCapabilityReport GetCapabilityReport() => new("Test", "1.0", "Fake", []);
-
-        public ValueTask<PlatformSessionResult> ConnectAsync(ConnectionProfile profile, CancellationToken cancellationToken)
-        {
-            lock (Connected) Connected.Add(profile);
-            return ValueTask.FromResult(PlatformSessionResult.Success());
-        }
-
-        public void Raise(PlatformSessionEventKind kind, FailureKind failure) =>
-            SessionEvent?.Invoke(this, new PlatformSessionEvent(Guid.Empty, kind, "연결이 끊어졌습니다.", failure));
-    }
 }

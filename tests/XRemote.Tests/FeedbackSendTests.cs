@@ -209,13 +209,4 @@ public sealed class FeedbackSendTests : IDisposable
             return Task.CompletedTask;
         }
     }
-
-    private sealed class InlineUi : IUiDispatcher
-    {
-        public Task InvokeAsync(Action action)
-        {
-            action();
-            return Task.CompletedTask;
-        }
-    }
 }

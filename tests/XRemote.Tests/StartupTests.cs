@@ -109,13 +109,4 @@ public sealed class StartupTests : IAsyncLifetime
         public Task<IReadOnlyList<MonitorGeometry>> ListAsync(CancellationToken cancellationToken) =>
             Task.FromResult<IReadOnlyList<MonitorGeometry>>([new(1, 0, 0, 1920, 1080, true), new(2, 1920, 0, 3200, 1024, false)]);
     }
-
-    private sealed class InlineUi : IUiDispatcher
-    {
-        public Task InvokeAsync(Action action)
-        {
-            action();
-            return Task.CompletedTask;
-        }
-    }
 }

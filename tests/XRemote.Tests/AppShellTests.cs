@@ -254,8 +254,11 @@ public sealed class AppShellTests : IAsyncLifetime
         await Until(() => second.Shell.Profiles.Count == 1);
         Assert.Equal(2, workspace.Tabs.Count);
         Assert.Same(second.Shell, workspace.ActiveShell);
+        var office = second.Shell.Profiles[0].Profile;
+        await store.SaveAsync(office with { DisplayName = "Lab" }, office.UpdatedAtUtc);
         workspace.Activate(workspace.Tabs[0]);
         Assert.Same(vm, workspace.ActiveShell);
+        await Until(() => vm.Profiles.Single().Profile.DisplayName == "Lab");
         Assert.True(await workspace.CloseTabAsync(second));
         Assert.Same(vm, Assert.Single(workspace.Tabs).Shell);
         Assert.False(await workspace.CloseTabAsync(workspace.Tabs[0]));

@@ -51,6 +51,8 @@ public sealed class WorkspaceViewModel : INotifyPropertyChanged, IAsyncDisposabl
         activeTab.IsActive = false;
         activeTab = tab;
         tab.IsActive = true;
+        // Another tab may have saved, deleted or connected profiles since this one last listed them.
+        _ = tab.Shell.RefreshProfilesAsync();
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ActiveTab)));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ActiveShell)));
     }

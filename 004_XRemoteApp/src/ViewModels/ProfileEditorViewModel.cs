@@ -340,12 +340,13 @@ public sealed class ProfileEditorViewModel : INotifyPropertyChanged
     /// Each entry must be 1 to 7 ASCII letters, with at most 32 entries. Duplicates are compared
     /// without case, so "abc,ABC" fails.
     /// </summary>
-    public string? VirtualChannelsError => !TryDelimited(VirtualChannels, ',', 32, 7, out var values)
-            || values.Any(value => value.Any(character => !char.IsAsciiLetter(character)))
-            || values.Distinct(StringComparer.OrdinalIgnoreCase).Count() != values.Count
-            || string.Join(',', values).Length > 300
+    public string? VirtualChannelsError => InvalidVirtualChannels(VirtualChannels, out _)
         ? "가상 채널은 중복 없이 1~7자의 영문 이름을 쉼표로 구분해야 합니다."
         : null;
+    internal static bool InvalidVirtualChannels(string? text, out SettingList<string> values) => !TryDelimited(text, ',', 32, 7, out values)
+            || values.Any(value => value.Any(character => !char.IsAsciiLetter(character)))
+            || values.Distinct(StringComparer.OrdinalIgnoreCase).Count() != values.Count
+            || string.Join(',', values).Length > 300;
     public bool IsKeyboardHookSelectionEnabled => EnableWindowsKey;
     public ConnectionType ConnectionType
     {

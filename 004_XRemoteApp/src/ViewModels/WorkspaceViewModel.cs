@@ -19,12 +19,11 @@ public sealed class WorkspaceViewModel : INotifyPropertyChanged, IAsyncDisposabl
         this.createShell = createShell;
         activeTab = Add(first);
         activeTab.IsActive = true;
-        NewTabCommand = new AsyncDelegateCommand(() => { OpenTab(null); return Task.CompletedTask; });
+        NewTabCommand = new ParameterCommand(_ => OpenTab(null));
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
     public ObservableCollection<SessionTabViewModel> Tabs { get; } = [];
-    public SessionTabViewModel ActiveTab => activeTab;
     public ShellViewModel ActiveShell => activeTab.Shell;
     public ICommand NewTabCommand { get; }
 
@@ -53,7 +52,6 @@ public sealed class WorkspaceViewModel : INotifyPropertyChanged, IAsyncDisposabl
         tab.IsActive = true;
         // Another tab may have saved, deleted or connected profiles since this one last listed them.
         _ = tab.Shell.RefreshProfilesAsync();
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ActiveTab)));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ActiveShell)));
     }
 
@@ -160,7 +158,7 @@ public sealed class SessionTabViewModel : INotifyPropertyChanged
         Func<SessionTabViewModel, Task<bool>> close)
     {
         Shell = shell;
-        ActivateCommand = new AsyncDelegateCommand(() => { activate(this); return Task.CompletedTask; });
+        ActivateCommand = new ParameterCommand(_ => activate(this));
         CloseCommand = new AsyncDelegateCommand(() => close(this));
         shell.PropertyChanged += OnShellPropertyChanged;
     }

@@ -1,4 +1,3 @@
-using System.Collections.Specialized;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
@@ -6,10 +5,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Input;
-using Avalonia.Input.Platform;
 using Avalonia.LogicalTree;
-using XRemote.App.Reporting;
 using XRemote.App.ViewModels;
 
 namespace XRemote.App.Views;

@@ -109,7 +109,7 @@ public sealed class AvaloniaCredentialDialog : ICredentialPromptNativeApi
         ok.Click += (_, _) => { if (!string.IsNullOrWhiteSpace(userName.Text)) dialog.Close(true); };
         cancel.Click += (_, _) => dialog.Close(false);
         var owner = (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
-        var accepted = owner is null ? false : await dialog.ShowDialog<bool>(owner);
+        var accepted = owner is not null && await dialog.ShowDialog<bool>(owner);
         return accepted ? (userName.Text!.Trim(), password.Text ?? string.Empty) : null;
     }
 }

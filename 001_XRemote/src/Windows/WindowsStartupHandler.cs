@@ -28,7 +28,7 @@ public sealed class WindowsStartupHandler(IReadOnlyList<string> arguments, IMoni
         {
             var list = await monitors.ListAsync(cancellationToken);
             await viewModel.ApplyStartupActionResultAsync(list.Count > 0, "모니터 목록",
-                list.Count > 0 ? "모니터: " + string.Join(", ", list.Select(m => $"{m.Id}: {m.Width} × {m.Height}{(m.IsPrimary ? " (기본)" : string.Empty)}")) : "표시할 모니터를 찾지 못했습니다.");
+                list.Count > 0 ? "모니터: " + string.Join(", ", list.Select(m => new MonitorItemViewModel(m, () => { }).Label)) : "표시할 모니터를 찾지 못했습니다.");
             return;
         }
         if (command.Kind == MstscCommandKind.Shadow)

@@ -59,7 +59,8 @@ public sealed record CredentialPromptRequest(
 
 public readonly record struct CredentialPromptResult(
     CredentialPromptStatus Status,
-    int NativeError = 0)
+    int NativeError = 0,
+    string? UserName = null)
 {
     public bool IsSuccess => Status == CredentialPromptStatus.Accepted;
 }

@@ -27,11 +27,8 @@ public sealed class WindowsPlatformCredentialPrompt(CredentialManagerVault vault
             switch (result.Status)
             {
                 case CredentialPromptStatus.Accepted:
-                    using (var stored = vault.Read(target.Value, CredentialManagerVault.GenericType))
-                    {
-                        return new PlatformCredentialPromptResult(PlatformCredentialPromptStatus.Saved,
-                            "자격 증명을 저장했습니다.", stored.Credential?.UserName, target.Value);
-                    }
+                    return new PlatformCredentialPromptResult(PlatformCredentialPromptStatus.Saved,
+                        "자격 증명을 저장했습니다.", result.UserName, target.Value);
                 case CredentialPromptStatus.Cancelled:
                     return new PlatformCredentialPromptResult(PlatformCredentialPromptStatus.Cancelled, "자격 증명 입력을 취소했습니다.");
                 case CredentialPromptStatus.VaultFailure or CredentialPromptStatus.AccessDenied:

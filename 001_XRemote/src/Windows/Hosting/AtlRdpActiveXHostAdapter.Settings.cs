@@ -31,7 +31,7 @@ internal static class RdpComInterfaceCatalog
 
 internal sealed partial class AtlRdpActiveXHostAdapter
 {
-    private const string ExtendedSettingsIid = "302D8188-0052-4807-806A-362B628F9AC5";
+    private static readonly string ExtendedSettingsIid = typeof(IMsRdpExtendedSettings).GUID.ToString("D");
 
     private void SetExtended(ActiveXPropertyAssignment item)
     {

@@ -105,16 +105,16 @@ public static class RdpFileCodec
                 // rest are single drive roots such as C:\.
                 Drives = drives.Contains("*"),
                 RedirectDynamicDrives = drives.Contains("DynamicDrives", StringComparer.OrdinalIgnoreCase),
-                SelectedDrives = List(drives.Where(item => item != "*" && !item.Equals("DynamicDrives", StringComparison.OrdinalIgnoreCase))),
+                SelectedDrives = [.. drives.Where(item => item != "*" && !item.Equals("DynamicDrives", StringComparison.OrdinalIgnoreCase))],
                 ComPorts = B("redirectcomports") ?? o.Redirection.ComPorts,
                 Location = B("redirectlocation") ?? o.Redirection.Location,
                 SupportedPlugAndPlayDevices = devices.Contains("*"),
                 RedirectDynamicDevices = devices.Contains("DynamicDevices", StringComparer.OrdinalIgnoreCase),
-                SelectedDevices = List(devices.Where(item => item != "*" && !item.Equals("DynamicDevices", StringComparison.OrdinalIgnoreCase))),
-                Cameras = List(L("camerastoredirect", ';')),
+                SelectedDevices = [.. devices.Where(item => item != "*" && !item.Equals("DynamicDevices", StringComparison.OrdinalIgnoreCase))],
+                Cameras = [.. L("camerastoredirect", ';')],
                 EncodeRedirectedVideo = B("encode redirected video capture") ?? o.Redirection.EncodeRedirectedVideo,
                 VideoCaptureEncodingQuality = E("redirected video capture encoding quality", o.Redirection.VideoCaptureEncodingQuality),
-                UsbDevices = List(L("usbdevicestoredirect", ';')),
+                UsbDevices = [.. L("usbdevicestoredirect", ';')],
                 WebAuthn = B("redirectwebauthn") ?? o.Redirection.WebAuthn,
             },
             // Detect without a host is auto-detection; detect with a host bypasses the gateway
@@ -248,13 +248,6 @@ public static class RdpFileCodec
     {
         var parsed = RdpEndpointParser.Parse("rdp://" + value.Trim());
         return parsed.IsSuccess ? parsed.Value : null;
-    }
-
-    private static SettingList<string> List(IEnumerable<string> values)
-    {
-        var list = new SettingList<string>();
-        foreach (var value in values) list.Add(value);
-        return list;
     }
 
     private static SettingList<int> Ints(IEnumerable<string> values, List<string> warnings)

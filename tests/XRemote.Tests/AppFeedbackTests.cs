@@ -17,7 +17,7 @@ public sealed class AppFeedbackTests : IDisposable
     private async Task<(ShellViewModel Shell, JsonProfileStore Store)> StartAsync(XRemoteReportingRuntime runtime)
     {
         var store = new JsonProfileStore(Path.Combine(dataDirectory, "profiles.json"));
-        var shell = new ShellViewModel(store, feedbackSender: runtime, textClipboard: new NoClipboard(), uiDispatcher: new InlineUi());
+        var shell = new ShellViewModel(store, feedbackSender: runtime, textClipboard: new Clipboard(), uiDispatcher: new InlineUi());
         await shell.InitializeAsync();
         return (shell, store);
     }
@@ -34,7 +34,7 @@ public sealed class AppFeedbackTests : IDisposable
             form.OpenCommand.Execute(null);
             form.Message = "연결이 자주 끊깁니다";
             form.IncludeDiagnosticLog = true;
-            for (var i = 0; i < 100 && !form.AttachmentSummary.StartsWith("session-"); i++) await Task.Delay(50);
+            await Until(() => form.AttachmentSummary.StartsWith("session-"));
 
             Assert.True(shell.IsFeedbackVisible);
             Assert.Equal("연결이 자주 끊깁니다", form.Message);
@@ -71,10 +71,5 @@ public sealed class AppFeedbackTests : IDisposable
         using var clean = XRemoteReportingRuntime.Create(dataDirectory, productKey: null);
         Assert.False(clean.PreviousRunCrashed);
         crashed.Dispose();
-    }
-
-    private sealed class NoClipboard : ITextClipboard
-    {
-        public Task SetTextAsync(string text) => Task.CompletedTask;
     }
 }

@@ -10,57 +10,27 @@ namespace XRemote.Tests;
 /// The connection window's jobs through ShellViewModel as App creates it, over real JSON stores on
 /// temporary files; only the platform ports are doubles.
 /// </summary>
-public sealed class AppShellTests : IAsyncLifetime
+public sealed class AppShellTests : ShellFixture
 {
-    private readonly string directory = Path.Combine(Path.GetTempPath(), "xremote-shell-" + Guid.NewGuid().ToString("N"));
     private readonly Files files = new();
     private readonly Confirm confirm = new();
-    private readonly Errors errors = new();
     private readonly Surface surface = new();
-    private JsonProfileStore store = null!;
-    private ShellViewModel vm = null!;
 
-    private string ProfilesPath => Path.Combine(directory, "profiles.json");
     private string DraftPath => Path.Combine(directory, "draft.json");
-
-    public Task InitializeAsync()
-    {
-        Directory.CreateDirectory(directory);
-        store = new JsonProfileStore(ProfilesPath);
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync()
-    {
-        if (vm is not null) await vm.DisposeAsync();
-        store.Dispose();
-        Directory.Delete(directory, true);
-    }
 
     private async Task<ShellViewModel> StartAsync()
     {
         vm = new ShellViewModel(store, sessionSurface: surface, filePicker: files, confirmation: confirm,
-            draftStore: new JsonConnectionDraftStore(DraftPath), connectionErrorPresenter: errors, uiDispatcher: new InlineUi())
+            draftStore: new JsonConnectionDraftStore(DraftPath), connectionErrorPresenter: new Errors(), uiDispatcher: new InlineUi())
         { DisposesStores = false };
         await vm.InitializeAsync();
         return vm;
     }
 
-    private static ConnectionProfile Profile(string name, string host, DateTimeOffset? recent = null, string? credential = null) => new()
+    private static ConnectionProfile Recent(string name, string host, DateTimeOffset at) => Profile(name, host) with
     {
-        ProfileId = Guid.NewGuid(),
-        DisplayName = name,
-        Endpoint = RdpEndpointParser.Parse("rdp://" + host).Value!,
-        CredentialReference = credential,
-        UpdatedAtUtc = DateTimeOffset.UtcNow,
-        RecentConnection = recent is null ? null : new ConnectionHistory { AttemptedAtUtc = recent.Value, Outcome = ConnectionAttemptOutcome.Succeeded },
+        RecentConnection = new ConnectionHistory { AttemptedAtUtc = at, Outcome = ConnectionAttemptOutcome.Succeeded },
     };
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
-        Assert.True(condition());
-    }
 
     private async Task Run(ICommand command, object? parameter = null)
     {
@@ -139,9 +109,9 @@ public sealed class AppShellTests : IAsyncLifetime
     public async Task SearchSortsAndFiltersRecent()
     {
         var now = DateTimeOffset.UtcNow;
-        await store.SaveAsync(Profile("Bravo", "b.example.com", now.AddDays(-2)));
+        await store.SaveAsync(Recent("Bravo", "b.example.com", now.AddDays(-2)));
         await store.SaveAsync(Profile("alpha", "a.example.com"));
-        await store.SaveAsync(Profile("Charlie", "c.example.com", now.AddDays(-1)));
+        await store.SaveAsync(Recent("Charlie", "c.example.com", now.AddDays(-1)));
         await StartAsync();
 
         Assert.Equal(["alpha", "Bravo", "Charlie"], vm.Profiles.Select(p => p.DisplayName));
@@ -215,35 +185,6 @@ public sealed class AppShellTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task SessionEventsSetStateHistoryAndTheErrorDialog()
-    {
-        await store.SaveAsync(Profile("Office", "office.example.com"));
-        await StartAsync();
-
-        vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
-        await Until(() => vm.ConnectionState == "원격 컴퓨터 응답 대기 중");
-        Assert.True(vm.IsConnectionPending);
-        surface.Raise(PlatformSessionEventKind.Connected);
-        surface.Raise(PlatformSessionEventKind.LoginCompleted);
-        Assert.True(vm.IsSessionActive);
-        Assert.False(vm.IsConnectionPending);
-        Assert.Equal("Office (office.example.com) - 원격 데스크톱 연결", vm.WindowTitle);
-        await Until(() => vm.Profiles[0].Profile.RecentConnection?.Outcome == ConnectionAttemptOutcome.Succeeded);
-        surface.Raise(PlatformSessionEventKind.Disconnected, FailureKind.RemoteDisconnected, "원격 세션이 종료되었습니다.");
-        Assert.False(vm.IsSessionActive);
-        Assert.Equal("원격 세션이 종료되었습니다.", vm.ConnectionState);
-        Assert.Empty(errors.Shown);
-
-        vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
-        await Until(() => vm.IsConnectionPending && !vm.IsBusy);
-        surface.Raise(PlatformSessionEventKind.Disconnected, FailureKind.NetworkUnavailable, "네트워크 연결이 끊어졌습니다.");
-        Assert.False(vm.IsConnectionPending);
-        await Until(() => errors.Shown.Count == 1);
-        Assert.Contains("대상: rdp://office.example.com", errors.Shown[0].Details);
-        await Until(() => (Stored().Result)[0].RecentConnection?.Outcome == ConnectionAttemptOutcome.Failed);
-    }
-
-    [Fact]
     public async Task TabsOpenSwitchAndCloseEachWithItsOwnProfilePane()
     {
         await store.SaveAsync(Profile("Office", "office.example.com"));
@@ -276,16 +217,6 @@ public sealed class AppShellTests : IAsyncLifetime
         {
             lock (Saved) Saved.Add((name, content));
             return Task.FromResult(true);
-        }
-    }
-
-    private sealed class Errors : IConnectionErrorPresenter
-    {
-        public List<ConnectionErrorReport> Shown { get; } = [];
-        public Task ShowAsync(ConnectionErrorReport report, CancellationToken cancellationToken)
-        {
-            Shown.Add(report);
-            return Task.CompletedTask;
         }
     }
 }

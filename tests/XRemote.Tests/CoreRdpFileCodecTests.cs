@@ -46,7 +46,7 @@ public sealed class CoreRdpFileCodecTests
         Assert.Contains(import.Warnings, w => w.Contains("15번째 줄"));
         Assert.Equal(RdpFileSignatureState.PresentUnverified, import.SecurityInfo.SignatureState);
         Assert.Equal(["Full Address", "Username"], import.SecurityInfo.SignedSettingNames);
-        var profile = CoreStoreTests.Profile("imported") with { Endpoint = import.Endpoint, Options = import.Options };
+        var profile = Profile("imported") with { Endpoint = import.Endpoint, Options = import.Options };
         Assert.True(ProfileValidator.Validate(profile).IsSuccess);
 
         var written = RdpFileCodec.Write(import).Value!;

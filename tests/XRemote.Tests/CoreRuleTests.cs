@@ -41,7 +41,7 @@ public sealed class CoreRuleTests
     [Fact]
     public void Portable_profile_moves_between_platforms_without_credential_references()
     {
-        var profile = CoreStoreTests.Profile("office") with
+        var profile = Profile("office") with
         {
             CredentialReference = "xremote:host:1",
             Options = new ConnectionOptions { Gateway = new GatewayOptions { Endpoint = RdpEndpointParser.Parse("rdp://gw.example:443").Value, CredentialReference = "xremote:gateway:1" } },
@@ -78,7 +78,7 @@ public sealed class CoreRuleTests
     [Theory, MemberData(nameof(InvalidProfiles))]
     public void Validator_refuses_broken_rules(string messagePart, Func<ConnectionProfile, ConnectionProfile> broken)
     {
-        var result = ProfileValidator.Validate(broken(CoreStoreTests.Profile("p")));
+        var result = ProfileValidator.Validate(broken(Profile("p")));
         Assert.Equal(FailureKind.InvalidInput, result.Failure);
         Assert.Contains(messagePart, result.Message);
     }

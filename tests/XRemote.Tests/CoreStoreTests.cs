@@ -6,12 +6,6 @@ namespace XRemote.Tests;
 
 public sealed class CoreStoreTests
 {
-    internal static ConnectionProfile Profile(string name, string host = "host.example") => new()
-    {
-        ProfileId = Guid.NewGuid(), DisplayName = name, UpdatedAtUtc = DateTimeOffset.UtcNow,
-        Endpoint = RdpEndpointParser.Parse("rdp://" + host).Value!,
-    };
-
     private static string TempFile(string name) => Path.Combine(Path.GetTempPath(), "xremote-tests-" + Guid.NewGuid().ToString("N"), name);
 
     [Fact]

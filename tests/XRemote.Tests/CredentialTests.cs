@@ -15,31 +15,15 @@ namespace XRemote.Tests;
 /// ports; only the native seams (Credential Manager, credential dialog, display enumeration, drive
 /// roots) and the session surface are doubles.
 /// </summary>
-public sealed class CredentialTests : IAsyncLifetime
+public sealed class CredentialTests : ShellFixture
 {
-    private readonly string directory = Path.Combine(Path.GetTempPath(), "xremote-cred-" + Guid.NewGuid().ToString("N"));
     private readonly CredStore native = new();
     private readonly Dialog dialog = new();
     private readonly Surface surface = new();
     private readonly Confirm confirm = new();
-    private CredentialManagerVault vault = null!;
-    private JsonProfileStore store = null!;
-    private ShellViewModel vm = null!;
+    private readonly CredentialManagerVault vault;
 
-    public Task InitializeAsync()
-    {
-        Directory.CreateDirectory(directory);
-        store = new JsonProfileStore(Path.Combine(directory, "profiles.json"));
-        vault = new CredentialManagerVault(native);
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync()
-    {
-        if (vm is not null) await vm.DisposeAsync();
-        store.Dispose();
-        Directory.Delete(directory, true);
-    }
+    public CredentialTests() => vault = new CredentialManagerVault(native);
 
     private async Task StartAsync(IMonitorInventory? monitors = null, ILocalDriveInventory? drives = null)
     {
@@ -47,22 +31,6 @@ public sealed class CredentialTests : IAsyncLifetime
             credentialPrompt: new WindowsPlatformCredentialPrompt(vault, new CredUiCredentialPrompt(dialog, vault)),
             monitorInventory: monitors, localDriveInventory: drives) { DisposesStores = false };
         await vm.InitializeAsync();
-    }
-
-    private static ConnectionProfile Profile(string name, string host, string? credential = null, DisplayOptions? display = null) => new()
-    {
-        ProfileId = Guid.NewGuid(),
-        DisplayName = name,
-        Endpoint = RdpEndpointParser.Parse("rdp://" + host).Value!,
-        CredentialReference = credential,
-        Options = new ConnectionOptions { Display = display ?? new DisplayOptions() },
-        UpdatedAtUtc = DateTimeOffset.UtcNow,
-    };
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
-        Assert.True(condition());
     }
 
     private async Task<ConnectionProfile> Stored(string name) => (await store.ListAsync()).Value!.Single(p => p.DisplayName == name);
@@ -155,8 +123,8 @@ public sealed class CredentialTests : IAsyncLifetime
         var monitors = new WindowsMonitorInventory(new WindowsMonitorEnumerator(new Monitors(
             new(0, 0, 0, 1920, 1080, true, @"\\.\DISPLAY1"), new(1, 1920, 0, 3840, 1080, false, @"\\.\DISPLAY2"), new(2, -1280, -2000, 0, -976, false, @"\\.\DISPLAY3"))));
         var full = new DisplayOptions { FullScreen = true, UseAllMonitors = true };
-        await store.SaveAsync(Profile("Apart", "apart.example.com", display: full with { SelectedMonitors = [0, 2] }));
-        await store.SaveAsync(Profile("Office", "office.example.com", display: full));
+        await store.SaveAsync(Profile("Apart", "apart.example.com") with { Options = new ConnectionOptions { Display = full with { SelectedMonitors = [0, 2] } } });
+        await store.SaveAsync(Profile("Office", "office.example.com") with { Options = new ConnectionOptions { Display = full } });
         await StartAsync(monitors);
         Assert.Equal([0, 1, 2], vm.AvailableMonitors.Select(m => m.Id));
         Assert.Equal(-976, vm.AvailableMonitors[2].Monitor.Bottom);

@@ -72,12 +72,6 @@ public sealed class FeedbackSendTests : IDisposable
         if (form.HasReceipt) receipts.Add(form.ReceiptId);
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
-    }
-
     private static string Stored(string receipt, params string[] path) => Path.Combine([Server.Value.Folder, receipt, .. path]);
 
     [Fact]
@@ -197,16 +191,5 @@ public sealed class FeedbackSendTests : IDisposable
         }
 
         public void DeleteTemporaryFiles(IReadOnlyList<FeedbackImageAttachment> attachments) => app.DeleteTemporaryFiles(attachments);
-    }
-
-    private sealed class Clipboard : ITextClipboard
-    {
-        public string? Text { get; private set; }
-
-        public Task SetTextAsync(string text)
-        {
-            Text = text;
-            return Task.CompletedTask;
-        }
     }
 }

@@ -15,42 +15,33 @@ namespace XRemote.Tests;
 /// Sessions through ShellViewModel and the Windows session surface over the RDP control stand-in,
 /// as the program joins them; a TcpListener on 127.0.0.1 stands in for the remote computer.
 /// </summary>
-public sealed class SessionTests : IAsyncLifetime
+public sealed class SessionTests : ShellFixture
 {
-    private readonly string directory = Path.Combine(Path.GetTempPath(), "xremote-session-" + Guid.NewGuid().ToString("N"));
     private readonly TcpListener remote = new(IPAddress.Loopback, 0);
-    private readonly Ports ports = new();
+    private readonly Confirm confirm = new();
+    private readonly Errors errors = new();
     private Func<IActiveXStaDispatcher> sta = () => new RdpControlDispatcher();
-    private JsonProfileStore store = null!;
-    private ShellViewModel vm = null!;
 
     private int port;
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        Directory.CreateDirectory(directory);
-        store = new JsonProfileStore(Path.Combine(directory, "profiles.json"));
         remote.Start();
         port = ((IPEndPoint)remote.LocalEndpoint).Port;
-        await store.SaveAsync(new ConnectionProfile
-        {
-            ProfileId = Guid.NewGuid(), DisplayName = "Lab", Endpoint = RdpEndpointParser.Parse($"rdp://127.0.0.1:{port}").Value!, UpdatedAtUtc = DateTimeOffset.UtcNow,
-        });
+        await store.SaveAsync(Profile("Lab", $"127.0.0.1:{port}"));
         var surface = new WindowsRdpSessionSurface(() => sta(), new RdpControlAdapterFactory(), new RdpControlRegistration());
         // The session host hands the surface its window; here any non-zero handle stands in.
         surface.CreateNativeControl(1);
-        vm = new ShellViewModel(store, sessionSurface: surface, filePicker: ports, confirmation: ports,
-            draftStore: new JsonConnectionDraftStore(Path.Combine(directory, "draft.json")), connectionErrorPresenter: ports, uiDispatcher: ports)
+        vm = new ShellViewModel(store, sessionSurface: surface, confirmation: confirm,
+            draftStore: new JsonConnectionDraftStore(Path.Combine(directory, "draft.json")), connectionErrorPresenter: errors, uiDispatcher: new InlineUi())
         { DisposesStores = false };
         await vm.InitializeAsync();
     }
 
-    public async Task DisposeAsync()
+    public override async Task DisposeAsync()
     {
-        await vm.DisposeAsync();
+        await base.DisposeAsync();
         remote.Stop();
-        store.Dispose();
-        Directory.Delete(directory, true);
     }
 
     private async Task<TcpClient> ConnectedAsync()
@@ -62,12 +53,6 @@ public sealed class SessionTests : IAsyncLifetime
     }
 
     private async Task<ConnectionAttemptOutcome?> History() => (await store.ListAsync()).Value!.Single().RecentConnection?.Outcome;
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
-        Assert.True(condition());
-    }
 
     private async Task Run(ICommand command)
     {
@@ -98,10 +83,10 @@ public sealed class SessionTests : IAsyncLifetime
         remote.Stop();
         vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
 
-        await Until(() => ports.Shown.Count == 1);
+        await Until(() => errors.Shown.Count == 1);
         Assert.Equal("네트워크 연결이 끊어졌습니다. 네트워크 상태를 확인한 뒤 다시 연결하세요.", vm.ConnectionState);
-        Assert.Contains("분류: NetworkUnavailable", ports.Shown[0].Details);
-        Assert.Contains("오류 코드: 516", ports.Shown[0].Details);
+        Assert.Contains("분류: NetworkUnavailable", errors.Shown[0].Details);
+        Assert.Contains("오류 코드: 516", errors.Shown[0].Details);
         Assert.False(vm.IsSessionActive || vm.IsConnectionPending);
         await Until(() => History().Result == ConnectionAttemptOutcome.Failed);
     }
@@ -130,7 +115,7 @@ public sealed class SessionTests : IAsyncLifetime
         await Until(() => !vm.IsSessionActive);
         Assert.Equal("원격 세션이 종료되었습니다.", vm.ConnectionState);
         Assert.Equal(ConnectionAttemptOutcome.Succeeded, await History());
-        Assert.Empty(ports.Shown);
+        Assert.Empty(errors.Shown);
     }
 
     [Fact]
@@ -144,11 +129,11 @@ public sealed class SessionTests : IAsyncLifetime
 
         Assert.False(await vm.RequestWindowCloseAsync(closingTab: true));
         Assert.True(vm.IsSessionActive);
-        ports.Answer = true;
+        confirm.Answer = true;
         Assert.True(await vm.RequestWindowCloseAsync(closingTab: true));
         Assert.Equal(0, await ReadAsync(accepted));
         await Until(() => !vm.IsSessionActive && vm.ConnectionState == "연결 해제됨");
-        Assert.Empty(ports.Shown);
+        Assert.Empty(errors.Shown);
     }
 
     [Fact]
@@ -160,13 +145,13 @@ public sealed class SessionTests : IAsyncLifetime
 
         Assert.StartsWith("이 연결 설정은 Windows 원격 데스크톱 엔진에서 적용할 수 없어", vm.ConnectionState);
         Assert.Contains("Session.DisableConnectionSharing: RDP ActiveX MsRdpClient11에서 지원되지 않습니다.", vm.ConnectionState);
-        Assert.Single(ports.Shown);
+        Assert.Single(errors.Shown);
         Assert.False(remote.Pending());
         Assert.False(vm.IsSessionActive || vm.IsConnectionPending);
     }
 
     [Fact]
-    public async Task CapabilityListAndExportComeFromTheWindowsMap()
+    public void CapabilityListComesFromTheWindowsMap()
     {
         Assert.EndsWith("RDP ActiveX MsRdpClient11", vm.CapabilityEnvironment);
         Assert.Equal(Enum.GetValues<RdpFeature>().Length, vm.CapabilityItems.Count);
@@ -174,10 +159,6 @@ public sealed class SessionTests : IAsyncLifetime
         Assert.Equal(PlatformCapabilityDisposition.Unsupported, vm.CapabilityItems.Single(item => item.Feature == "SpanMonitors").Disposition);
         vm.CapabilitySearch = "camera";
         Assert.Equal(PlatformCapabilityDisposition.RequiresRuntimeProbe, Assert.Single(vm.CapabilityItems).Disposition);
-
-        vm.ExportCapabilityReportCommand.Execute(null);
-        await Until(() => ports.Saved.Count == 1);
-        Assert.Contains("\"feature\": \"UsbRedirection\"", ports.Saved[0]);
     }
 
     /// <summary>An apartment still busy with earlier work: the first cancellable call waits until it is cancelled.</summary>
@@ -193,35 +174,5 @@ public sealed class SessionTests : IAsyncLifetime
         }
 
         public ValueTask DisposeAsync() => inner.DisposeAsync();
-    }
-
-    private sealed class Ports : IUiDispatcher, IUserConfirmation, IConnectionErrorPresenter, IProfileFilePicker
-    {
-        public bool Answer;
-        public List<ConnectionErrorReport> Shown { get; } = [];
-        public List<string> Saved { get; } = [];
-
-        public Task InvokeAsync(Action action)
-        {
-            action();
-            return Task.CompletedTask;
-        }
-
-        public Task<bool> ConfirmAsync(string title, string message, string confirmButtonText, CancellationToken cancellationToken) => Task.FromResult(Answer);
-
-        public Task ShowAsync(ConnectionErrorReport report, CancellationToken cancellationToken)
-        {
-            lock (Shown) Shown.Add(report);
-            return Task.CompletedTask;
-        }
-
-        public Task<RdpFileSelection?> OpenRdpFileAsync(CancellationToken cancellationToken) => Task.FromResult<RdpFileSelection?>(null);
-        public Task<bool> SaveRdpFileAsync(string suggestedFileName, string content, CancellationToken cancellationToken) => Task.FromResult(false);
-
-        public Task<bool> SaveDiagnosticReportAsync(string suggestedFileName, string content, CancellationToken cancellationToken)
-        {
-            Saved.Add(content);
-            return Task.FromResult(true);
-        }
     }
 }

@@ -10,26 +10,8 @@ namespace XRemote.Tests;
 /// Issue 9's command-line jobs through WindowsStartupHandler into a ShellViewModel over real JSON
 /// stores on temporary files; only the monitor inventory and UI dispatcher are doubles.
 /// </summary>
-public sealed class StartupTests : IAsyncLifetime
+public sealed class StartupTests : ShellFixture
 {
-    private readonly string directory = Path.Combine(Path.GetTempPath(), "xremote-startup-" + Guid.NewGuid().ToString("N"));
-    private JsonProfileStore store = null!;
-    private ShellViewModel vm = null!;
-
-    public Task InitializeAsync()
-    {
-        Directory.CreateDirectory(directory);
-        store = new JsonProfileStore(Path.Combine(directory, "profiles.json"));
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync()
-    {
-        if (vm is not null) await vm.DisposeAsync();
-        store.Dispose();
-        Directory.Delete(directory, true);
-    }
-
     // The window comes up (InitializeAsync) once; then the handler runs as App dispatches it.
     private async Task Start(params string[] args)
     {
@@ -46,7 +28,7 @@ public sealed class StartupTests : IAsyncLifetime
     public async Task ProfileLinkSelectsSavedProfileWithoutConnecting()
     {
         var id = Guid.NewGuid();
-        await store.SaveAsync(new ConnectionProfile { ProfileId = id, DisplayName = "Office", Endpoint = RdpEndpointParser.Parse("rdp://office.example.com").Value!, UpdatedAtUtc = DateTimeOffset.UtcNow });
+        await store.SaveAsync(Profile("Office", "office.example.com") with { ProfileId = id });
 
         await Start($"xremote://profile/{id}");
         Assert.Equal(id, vm.SelectedProfile!.ProfileId);

@@ -48,7 +48,7 @@ public sealed class SessionTests : ShellFixture
     {
         vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
         var accepted = await remote.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
-        await Until(() => vm.IsSessionActive && vm.ConnectionState == "연결됨");
+        await Until(() => vm.IsSessionActive && vm.ConnectionState == "연결됨" && !vm.IsBusy);
         return accepted;
     }
 

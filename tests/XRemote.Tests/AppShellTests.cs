@@ -205,6 +205,34 @@ public sealed class AppShellTests : ShellFixture
         Assert.False(await workspace.CloseTabAsync(workspace.Tabs[0]));
     }
 
+    [Fact]
+    public async Task FromAFullScreenSessionTheSavedConnectionsWindowOpensAProfileInAFullScreenTab()
+    {
+        await store.SaveAsync(Profile("Office", "office.example.com"));
+        await store.SaveAsync(Profile("Lab", "lab.example.com"));
+        var opened = new Surface();
+        var workspace = new WorkspaceViewModel(() => new ShellViewModel(store, sessionSurface: opened, uiDispatcher: new InlineUi()) { DisposesStores = false },
+            await StartAsync());
+        vm.ConnectProfileCommand.Execute(vm.Profiles.Single(p => p.DisplayName == "Office"));
+        await Until(() => surface.Connected.Count == 1 && !vm.IsBusy);
+        surface.Raise(PlatformSessionEventKind.LoginCompleted);
+        vm.ToggleFullScreenCommand.Execute(null);
+        await Until(() => vm.IsFullScreen);
+        var raised = new List<string?>();
+        vm.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        vm.ToggleSessionNavigationCommand.Execute(null);
+        Assert.True(vm.IsSessionNavigationVisible);
+        Assert.Contains(nameof(vm.IsSessionNavigationVisible), raised);
+
+        vm.ConnectProfileCommand.Execute(vm.Profiles.Single(p => p.DisplayName == "Lab"));
+        var tab = workspace.ActiveShell;
+        Assert.NotSame(vm, tab);
+        Assert.True(tab.IsFullScreenHeldForConnect);
+        await Until(() => opened.Connected.Count == 1 && !tab.IsBusy);
+        opened.Raise(PlatformSessionEventKind.LoginCompleted);
+        await Until(() => tab.IsFullScreen);
+    }
+
     private sealed class Files : IProfileFilePicker
     {
         public RdpFileSelection? Open;

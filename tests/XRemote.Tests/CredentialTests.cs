@@ -146,6 +146,35 @@ public sealed class CredentialTests : ShellFixture
     }
 
     [Fact]
+    public async Task InAFullScreenSpanAToggledMonitorIsAppliedByReconnectingAndTheLastOneStays()
+    {
+        var monitors = new WindowsMonitorInventory(new WindowsMonitorEnumerator(new Monitors(
+            new(0, 0, 0, 1400, 900, true, @"\\.\DISPLAY1"), new(1, 1400, 0, 2800, 900, false, @"\\.\DISPLAY2"))));
+        await store.SaveAsync(Profile("Office", "office.example.com", Store(CredentialTarget.Host(Guid.NewGuid()).Value, CredentialManagerVault.GenericType, "pw"))
+            with { Options = new ConnectionOptions { Display = new DisplayOptions { FullScreen = true, UseAllMonitors = true } } });
+        await StartAsync(monitors);
+        var canToggle = new List<bool>();
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.CanToggleSessionMonitors)) canToggle.Add(vm.CanToggleSessionMonitors); };
+        vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
+        await Until(() => surface.Connected.Count == 1 && !vm.IsBusy);
+        surface.Raise(PlatformSessionEventKind.LoginCompleted);
+        await Until(() => vm.IsFullScreen);
+
+        Assert.Equal(true, canToggle.LastOrDefault());
+        Assert.Equal([0, 1], vm.MonitorIdsForOverlay(0));
+        Assert.Null(vm.ToggleSessionMonitor(1, 0));
+        Assert.True(vm.HasPendingMonitorChange);
+        Assert.StartsWith("모니터 1 사용으로 저장했습니다.", vm.MonitorToggleNotice);
+        Assert.Equal("원격에 쓸 모니터를 하나 이상 남겨야 합니다.", vm.ToggleSessionMonitor(0, 0));
+        Assert.Equal([0], vm.MonitorIdsForOverlay(0));
+
+        await vm.ApplyPendingMonitorsAsync();
+        await Until(() => surface.Connected.Count == 2);
+        Assert.Equal([0], surface.Connected[1].Options.Display.SelectedMonitors);
+        Assert.Equal([0], (await Stored("Office")).Options.Display.SelectedMonitors);
+    }
+
+    [Fact]
     public async Task DriveRootsAreListedAndASelectionIsSaved()
     {
         await store.SaveAsync(Profile("Office", "office.example.com"));

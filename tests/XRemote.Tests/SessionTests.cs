@@ -7,6 +7,7 @@ using XRemote.App.Platform;
 using XRemote.App.ViewModels;
 using XRemote.Core;
 using XRemote.Windows;
+using XRemote.Windows.Events;
 using XRemote.Windows.Hosting;
 
 namespace XRemote.Tests;
@@ -134,6 +135,29 @@ public sealed class SessionTests : ShellFixture
         Assert.Equal(0, await ReadAsync(accepted));
         await Until(() => !vm.IsSessionActive && vm.ConnectionState == "연결 해제됨");
         Assert.Empty(errors.Shown);
+    }
+
+    [Fact]
+    public async Task TheControlsFullScreenRequestsReachTheShellButItsAnswersToTheShellDoNot()
+    {
+        var adapter = new WindowsEngineTests.FakeAdapter();
+        var surface = new WindowsRdpSessionSurface(() => new RdpControlDispatcher(), new WindowsEngineTests.AdapterFactory(adapter), new RdpControlRegistration());
+        surface.CreateNativeControl(1);
+        await vm.DisposeAsync();
+        vm = new ShellViewModel(store, sessionSurface: surface, uiDispatcher: new InlineUi()) { DisposesStores = false };
+        await vm.InitializeAsync();
+        vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
+        await Until(() => vm.IsConnectionPending && !vm.IsBusy);
+        adapter.Raise(WindowsRdpEventKind.LoginCompleted);
+
+        vm.ToggleFullScreenCommand.Execute(null);
+        await Until(() => vm.IsFullScreen);
+        // The restore button of the control's connection bar, then the control asking again.
+        adapter.Raise(WindowsRdpEventKind.LeaveFullScreenRequested);
+        await Until(() => !vm.IsFullScreen);
+        adapter.Raise(WindowsRdpEventKind.FullScreenRequested);
+        await Until(() => vm.IsFullScreen);
+        Assert.Equal([true, false, true], adapter.FullScreenSets);
     }
 
     [Fact]

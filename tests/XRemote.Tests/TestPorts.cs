@@ -71,6 +71,7 @@ internal sealed class Surface : IPlatformSessionSurface
     public void Focus() { }
     public ValueTask DisconnectAsync(CancellationToken cancellationToken) => ValueTask.CompletedTask;
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    public ValueTask<PlatformSessionResult> SetFullScreenAsync(bool enabled, CancellationToken cancellationToken) => ValueTask.FromResult(PlatformSessionResult.Success());
 
     public ValueTask<PlatformSessionResult> ConnectAsync(ConnectionProfile profile, CancellationToken cancellationToken)
     {

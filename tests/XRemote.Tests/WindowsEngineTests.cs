@@ -122,7 +122,7 @@ public sealed class WindowsEngineTests
         }
     }
 
-    private sealed class AdapterFactory(IActiveXHostAdapter adapter) : IActiveXHostAdapterFactory
+    internal sealed class AdapterFactory(IActiveXHostAdapter adapter) : IActiveXHostAdapterFactory
     {
         public ActiveXHostCreation Create(nint parentWindow) => new(ActiveXSessionResult.Success, adapter);
     }
@@ -135,7 +135,7 @@ public sealed class WindowsEngineTests
         public void Dispose() => Disposed = true;
     }
 
-    private sealed class FakeAdapter : IActiveXHostAdapter
+    internal sealed class FakeAdapter : IActiveXHostAdapter
     {
         public IReadOnlyList<ActiveXPropertyAssignment>? Configured;
         public ITransientSecret? Secret;
@@ -143,6 +143,7 @@ public sealed class WindowsEngineTests
         public readonly TaskCompletionSource<(int, int)> Synced = new();
         public ActiveXCloseRequestStatus CloseStatus = ActiveXCloseRequestStatus.CanProceed;
         public int Disconnects;
+        public readonly List<bool> FullScreenSets = [];
         public bool Disposed;
 
         public event EventHandler<WindowsRdpEvent>? RdpEvent;
@@ -176,7 +177,13 @@ public sealed class WindowsEngineTests
 
         public ActiveXSessionResult SetDynamicResolution(bool enabled) => ActiveXSessionResult.Success;
         public void Focus() { }
-        public ActiveXSessionResult SetFullScreen(bool enabled) => ActiveXSessionResult.Success;
+        /// <summary>As the control does for a container that handles full screen, it asks for the state it is given.</summary>
+        public ActiveXSessionResult SetFullScreen(bool enabled)
+        {
+            FullScreenSets.Add(enabled);
+            Raise(enabled ? WindowsRdpEventKind.FullScreenRequested : WindowsRdpEventKind.LeaveFullScreenRequested);
+            return ActiveXSessionResult.Success;
+        }
         public ActiveXSessionResult SendOnVirtualChannel(string channelName, string data) => ActiveXSessionResult.Success;
         public ActiveXSessionResult StartRemoteProgram(RemoteProgramLaunchRequest request) => ActiveXSessionResult.Success;
 

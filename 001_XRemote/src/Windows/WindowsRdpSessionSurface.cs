@@ -25,6 +25,7 @@ public sealed class WindowsRdpSessionSurface(
     private TaskCompletionSource ended = new();
     private CancellationTokenRegistration closeOnCancel;
     private nint parentWindow;
+    private volatile bool fullScreen;
 
     public event EventHandler<PlatformSessionEvent>? SessionEvent;
 
@@ -77,7 +78,7 @@ public sealed class WindowsRdpSessionSurface(
         var end = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         session.AppliedSettingsObserved += (_, snapshot) => pendingSnapshot = snapshot;
         session.RdpEvent += (_, value) => OnRdpEvent(sessionId, end, value);
-        (boundary, ended) = (session, end);
+        (boundary, ended, fullScreen) = (session, end, false);
         session.Prepare(mapping);
         if (storedCredential)
             session.UseAutoLogonSecret(await vault!.AcquireAsync(CredentialTarget.Parse(profile.CredentialReference!), cancellationToken));
@@ -105,8 +106,16 @@ public sealed class WindowsRdpSessionSurface(
     public async ValueTask<PlatformSessionResult> SetFullScreenAsync(bool enabled, CancellationToken cancellationToken)
     {
         if (boundary is not { } session) return PlatformSessionResult.Failure("연결된 원격 세션이 없습니다.");
+        // A container that handles full screen is answered with the control's own request for the
+        // state it was just given; known beforehand, that echo is not passed on as the control's.
+        var previous = fullScreen;
+        fullScreen = enabled;
         var result = await session.SetFullScreenAsync(enabled, cancellationToken);
-        if (!result.Succeeded) return PlatformSessionResult.Failure("전체 화면을 전환하지 못했습니다. " + Describe(result));
+        if (!result.Succeeded)
+        {
+            fullScreen = previous;
+            return PlatformSessionResult.Failure("전체 화면을 전환하지 못했습니다. " + Describe(result));
+        }
         return PlatformSessionResult.Success(enabled ? "전체 화면으로 전환했습니다." : "창 모드로 돌아왔습니다.");
     }
 
@@ -158,6 +167,8 @@ public sealed class WindowsRdpSessionSurface(
             WindowsRdpEventKind.AutoReconnected => PlatformSessionEventKind.Reconnected,
             WindowsRdpEventKind.AuthenticationWarningDisplayed => PlatformSessionEventKind.CertificateWarningShown,
             WindowsRdpEventKind.AuthenticationWarningDismissed => PlatformSessionEventKind.CertificateWarningDismissed,
+            WindowsRdpEventKind.FullScreenRequested when !fullScreen => PlatformSessionEventKind.FullScreenRequested,
+            WindowsRdpEventKind.LeaveFullScreenRequested when fullScreen => PlatformSessionEventKind.LeaveFullScreenRequested,
             _ => null,
         };
         if (kind is not { } mapped) return;

@@ -82,4 +82,7 @@ public enum PlatformSessionEventKind
     Reconnected,
     CertificateWarningShown,
     CertificateWarningDismissed,
+    /// <summary>The engine asks its container to go full screen, or to leave it (on Windows, the connection bar's restore).</summary>
+    FullScreenRequested,
+    LeaveFullScreenRequested,
 }

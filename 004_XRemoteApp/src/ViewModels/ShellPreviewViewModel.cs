@@ -175,6 +175,7 @@ public sealed class ShellPreviewViewModel
     public ICommand ResetSignInCommand => PreviewCommand;
     public ICommand DeleteGatewayCredentialCommand => PreviewCommand;
     public ICommand ToggleFullScreenCommand => PreviewCommand;
+    public ICommand ToggleSessionNavigationCommand => PreviewCommand;
     public ICommand CancelOperationCommand => PreviewCommand;
     public ICommand ExportCapabilityReportCommand => PreviewCommand;
     public ICommand ExportDiagnosticBundleCommand => PreviewCommand;

@@ -10,6 +10,7 @@ namespace XRemote.App.ViewModels;
 public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable, IAsyncDisposable
 {
     public ICommand ToggleFullScreenCommand { get; }
+    public ICommand ToggleSessionNavigationCommand { get; }
     public ICommand CancelOperationCommand { get; }
     public ICommand ExportCapabilityReportCommand { get; }
     public ICommand ExportDiagnosticBundleCommand { get; }

@@ -639,6 +639,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             if (Set(ref fullScreen, value))
             {
                 OnPropertyChanged(nameof(SessionStatusSummary));
+                OnPropertyChanged(nameof(CanToggleSessionMonitors));
                 // Entering full screen fulfils a held request, so the hold ends; leaving full
                 // screen drops a single-monitor span.
                 if (value)

@@ -32,12 +32,16 @@ public sealed class WorkspaceViewModel : INotifyPropertyChanged, IAsyncDisposabl
         foreach (var tab in Tabs.ToArray()) action(tab.Shell);
     }
 
-    /// <summary>Opens a new tab and makes it active; given a profile, the new tab connects to it.</summary>
+    /// <summary>
+    /// Opens a new tab and makes it active; given a profile, the new tab connects to it, in full
+    /// screen when it is opened from a full-screen session.
+    /// </summary>
     public SessionTabViewModel OpenTab(ConnectionProfile? profile)
     {
         var shell = createShell();
         // The last connection input belongs to the first tab; a new tab starts empty.
         shell.SkipDraftRestore = true;
+        if (profile is not null && ActiveShell.IsFullScreen) shell.HoldFullScreenForNextConnect();
         var tab = Add(shell);
         Activate(tab);
         _ = StartAsync(shell, profile);

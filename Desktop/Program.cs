@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Avalonia;
 using XRemote.App.Reporting;
 using XRemote.App.Views;
@@ -6,9 +7,10 @@ using XRemote.Core;
 namespace XRemote.Desktop;
 
 /// <summary>
-/// The start: the stores, services, command line and platform (the Windows session surface,
-/// credential prompt, monitor and drive inventories) are configured on App before the desktop
-/// lifetime runs. Where Windows is absent the same Windows classes run over the stand-ins in stubs/.
+/// The start: the stores, services, command line, platform (the Windows session surface,
+/// credential prompt, monitor and drive inventories, remote audio) and the full-screen bar's saved
+/// placement are configured on App before the desktop lifetime runs. Where Windows is absent the
+/// same Windows classes run over the stand-ins in stubs/.
 /// </summary>
 internal static class Program
 {
@@ -41,6 +43,22 @@ internal static class Program
         App.App.ConfigureMonitorInventory(() => monitorInventory);
         App.App.ConfigureStartupHandler(new XRemote.Windows.WindowsStartupHandler(args, monitorInventory).RunAsync);
         if (OperatingSystem.IsWindows()) App.App.ConfigureLocalDriveInventory(() => new XRemote.Windows.WindowsLocalDriveInventory());
+        // Remote audio: the process's own audio on Windows, the audio device stand-in elsewhere.
+        if (OperatingSystem.IsWindows())
+        {
+            App.App.ConfigureRemoteAudioMute(XRemote.Windows.WindowsProcessAudio.IsMuted, XRemote.Windows.WindowsProcessAudio.SetMuted);
+        }
+        else
+        {
+            var audio = new XRemote.WindowsPlatform.AudioDevice();
+            App.App.ConfigureRemoteAudioMute(audio.Muted, audio.SetMuted);
+        }
+
+        // The full-screen top bar keeps its pin and position in the data folder from one start to the next.
+        var barFile = Path.Combine(dataFolder, "fullscreen-bar.json");
+        var bar = ReadBarPlacement(barFile);
+        App.App.ConfigureFullScreenTitleBarPlacement(bar?.CenterRatio ?? 0.5, bar?.Pinned,
+            (centerRatio, pinned) => File.WriteAllText(barFile, JsonSerializer.Serialize(new BarPlacement(centerRatio, pinned))));
 
         // The session surface: the Windows RDP ActiveX control on Windows, its stand-in
         // (stubs/RdpControl) elsewhere; each tab gets its own.
@@ -53,5 +71,14 @@ internal static class Program
         return AppBuilder.Configure<App.App>()
             .UsePlatformDetect()
             .StartWithClassicDesktopLifetime(args);
+    }
+
+    private sealed record BarPlacement(double CenterRatio, bool? Pinned);
+
+    /// <summary>No file, or one that cannot be read, leaves the bar where it starts.</summary>
+    private static BarPlacement? ReadBarPlacement(string path)
+    {
+        try { return JsonSerializer.Deserialize<BarPlacement>(File.ReadAllText(path)); }
+        catch (Exception exception) when (exception is IOException or JsonException) { return null; }
     }
 }

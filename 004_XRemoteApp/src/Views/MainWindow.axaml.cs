@@ -10,13 +10,15 @@ namespace XRemote.App.Views;
 
 /// <summary>
 /// 연결 탭을 담는 주 창. 탭마다 자신의 <see cref="ShellView"/>를 유지해 세션 표면이 탭 전환으로 다시 만들어지지 않게 하고,
-/// 활성 탭의 세션 중에는 저장된 연결 오버레이 창을 옆에 띄운다.
+/// 활성 탭의 세션 중에는 저장된 연결 오버레이 창을 옆에 띄우고, 활성 탭의 전체 화면을 따른다.
 /// </summary>
 public sealed partial class MainWindow : Window
 {
     private readonly ItemsControl tabStrip;
     private readonly ItemsControl tabPages;
     private readonly Button newTabButton;
+    private readonly Border tabBar;
+    private (WindowState State, PixelPoint Position, Size Size, WindowDecorations Decorations)? windowed;
     private WorkspaceViewModel? workspace;
     private ShellViewModel? observedShell;
     private SessionNavigationWindow? navigationWindow;
@@ -29,6 +31,7 @@ public sealed partial class MainWindow : Window
         tabStrip = this.FindControl<ItemsControl>("TabStrip")!;
         tabPages = this.FindControl<ItemsControl>("TabPages")!;
         newTabButton = this.FindControl<Button>("NewTabButton")!;
+        tabBar = this.FindControl<Border>("TabBar")!;
         // Each tab keeps its own view; only the active one is visible.
         tabPages.ItemTemplate = new FuncDataTemplate<SessionTabViewModel>((tab, _) => new ShellView
         {
@@ -120,6 +123,7 @@ public sealed partial class MainWindow : Window
         }
 
         UpdateNavigationWindow();
+        FollowFullScreen();
     }
 
     private void OnActiveShellPropertyChanged(object? sender, PropertyChangedEventArgs e)
@@ -128,6 +132,45 @@ public sealed partial class MainWindow : Window
         {
             UpdateNavigationWindow();
         }
+        else if (e.PropertyName is nameof(ShellViewModel.IsFullScreen) or nameof(ShellViewModel.IsFullScreenHeldForConnect)
+                 or nameof(ShellViewModel.FullScreenSpanBounds))
+        {
+            FollowFullScreen();
+        }
+    }
+
+    /// <summary>
+    /// The window is full screen while the active tab is, or is held so for its next connect: on its
+    /// screen, or without a frame over the monitors the session spans. Only the session shows; leaving
+    /// restores the window as it was.
+    /// </summary>
+    private void FollowFullScreen()
+    {
+        var fullScreen = observedShell is { IsFullScreen: true } or { IsFullScreenHeldForConnect: true };
+        tabBar.IsVisible = !fullScreen;
+        if (!fullScreen)
+        {
+            if (windowed is not { } was) return;
+            windowed = null;
+            WindowDecorations = was.Decorations;
+            WindowState = was.State;
+            if (was.State != WindowState.Normal) return;
+            Position = was.Position;
+            (Width, Height) = (was.Size.Width, was.Size.Height);
+            return;
+        }
+
+        windowed ??= (WindowState, Position, ClientSize, WindowDecorations);
+        if (observedShell!.FullScreenSpanBounds is not { } span)
+        {
+            WindowState = WindowState.FullScreen;
+            return;
+        }
+
+        WindowState = WindowState.Normal;
+        WindowDecorations = WindowDecorations.None;
+        Position = new PixelPoint(span.Left, span.Top);
+        (Width, Height) = (span.Width / DesktopScaling, span.Height / DesktopScaling);
     }
 
     private void UpdateNavigationWindow()

@@ -70,6 +70,7 @@ public sealed partial class ShellView : UserControl
     {
         AvaloniaXamlLoader.Load(this);
         HookItemBuilders();
+        HookSessionBar();
         SizeChanged += (_, _) => UpdateLayoutMode(Bounds.Width);
         // Resubscribes on every attach so a view moved to another window follows that window's
         // moves and never stays subscribed to the old one.

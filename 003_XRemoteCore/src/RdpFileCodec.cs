@@ -188,11 +188,11 @@ public static class RdpFileCodec
         {
             new("full address", 's', import.Endpoint.CanonicalUri["rdp://".Length..]),
             new("username", 's', import.UserNameHint ?? string.Empty),
-            new("domain", 's', o.Security.Domain),
+            new("domain", 's', o.Security.Domain ?? string.Empty),
             new("authentication level", 'i', o.Security.ServerAuthenticationFailure == ServerAuthenticationFailure.DoNotConnect ? "1" : "2"),
             new("enablecredsspsupport", 'i', Flag(o.Security.RequireNetworkLevelAuthentication)),
             new("enablerdsaadauth", 'i', Flag(o.Security.EnableRdsAadAuthentication)),
-            new("kdcproxyname", 's', o.Security.KdcProxyName),
+            new("kdcproxyname", 's', o.Security.KdcProxyName ?? string.Empty),
             new("administrative session", 'i', Flag(import.AdministrativeSession)),
             new("disableconnectionsharing", 'i', Flag(o.Session.DisableConnectionSharing)),
             new("autoreconnection enabled", 'i', Flag(o.Session.AutoReconnect)),

@@ -1,7 +1,8 @@
 // Stand-in for the Windows credential dialog (credui CredUIPromptForWindowsCredentialsW and
-// CredUnPackAuthenticationBufferW) where Windows is absent: a plain Avalonia dialog that asks for
-// a user name and password. The answer is packed into one native buffer (user name length and
-// characters, then password length and characters) that Unpack reads back as credui does.
+// CredPack/CredUnPackAuthenticationBufferW) where Windows is absent: a plain Avalonia dialog that
+// asks for a user name and password, opened with the user name of its packed input buffer. A
+// credential is packed into one native buffer (user name length and characters, then password
+// length and characters) that Unpack reads back as credui does.
 // Written from ICredentialPromptNativeApi and its caller CredUiCredentialPrompt.
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -20,25 +21,43 @@ public sealed class AvaloniaCredentialDialog : ICredentialPromptNativeApi
     private const int ErrorInvalidParameter = 87;
     [ThreadStatic] private static int _lastError;
 
+    unsafe bool ICredentialPromptNativeApi.Pack(uint flags, string userName, string password, nint packedCredentials, ref uint packedSize)
+    {
+        var needed = PackedSize(userName, password);
+        var fits = packedCredentials != 0 && packedSize >= needed;
+        packedSize = needed;
+        if (!fits) return Fail(ErrorInsufficientBuffer);
+        Write((byte*)packedCredentials, userName, password);
+        return true;
+    }
+
     /// <summary>Blocks the calling thread, which must not be the UI thread, until the dialog closes.</summary>
     unsafe int ICredentialPromptNativeApi.Prompt(ref NativeCredUiInfo info, uint authenticationError, ref uint authenticationPackage, nint inputBuffer, uint inputSize, out nint outputBuffer, out uint outputSize, ref bool save, uint flags)
     {
         var caption = info.CaptionText ?? "Windows 보안";
         var message = info.MessageText ?? string.Empty;
-        var answer = Dispatcher.UIThread.InvokeAsync(() => AskAsync(caption, message)).GetAwaiter().GetResult();
+        var hint = inputBuffer == 0 || inputSize < 2 * sizeof(int) ? string.Empty : new string(new ReadOnlySpan<char>((byte*)inputBuffer + sizeof(int), *(int*)inputBuffer));
+        var answer = Dispatcher.UIThread.InvokeAsync(() => AskAsync(caption, message, hint)).GetAwaiter().GetResult();
         outputBuffer = 0;
         outputSize = 0;
         if (answer is null) return ErrorCancelled;
         var (userName, password) = answer.Value;
-        outputSize = (uint)(2 * sizeof(int) + (userName.Length + password.Length) * sizeof(char));
+        outputSize = PackedSize(userName, password);
         var packed = (byte*)NativeMemory.AllocZeroed(outputSize);
+        Write(packed, userName, password);
+        outputBuffer = (nint)packed;
+        return 0;
+    }
+
+    private static uint PackedSize(string userName, string password) => (uint)(2 * sizeof(int) + (userName.Length + password.Length) * sizeof(char));
+
+    private static unsafe void Write(byte* packed, string userName, string password)
+    {
         *(int*)packed = userName.Length;
         userName.AsSpan().CopyTo(new Span<char>(packed + sizeof(int), userName.Length));
         var second = packed + sizeof(int) + userName.Length * sizeof(char);
         *(int*)second = password.Length;
         password.AsSpan().CopyTo(new Span<char>(second + sizeof(int), password.Length));
-        outputBuffer = (nint)packed;
-        return 0;
     }
 
     unsafe bool ICredentialPromptNativeApi.Unpack(uint flags, nint authenticationBuffer, uint authenticationBufferSize, nint userName, ref uint userNameLength, nint domain, ref uint domainLength, nint password, ref uint passwordLength)
@@ -79,9 +98,9 @@ public sealed class AvaloniaCredentialDialog : ICredentialPromptNativeApi
         return false;
     }
 
-    private static async Task<(string UserName, string Password)?> AskAsync(string caption, string message)
+    private static async Task<(string UserName, string Password)?> AskAsync(string caption, string message, string hint)
     {
-        var userName = new TextBox { PlaceholderText = "사용자 이름" };
+        var userName = new TextBox { PlaceholderText = "사용자 이름", Text = hint };
         var password = new TextBox { PlaceholderText = "암호", PasswordChar = '●' };
         var ok = new Button { Content = "확인", IsDefault = true, MinWidth = 80 };
         var cancel = new Button { Content = "취소", IsCancel = true, MinWidth = 80 };

@@ -82,6 +82,28 @@ public sealed class AppShellTests : ShellFixture
     }
 
     [Fact]
+    public async Task SavingAgainFromTheSameFormUpdatesTheSavedProfileWhichIsSelectedAndExported()
+    {
+        await StartAsync();
+        vm.NewProfileCommand.Execute(null);
+        vm.Editor.DisplayName = "charlie.lan";
+        vm.Editor.Endpoint = "charlie.lan";
+        await Run(vm.SaveProfileCommand);
+        vm.Editor.Width = 1600;
+        await Run(vm.SaveProfileCommand);
+        vm.Editor.Width = 1920;
+        await Run(vm.SaveProfileCommand);
+
+        Assert.Null(vm.ValidationMessage);
+        var saved = Assert.Single(await Stored());
+        Assert.Equal(1920, saved.Options.Display.Width);
+        Assert.Equal(saved.ProfileId, vm.SelectedProfile?.Profile.ProfileId);
+        vm.ExportRdpCommand.Execute(null);
+        await Until(() => files.Saved.Count == 1);
+        Assert.Equal("charlie.lan.rdp", files.Saved[0].Name);
+    }
+
+    [Fact]
     public async Task DuplicateCopiesNoIdentityAndDeleteNeedsConfirmation()
     {
         await store.SaveAsync(Profile("Office", "office.example.com", credential: "xremote:ref"));

@@ -59,9 +59,10 @@ public sealed class CredentialTests : ShellFixture
     public async Task ConnectThatNeedsAPasswordStoresItAndTheProfileKeepsOnlyTheReference()
     {
         await store.SaveAsync(Profile("Office", "office.example.com"));
+        await store.SaveAsync(Profile("Lab", "lab.example.com") with { UserNameHint = "alice" });
         await StartAsync();
 
-        vm.ConnectProfileCommand.Execute(vm.Profiles[0]);
+        vm.ConnectProfileCommand.Execute(vm.Profiles.Single(p => p.DisplayName == "Office"));
         await Until(() => surface.Connected.Count == 1);
 
         var saved = await Stored("Office");
@@ -73,6 +74,12 @@ public sealed class CredentialTests : ShellFixture
         using var secret = await vault.AcquireAsync(target, default);
         Assert.Equal("pw1", Text(secret));
         Assert.DoesNotContain("pw1", File.ReadAllText(Path.Combine(directory, "profiles.json")));
+
+        // The dialog opens with the profile's user name, and empty for a profile without one.
+        surface.Raise(PlatformSessionEventKind.Disconnected);
+        vm.ConnectProfileCommand.Execute(vm.Profiles.Single(p => p.DisplayName == "Lab"));
+        await Until(() => surface.Connected.Count == 2);
+        Assert.Equal([null, "alice"], dialog.Shown);
     }
 
     [Fact]
@@ -226,11 +233,25 @@ public sealed class CredentialTests : ShellFixture
         public int GetLastError() => 1168;
     }
 
-    /// <summary>The credential dialog: answers alice / pw1, unpacked the way credui sizes its buffers.</summary>
+    /// <summary>
+    /// The credential dialog: notes the user name it opens with (packed as a plain string), answers
+    /// alice / pw1, unpacked the way credui sizes its buffers.
+    /// </summary>
     private sealed class Dialog : ICredentialPromptNativeApi
     {
+        public readonly List<string?> Shown = [];
+
+        public bool Pack(uint flags, string userName, string password, nint packedCredentials, ref uint packedSize)
+        {
+            var fits = packedCredentials != 0 && packedSize >= (userName.Length + 1) * 2;
+            packedSize = (uint)(userName.Length + 1) * 2;
+            if (fits) Marshal.Copy((userName + "\0").ToCharArray(), 0, packedCredentials, userName.Length + 1);
+            return fits;
+        }
+
         public int Prompt(ref NativeCredUiInfo info, uint authenticationError, ref uint authenticationPackage, nint inputBuffer, uint inputSize, out nint outputBuffer, out uint outputSize, ref bool save, uint flags)
         {
+            Shown.Add(inputBuffer == 0 ? null : Marshal.PtrToStringUni(inputBuffer));
             outputBuffer = Marshal.AllocHGlobal(4);
             outputSize = 4;
             return 0;

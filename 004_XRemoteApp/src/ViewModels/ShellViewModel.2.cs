@@ -364,6 +364,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             await DeleteCredentialStagingAsync(Editor);
             var list = await store.ListAsync(lifetime.Token);
             if (list.IsSuccess) Load(list);
+            OnSaved(result.Value!);
             NoticeMessage = NeedsCredentialBeforeConnect(built.Value!)
                 ? "프로필을 저장했습니다. 연결 전에 그리드에서 암호를 입력하세요."
                 : "프로필을 저장했습니다.";

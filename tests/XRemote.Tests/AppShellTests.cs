@@ -57,7 +57,7 @@ public sealed class AppShellTests : ShellFixture
     }
 
     [Fact]
-    public async Task SaveCreatesProfileRefusesStaleSaveAndInvalidField()
+    public async Task SaveCreatesThenUpdatesTheSelectedProfileRefusesStaleSaveAndInvalidField()
     {
         await StartAsync();
         vm.NewProfileCommand.Execute(null);
@@ -65,7 +65,17 @@ public sealed class AppShellTests : ShellFixture
         vm.Editor.Endpoint = "office.example.com";
         await Run(vm.SaveProfileCommand);
         Assert.Equal("프로필을 저장했습니다.", vm.NoticeMessage);
+        // Saved again from the same form (new, then as the stored profile), the profile is updated,
+        // stays the selected row and is the one exported.
+        vm.Editor.Width = 1600;
+        await Run(vm.SaveProfileCommand);
+        vm.Editor.Width = 1920;
+        await Run(vm.SaveProfileCommand);
         var saved = Assert.Single(await Stored());
+        Assert.Equal((1920, saved.ProfileId), (saved.Options.Display.Width, vm.SelectedProfile?.Profile.ProfileId));
+        vm.ExportRdpCommand.Execute(null);
+        await Until(() => files.Saved.Count == 1);
+        Assert.Equal("Office.rdp", files.Saved[0].Name);
 
         vm.EditProfileCommand.Execute(null);
         await store.SaveAsync(saved with { DisplayName = "Elsewhere", UpdatedAtUtc = saved.UpdatedAtUtc.AddSeconds(1) }, saved.UpdatedAtUtc);
@@ -79,28 +89,6 @@ public sealed class AppShellTests : ShellFixture
         Assert.Equal("화면 설정 값이 지원 범위를 벗어났습니다.", vm.ValidationMessage);
         Assert.Equal("데스크톱 너비", vm.ValidationFocusTarget);
         Assert.Equal(1, vm.SelectedSettingsTabIndex);
-    }
-
-    [Fact]
-    public async Task SavingAgainFromTheSameFormUpdatesTheSavedProfileWhichIsSelectedAndExported()
-    {
-        await StartAsync();
-        vm.NewProfileCommand.Execute(null);
-        vm.Editor.DisplayName = "charlie.lan";
-        vm.Editor.Endpoint = "charlie.lan";
-        await Run(vm.SaveProfileCommand);
-        vm.Editor.Width = 1600;
-        await Run(vm.SaveProfileCommand);
-        vm.Editor.Width = 1920;
-        await Run(vm.SaveProfileCommand);
-
-        Assert.Null(vm.ValidationMessage);
-        var saved = Assert.Single(await Stored());
-        Assert.Equal(1920, saved.Options.Display.Width);
-        Assert.Equal(saved.ProfileId, vm.SelectedProfile?.Profile.ProfileId);
-        vm.ExportRdpCommand.Execute(null);
-        await Until(() => files.Saved.Count == 1);
-        Assert.Equal("charlie.lan.rdp", files.Saved[0].Name);
     }
 
     [Fact]

@@ -241,6 +241,8 @@ public sealed class AppShellTests : ShellFixture
         await Until(() => opened.Connected.Count == 1 && !tab.IsBusy);
         opened.Raise(PlatformSessionEventKind.LoginCompleted);
         await Until(() => tab.IsFullScreen);
+        // Both sessions have written their history before the store's folder goes.
+        await Until(() => Stored().Result.All(p => p.RecentConnection is not null));
     }
 
     private sealed class Files : IProfileFilePicker

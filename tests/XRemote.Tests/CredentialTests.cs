@@ -76,6 +76,7 @@ public sealed class CredentialTests : ShellFixture
         Assert.DoesNotContain("pw1", File.ReadAllText(Path.Combine(directory, "profiles.json")));
 
         // The dialog opens with the profile's user name, and empty for a profile without one.
+        await Until(() => !vm.IsBusy);
         surface.Raise(PlatformSessionEventKind.Disconnected);
         vm.ConnectProfileCommand.Execute(vm.Profiles.Single(p => p.DisplayName == "Lab"));
         await Until(() => surface.Connected.Count == 2);
@@ -167,7 +168,7 @@ public sealed class CredentialTests : ShellFixture
         surface.Raise(PlatformSessionEventKind.LoginCompleted);
         await Until(() => vm.IsFullScreen);
 
-        Assert.Equal(true, canToggle.LastOrDefault());
+        Assert.True(canToggle.LastOrDefault());
         Assert.Equal([0, 1], vm.MonitorIdsForOverlay(0));
         Assert.Null(vm.ToggleSessionMonitor(1, 0));
         Assert.True(vm.HasPendingMonitorChange);

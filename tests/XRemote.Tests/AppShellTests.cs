@@ -89,6 +89,16 @@ public sealed class AppShellTests : ShellFixture
         Assert.Equal("화면 설정 값이 지원 범위를 벗어났습니다.", vm.ValidationMessage);
         Assert.Equal("데스크톱 너비", vm.ValidationFocusTarget);
         Assert.Equal(1, vm.SelectedSettingsTabIndex);
+
+        // Saved while the filter hides it, the profile is stored and listed once the filter is cleared.
+        vm.RecentOnly = true;
+        vm.NewProfileCommand.Execute(null);
+        vm.Editor.DisplayName = "Delta";
+        vm.Editor.Endpoint = "delta.lan";
+        await Run(vm.SaveProfileCommand);
+        Assert.Equal(2, (await Stored()).Count);
+        vm.RecentOnly = false;
+        Assert.Contains(vm.Profiles, p => p.DisplayName == "Delta");
     }
 
     [Fact]

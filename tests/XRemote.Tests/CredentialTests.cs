@@ -180,6 +180,21 @@ public sealed class CredentialTests : ShellFixture
         await Until(() => surface.Connected.Count == 2);
         Assert.Equal([0], surface.Connected[1].Options.Display.SelectedMonitors);
         Assert.Equal([0], (await Stored("Office")).Options.Display.SelectedMonitors);
+
+        // A refused click in the one-monitor span records its ids; back in full screen on the other
+        // monitor after 창 모드, the tiles start from that monitor.
+        await Until(() => !vm.IsBusy);
+        surface.Raise(PlatformSessionEventKind.LoginCompleted);
+        await Until(() => vm.IsFullScreen);
+        Assert.Equal("원격에 쓸 모니터를 하나 이상 남겨야 합니다.", vm.ToggleSessionMonitor(0, 0));
+        vm.ToggleFullScreenCommand.Execute(null);
+        await Until(() => !vm.IsFullScreen);
+        vm.ToggleFullScreenCommand.Execute(null);
+        await Until(() => vm.IsFullScreen);
+        Assert.Equal([1], vm.MonitorIdsForOverlay(1));
+        Assert.Equal("원격에 쓸 모니터를 하나 이상 남겨야 합니다.", vm.ToggleSessionMonitor(1, 1));
+        Assert.Null(vm.ToggleSessionMonitor(0, 1));
+        Assert.StartsWith("모니터 1, 2 사용으로 저장했습니다.", vm.MonitorToggleNotice);
     }
 
     [Fact]

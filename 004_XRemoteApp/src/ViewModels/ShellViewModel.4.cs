@@ -392,7 +392,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             if (i < 0) all.Add(p); else all[i] = p;
             Filter();
         }
-        SelectedProfile = Profiles.First(x => x.Profile.ProfileId == p.ProfileId);
+        SelectedProfile = Profiles.FirstOrDefault(x => x.Profile.ProfileId == p.ProfileId) ?? SelectedProfile;
     }
 
     private async Task BusyAsync(Func<Task> action)

@@ -159,7 +159,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             return null;
         }
 
-        // Records the ids the running session actually uses, once only; later toggles compare
+        // Records the ids the running session actually uses, once per span; later toggles compare
         // against this to decide whether anything is pending. With no span ids and no known
         // current monitor it stays null and the toggle is refused below.
         monitorIdsInUse ??= sessionMonitorIds.Length == 0
@@ -656,7 +656,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
 
     /// <summary>
     /// Leaving full screen ends a one-monitor span, so the session drops back to the single-monitor
-    /// baseline. A wider selection is never touched.
+    /// baseline and the next toggle records the ids in use again. A wider selection is never touched.
     /// </summary>
     private void ReleaseSingleMonitorSpan()
     {
@@ -668,7 +668,9 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         }
 
         sessionMonitorIds = Array.Empty<int>();
+        monitorIdsInUse = null;
         OnPropertyChanged(nameof(SessionMonitorIds));
+        OnPropertyChanged(nameof(HasPendingMonitorChange));
         FullScreenSpanBounds = null;
     }
 

@@ -24,6 +24,7 @@ public sealed partial class MainWindow : Window
     private SessionNavigationWindow? navigationWindow;
     private bool closeConfirmed;
     private bool closeRequested;
+    private bool spanAfterRestore;
 
     public MainWindow()
     {
@@ -39,7 +40,11 @@ public sealed partial class MainWindow : Window
             [!IsVisibleProperty] = new Binding(nameof(SessionTabViewModel.IsActive)) { Source = tab }
         });
         PositionChanged += (_, _) => PlaceNavigationWindow();
-        SizeChanged += (_, _) => PlaceNavigationWindow();
+        SizeChanged += (_, _) =>
+        {
+            PlaceNavigationWindow();
+            PlaceSpanAfterRestore();
+        };
     }
 
     public void AttachWorkspace(WorkspaceViewModel value)
@@ -148,6 +153,7 @@ public sealed partial class MainWindow : Window
     {
         var fullScreen = observedShell is { IsFullScreen: true } or { IsFullScreenHeldForConnect: true };
         tabBar.IsVisible = !fullScreen;
+        spanAfterRestore = false;
         if (!fullScreen)
         {
             if (windowed is not { } was) return;
@@ -167,10 +173,25 @@ public sealed partial class MainWindow : Window
             return;
         }
 
+        spanAfterRestore = WindowState == WindowState.FullScreen;
         WindowState = WindowState.Normal;
         WindowDecorations = WindowDecorations.None;
         Position = new PixelPoint(span.Left, span.Top);
         (Width, Height) = (span.Width / DesktopScaling, span.Height / DesktopScaling);
+    }
+
+    /// <summary>
+    /// Leaving the window manager's full screen for a span, the manager may restore the earlier size
+    /// after the span's bounds were set; the window then takes the span's bounds once more.
+    /// </summary>
+    private void PlaceSpanAfterRestore()
+    {
+        if (!spanAfterRestore || observedShell?.FullScreenSpanBounds is not { } span) return;
+        var size = new Size(span.Width / DesktopScaling, span.Height / DesktopScaling);
+        if (ClientSize == size) return;
+        spanAfterRestore = false;
+        Position = new PixelPoint(span.Left, span.Top);
+        (Width, Height) = (size.Width, size.Height);
     }
 
     private void UpdateNavigationWindow()

@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using XRemote.App.ViewModels;
@@ -154,6 +155,16 @@ public sealed partial class ShellView
             revealed = false;
             Update();
         };
+        // Revealed from the top edge away from the bar, the bar hides again once the pointer goes
+        // below it into the session without touching it: the window sees the pointer move there, or,
+        // where the session's native window takes the pointer, leave the window's own surface.
+        void HideAwayFromBar(object? sender, PointerEventArgs e)
+        {
+            if (!revealed || dragging || e.RoutedEvent == PointerMovedEvent && e.GetPosition(bar).Y < bar.Bounds.Height) return;
+            revealed = false;
+            Update();
+        }
+
         bar.SizeChanged += (_, _) => Place();
         row.SizeChanged += (_, _) => Place();
         handle.PointerPressed += (_, e) =>
@@ -184,11 +195,22 @@ public sealed partial class ShellView
         }
 
         mute.Click += (_, _) => App.SetRemoteAudioMuted(!App.RemoteAudioMuted);
+        TopLevel? top = null;
         AttachedToVisualTree += (_, _) =>
         {
             App.RemoteAudioMutedChanged += ShowMute;
             ShowMute();
+            top = TopLevel.GetTopLevel(this);
+            if (top is null) return;
+            top.PointerMoved += HideAwayFromBar;
+            top.PointerExited += HideAwayFromBar;
         };
-        DetachedFromVisualTree += (_, _) => App.RemoteAudioMutedChanged -= ShowMute;
+        DetachedFromVisualTree += (_, _) =>
+        {
+            App.RemoteAudioMutedChanged -= ShowMute;
+            if (top is null) return;
+            top.PointerMoved -= HideAwayFromBar;
+            top.PointerExited -= HideAwayFromBar;
+        };
     }
 }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -9,7 +10,7 @@ namespace XRemote.Tests;
 
 /// <summary>
 /// Sending feedback through FeedbackViewModel over the real reporting runtime, to the stand-in
-/// report server (stubs/ReportServer) started in this process and reached the README's way, through
+/// report server (stubs/ReportServer) started in a process of its own and reached the README's way, through
 /// XLAB_REPORT_ENDPOINT.
 /// </summary>
 public sealed class FeedbackSendTests : IDisposable
@@ -34,14 +35,14 @@ public sealed class FeedbackSendTests : IDisposable
         var port = FreePort();
         // Shared by runs; each test deletes the reports it sent.
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "xremote-test-reports")).FullName;
-        // The server's Main blocks for good, so it runs on a background thread of its own.
-        var main = Assembly.Load("ReportServer").EntryPoint!;
-        new Thread(() => main.Invoke(null, [new[] { "--port", $"{port}", "--dir", folder }])) { IsBackground = true }.Start();
-        for (var i = 0; i < 100; i++)
+        // A process of its own, so nothing connects before its listener has started (the first line it
+        // writes): the runtime's listener fails if a connection comes in while it starts.
+        var server = Process.Start(new ProcessStartInfo("dotnet", [Assembly.Load("ReportServer").Location, "--port", $"{port}", "--dir", folder])
         {
-            try { using var _ = new TcpClient("127.0.0.1", port); break; }
-            catch (SocketException) { Thread.Sleep(50); }
-        }
+            RedirectStandardOutput = true,
+        })!;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
+        server.StandardOutput.ReadLine();
         return (port, folder);
     }
 

@@ -111,7 +111,7 @@ public sealed partial class ShellView
                 AutomationProperties.SetName(button, tile.AutomationName);
                 button.Click += (_, _) =>
                 {
-                    var reason = shell.ToggleSessionMonitor(placement.Id, current);
+                    var reason = shell.ToggleSessionMonitor(placement.Id, CurrentMonitorId(shell));
                     ShowMonitors();
                     (refusal.Text, refusal.IsVisible) = (reason, reason is not null);
                 };
@@ -126,6 +126,11 @@ public sealed partial class ShellView
                 or nameof(ShellViewModel.HasPendingMonitorChange)) ShowMonitors();
         }
 
+        // A tab shown again may be full screen on another monitor than when its tiles were drawn.
+        PropertyChanged += (_, e) =>
+        {
+            if (e.Property == IsVisibleProperty && IsVisible) ShowMonitors();
+        };
         DataContextChanged += (_, _) =>
         {
             if (viewModel is not null) viewModel.PropertyChanged -= OnViewModelChanged;

@@ -195,6 +195,7 @@ public sealed class CredentialTests : ShellFixture
         Assert.Equal("원격에 쓸 모니터를 하나 이상 남겨야 합니다.", vm.ToggleSessionMonitor(1, 1));
         Assert.Null(vm.ToggleSessionMonitor(0, 1));
         Assert.StartsWith("모니터 1, 2 사용으로 저장했습니다.", vm.MonitorToggleNotice);
+        await Until(() => Stored("Office").Result.Options.Display.SelectedMonitors.Count == 2);
     }
 
     [Fact]

@@ -182,7 +182,8 @@ public sealed class CredentialTests : ShellFixture
         Assert.Equal([0], (await Stored("Office")).Options.Display.SelectedMonitors);
 
         // A refused click in the one-monitor span records its ids; back in full screen on the other
-        // monitor after 창 모드, the tiles start from that monitor.
+        // monitor after 창 모드, the tiles start from that monitor, and with no span each click
+        // starts from the monitor the window is on when it is clicked.
         await Until(() => !vm.IsBusy);
         surface.Raise(PlatformSessionEventKind.LoginCompleted);
         await Until(() => vm.IsFullScreen);
@@ -193,6 +194,7 @@ public sealed class CredentialTests : ShellFixture
         await Until(() => vm.IsFullScreen);
         Assert.Equal([1], vm.MonitorIdsForOverlay(1));
         Assert.Equal("원격에 쓸 모니터를 하나 이상 남겨야 합니다.", vm.ToggleSessionMonitor(1, 1));
+        Assert.Equal("원격에 쓸 모니터를 하나 이상 남겨야 합니다.", vm.ToggleSessionMonitor(0, 0));
         Assert.Null(vm.ToggleSessionMonitor(0, 1));
         Assert.StartsWith("모니터 1, 2 사용으로 저장했습니다.", vm.MonitorToggleNotice);
         await Until(() => Stored("Office").Result.Options.Display.SelectedMonitors.Count == 2);

@@ -159,12 +159,14 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             return null;
         }
 
-        // Records the ids the running session actually uses, once per span; later toggles compare
-        // against this to decide whether anything is pending. With no span ids and no known
-        // current monitor it stays null and the toggle is refused below.
-        monitorIdsInUse ??= sessionMonitorIds.Length == 0
+        // Records the ids the running session actually uses; later toggles compare against this to
+        // decide whether anything is pending. A span's ids are recorded once per span. With no span
+        // ids the session is on the window's monitor, which moves with 창 모드 and tab switches, so
+        // it is taken again from each toggle; with no known current monitor it is null and the
+        // toggle is refused below unless a choice is pending.
+        monitorIdsInUse = sessionMonitorIds.Length == 0
             ? currentMonitorId is int current ? [current] : null
-            : sessionMonitorIds;
+            : monitorIdsInUse ?? sessionMonitorIds;
         // Toggles accumulate: each one starts from the previous pending choice, so two clicks
         // before 'Apply' combine rather than replace each other.
         int[]? baseline = pendingMonitorIds ?? monitorIdsInUse;

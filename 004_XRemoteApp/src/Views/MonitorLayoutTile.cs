@@ -16,6 +16,12 @@ public sealed class MonitorLayoutTile
         Height = placement.Height;
     }
 
+    /// <summary>The monitors' tiles at their desktop positions, scaled to the available width.</summary>
+    internal static MonitorLayoutTile[] Arrange(IReadOnlyList<MonitorItemViewModel> monitors, double availableWidth) =>
+        MonitorLayout.Measure(monitors.Select(monitor => monitor.Monitor).ToArray(), availableWidth).Placements
+            .Select(placement => new MonitorLayoutTile(monitors.First(monitor => monitor.Id == placement.Id), placement))
+            .ToArray();
+
     public MonitorItemViewModel Source
     {
         get;

@@ -55,14 +55,8 @@ public sealed partial class ShellView : UserControl
         items.ItemsPanel = new FuncTemplate<Panel?>(() => new Grid { HorizontalAlignment = HorizontalAlignment.Left });
         items.ItemTemplate = new FuncDataTemplate<MonitorLayoutTile>((_, _) => BuildMonitorTile());
         ShellViewModel? viewModel = null;
-        void Rebuild(object? sender, EventArgs e)
-        {
-            var monitors = viewModel?.AvailableMonitors.ToArray() ?? [];
-            var layout = MonitorLayout.Measure(monitors.Select(monitor => monitor.Monitor).ToArray(), items.Bounds.Width);
-            items.ItemsSource = layout.Placements
-                .Select(placement => new MonitorLayoutTile(monitors.First(monitor => monitor.Id == placement.Id), placement))
-                .ToArray();
-        }
+        void Rebuild(object? sender, EventArgs e) =>
+            items.ItemsSource = MonitorLayoutTile.Arrange(viewModel?.AvailableMonitors.ToArray() ?? [], items.Bounds.Width);
 
         DataContextChanged += (sender, e) =>
         {

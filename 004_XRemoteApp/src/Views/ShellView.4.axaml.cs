@@ -89,14 +89,12 @@ public sealed partial class ShellView
 
             var current = CurrentMonitorId(shell);
             var marked = shell.MonitorIdsForOverlay(current);
-            var monitors = shell.AvailableMonitors.ToArray();
-            tiles.ItemsSource = MonitorLayout.Measure(monitors.Select(item => item.Monitor).ToArray(), 96).Placements.Select(placement =>
+            tiles.ItemsSource = MonitorLayoutTile.Arrange(shell.AvailableMonitors.ToArray(), 96).Select(tile =>
             {
-                var tile = new MonitorLayoutTile(monitors.First(item => item.Id == placement.Id), placement);
                 var button = new ToggleButton
                 {
                     Content = tile.TitleText,
-                    IsChecked = marked.Contains(placement.Id),
+                    IsChecked = marked.Contains(tile.Source.Id),
                     Margin = tile.Offset,
                     Width = tile.Width,
                     Height = tile.Height,
@@ -111,7 +109,7 @@ public sealed partial class ShellView
                 AutomationProperties.SetName(button, tile.AutomationName);
                 button.Click += (_, _) =>
                 {
-                    var reason = shell.ToggleSessionMonitor(placement.Id, CurrentMonitorId(shell));
+                    var reason = shell.ToggleSessionMonitor(tile.Source.Id, CurrentMonitorId(shell));
                     ShowMonitors();
                     (refusal.Text, refusal.IsVisible) = (reason, reason is not null);
                 };

@@ -19,6 +19,14 @@ public sealed class WindowsEngineTests
         Assert.Contains(new ActiveXPropertyAssignment("IMsRdpClientAdvancedSettings", "RDPPort", 3390), current.Assignments);
         Assert.Contains(new ActiveXPropertyAssignment("IMsRdpClient", "UserName", "alice"), current.Assignments);
         Assert.Contains(new ActiveXPropertyAssignment("IMsRdpClient9Method", "DynamicResolution", true), current.Assignments);
+        // Capture is off by default and the control is told so; a capture request is passed on, or
+        // reported by a generation without capture.
+        Assert.Contains(new ActiveXPropertyAssignment("IMsRdpClientAdvancedSettings", "AudioCaptureRedirectionMode", false), current.Assignments);
+        var capture = new ConnectionOptions { Redirection = new RedirectionOptions { AudioCaptureMode = AudioCaptureMode.RedirectToRemote } };
+        Assert.Contains(new ActiveXPropertyAssignment("IMsRdpClientAdvancedSettings", "AudioCaptureRedirectionMode", true),
+            mapper.Map(Endpoint, "alice", capture, WindowsRdpCapabilities.For(ActiveXClientGeneration.MsRdpClient11)).Assignments);
+        Assert.Contains(mapper.Map(Endpoint, "alice", capture, WindowsRdpCapabilities.For(ActiveXClientGeneration.MsRdpClient7)).Unsupported,
+            item => item.SettingPath == "Redirection.AudioCaptureMode");
 
         var older = mapper.Map(Endpoint, "alice", new ConnectionOptions(), WindowsRdpCapabilities.For(ActiveXClientGeneration.MsRdpClient8));
         Assert.False(older.CanConnect);

@@ -223,13 +223,13 @@ public sealed class ActiveXConnectionOptionMapper
                 "동적 해상도는 IMsRdpClient9.SyncSessionDisplaySettings가 필요한데 현재 ActiveX 세대에서 사용할 수 없습니다.",
                 nameof(options.Display) + "." + nameof(options.Display.DynamicResolution)));
         }
-        // When audio capture is Supported, the property is assigned directly. Otherwise
-        // AddOptional records the setting as unsupported, but only when the capture mode is
-        // Disabled; any other mode adds nothing.
+        // When audio capture is Supported, the property is assigned directly, true when capture is
+        // redirected. Otherwise AddOptional records the setting as unsupported, but only when
+        // capture is requested; Disabled adds nothing.
         if (capabilities[RdpFeature.AudioCapture] == RdpFeatureSupport.Supported)
             assignments.Add(new("IMsRdpClientAdvancedSettings", "AudioCaptureRedirectionMode",
-                options.Redirection.AudioCaptureMode == AudioCaptureMode.Disabled));
-        else AddOptional(options.Redirection.AudioCaptureMode == AudioCaptureMode.Disabled, RdpFeature.AudioCapture, null, capabilities, assignments, unsupported, nameof(options.Redirection) + "." + nameof(options.Redirection.AudioCaptureMode));
+                options.Redirection.AudioCaptureMode != AudioCaptureMode.Disabled));
+        else AddOptional(options.Redirection.AudioCaptureMode != AudioCaptureMode.Disabled, RdpFeature.AudioCapture, null, capabilities, assignments, unsupported, nameof(options.Redirection) + "." + nameof(options.Redirection.AudioCaptureMode));
         // A null assignment means spanning monitors is only ever reported, never applied.
         AddOptional(options.Display.SpanMonitors, RdpFeature.SpanMonitors,
             null, capabilities, assignments, unsupported, nameof(options.Display) + "." + nameof(options.Display.SpanMonitors));

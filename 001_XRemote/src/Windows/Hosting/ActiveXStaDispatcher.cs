@@ -88,12 +88,12 @@ public sealed class ActiveXStaDispatcher : IActiveXStaDispatcher, IAsyncDisposab
         {
             _queue.CompleteAdding();
             // Disposing from the STA thread itself skips Join, which would otherwise wait on its
-            // own thread forever.
+            // own thread forever, and leaves the queue to the loop that is still draining it.
             if (!ReferenceEquals(Thread.CurrentThread, _thread))
             {
                 _thread.Join();
+                _queue.Dispose();
             }
-            _queue.Dispose();
         }
 
         return ValueTask.CompletedTask;

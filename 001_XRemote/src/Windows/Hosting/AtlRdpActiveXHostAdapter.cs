@@ -554,11 +554,15 @@ internal sealed partial class AtlRdpActiveXHostAdapter : IActiveXHostAdapter
         try
         {
             var client = (IMsRdpClient)_control;
-            // RequestClose is reported as CanProceed only when it returns zero; a control without
-            // IMsRdpClient is Unsupported.
-            return (int)client.RequestClose() == 0
-                ? ActiveXCloseRequestStatus.CanProceed
-                : ActiveXCloseRequestStatus.Failed;
+            // RequestClose answers CanProceed (zero) or WaitForEvents, when the request was sent and
+            // the control raises its confirm-close event; a control without IMsRdpClient is
+            // Unsupported.
+            return client.RequestClose() switch
+            {
+                ControlCloseStatus.controlCloseCanProceed => ActiveXCloseRequestStatus.CanProceed,
+                ControlCloseStatus.controlCloseWaitForEvents => ActiveXCloseRequestStatus.WaitForEvents,
+                _ => ActiveXCloseRequestStatus.Failed,
+            };
         }
         catch (COMException)
         {

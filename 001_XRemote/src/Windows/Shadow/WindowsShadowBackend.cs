@@ -42,7 +42,7 @@ public static class WindowsShadowLauncher
         {
             var start = new ProcessStartInfo(plan.Value!.Executable) { UseShellExecute = false };
             foreach (var argument in plan.Value.Arguments) start.ArgumentList.Add(argument);
-            var process = Process.Start(start);
+            using var process = Process.Start(start);
             // Success yields the new process id without waiting for the client to exit.
             return process is null ? Result<int>.Fail(FailureKind.NetworkUnavailable, "세션 Shadow: Windows mstsc 프로세스를 시작하지 못했습니다.") : Result<int>.Success(process.Id);
         }

@@ -172,7 +172,9 @@ public sealed class JsonProfileStore : IProfileStore, IDisposable
             if (changed)
             {
                 // This write also runs during ListAsync and GetAsync, so a plain read can fail
-                // with a write error.
+                // with a write error. The read stream is closed first, so the move can replace the
+                // file it read.
+                await stream.DisposeAsync().ConfigureAwait(false);
                 var rewritten = await WriteAsync(document, cancellationToken)
                     .ConfigureAwait(false);
                 if (!rewritten.IsSuccess)

@@ -46,8 +46,8 @@ public static class PortableProfileCodec
         {
             Envelope? envelope = JsonSerializer.Deserialize<Envelope>(content, Json);
             // Compatibility items are capped at 32. Preserved RDP entries are checked against the
-            // same limits as on export.
-            if (envelope is null || envelope.Format != Format || envelope.Version != Version || envelope.Profile is null || envelope.Compatibility?.Items is null || envelope.Compatibility.Items.Count > 32 || !ValidUnknown(envelope.UnknownRdpEntries)) return Invalid();
+            // same limits as on export. Options and their session are read below before validation.
+            if (envelope is null || envelope.Format != Format || envelope.Version != Version || envelope.Profile?.Options?.Session is null || envelope.Compatibility?.Items is null || envelope.Compatibility.Items.Count > 32 || !ValidUnknown(envelope.UnknownRdpEntries)) return Invalid();
             // A stripped reference leaves only its report item behind. Checking that item keeps
             // the re-entry warning after each export and import.
             bool expectedHost = envelope.Profile.CredentialReference is not null || envelope.Compatibility.Items.Any(item => item.SettingPath == "CredentialReference" && item.Disposition == CompatibilityDisposition.CredentialReentryRequired);
@@ -79,10 +79,10 @@ public static class PortableProfileCodec
     /// <summary>
     /// This allows at most 256 entries. Each key must be 1 to 256 non-control characters. Each type
     /// must be 's', 'i' or 'b'. Each value must be at most 8192 characters with no NUL, CR or LF.
-    /// Sensitive property keys are rejected.
+    /// Sensitive property keys are rejected, and so are missing entries, keys and values.
     /// </summary>
     private static bool ValidUnknown(IReadOnlyList<RdpFileEntry> entries) =>
-        entries is not null && entries.Count <= 256 && entries.All(entry => entry.Key.Length is > 0 and <= 256 && entry.Key.All(character => !char.IsControl(character)) && entry.Type is 's' or 'i' or 'b' && entry.Value.Length <= 8 * 1024 && entry.Value.All(character => character is not ('\0' or '\n' or '\r')) && !RdpFileCodec.IsSensitivePropertyKey(entry.Key));
+        entries is not null && entries.Count <= 256 && entries.All(entry => entry is { Key: not null, Value: not null } && entry.Key.Length is > 0 and <= 256 && entry.Key.All(character => !char.IsControl(character)) && entry.Type is 's' or 'i' or 'b' && entry.Value.Length <= 8 * 1024 && entry.Value.All(character => character is not ('\0' or '\n' or '\r')) && !RdpFileCodec.IsSensitivePropertyKey(entry.Key));
     private static Result<PortableProfile> Invalid() => Result<PortableProfile>.Fail(FailureKind.DataCorrupt, "이동 프로필 형식 또는 설정이 올바르지 않습니다.");
 
 

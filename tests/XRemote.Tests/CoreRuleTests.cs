@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json.Nodes;
 using XRemote.Abstractions;
 using XRemote.Core;
 using XRemote.Core.Diagnostics;
@@ -64,6 +65,13 @@ public sealed class CoreRuleTests
         }
         Assert.False(PortableProfileCodec.Export(profile, [new("password 51", 'b', "01")], ProfilePlatform.Android).IsSuccess);
         Assert.Equal(FailureKind.DataCorrupt, PortableProfileCodec.Import(exported.Replace("\"version\": 1", "\"version\": 2"), ProfilePlatform.Android).Failure);
+        // A document whose preserved entries hold an empty one, or whose options hold no session, is refused.
+        var document = JsonNode.Parse(exported)!;
+        document["unknownRdpEntries"]!.AsArray().Add(null);
+        Assert.Equal(FailureKind.DataCorrupt, PortableProfileCodec.Import(document.ToJsonString(), ProfilePlatform.Android).Failure);
+        document["unknownRdpEntries"]!.AsArray().RemoveAt(1);
+        document["profile"]!["options"]!["session"] = null;
+        Assert.Equal(FailureKind.DataCorrupt, PortableProfileCodec.Import(document.ToJsonString(), ProfilePlatform.Android).Failure);
     }
 
     public static TheoryData<string, Func<ConnectionProfile, ConnectionProfile>> InvalidProfiles => new()

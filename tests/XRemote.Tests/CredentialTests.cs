@@ -90,8 +90,16 @@ public sealed class CredentialTests : ShellFixture
         Store(CredentialManagerVault.TermsrvTarget("b.example.com"), CredentialManagerVault.DomainPasswordType, "pw");
         await store.SaveAsync(Profile("A", "a.example.com", shared));
         await store.SaveAsync(Profile("B", "b.example.com", shared));
+        await store.SaveAsync(Profile("C", "c.example.com", Store(CredentialTarget.Host(Guid.NewGuid()).Value, CredentialManagerVault.GenericType, "pw")));
         await StartAsync();
         confirm.Answer = true;
+
+        // Deleting a profile deletes the credential that only it used, and its form keeps no reference to it.
+        Edit("C");
+        vm.DeleteProfileCommand.Execute(null);
+        await Until(() => vm.Profiles.Count == 2 && !vm.IsBusy);
+        Assert.Equal(2, native.Items.Count);
+        Assert.Null(vm.Editor.CredentialReference);
 
         Edit("A");
         vm.DeleteCredentialCommand.Execute(null);
@@ -198,6 +206,19 @@ public sealed class CredentialTests : ShellFixture
         Assert.Null(vm.ToggleSessionMonitor(0, 1));
         Assert.StartsWith("모니터 1, 2 사용으로 저장했습니다.", vm.MonitorToggleNotice);
         await Until(() => Stored("Office").Result.Options.Display.SelectedMonitors.Count == 2);
+
+        // A connection that is not saved reconnects on the monitors chosen for it.
+        surface.Raise(PlatformSessionEventKind.Disconnected);
+        await vm.ApplyStartupCommandAsync(MstscCommandLineParser.Parse(["/v:lab.example.com", "/f", "/multimon", "/prompt"]).Value!);
+        vm.ConnectCommand.Execute(null);
+        await Until(() => surface.Connected.Count == 3 && !vm.IsBusy);
+        surface.Raise(PlatformSessionEventKind.LoginCompleted);
+        await Until(() => vm.IsFullScreen);
+        Assert.Null(vm.ToggleSessionMonitor(1, 0));
+        Assert.StartsWith("모니터 1을(를) 골랐습니다.", vm.MonitorToggleNotice);
+        await vm.ApplyPendingMonitorsAsync();
+        await Until(() => surface.Connected.Count == 4);
+        Assert.Equal([0], surface.Connected[3].Options.Display.SelectedMonitors);
     }
 
     [Fact]

@@ -413,6 +413,14 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                 // reloaded either way so the view matches the store.
                 await DeleteOrphanedCredentialsAsync(p);
                 await DeleteCredentialStagingAsync(Editor);
+                // A form left on the deleted profile stays as a new connection, as a copy does,
+                // without the deleted credentials.
+                if (Editor.ProfileId == p.ProfileId)
+                {
+                    Editor.BindIdentity(null, null, null);
+                    Editor.GatewayCredentialReference = null;
+                    RaiseEditor();
+                }
             }
             else ValidationMessage = deleted.Message;
             var list = await store.ListAsync(lifetime.Token);
@@ -432,11 +440,12 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                      .Distinct(StringComparer.Ordinal))
         {
             // A credential is kept if any remaining profile still uses it as either host or
-            // gateway reference, so shared credentials survive the deletion of one profile. This
-            // relies on all having been refreshed before the check; at this point it still holds
-            // the list from before the deletion was reloaded.
-            if (all.Any(other => string.Equals(other.CredentialReference, reference, StringComparison.Ordinal) ||
-                                 string.Equals(other.Options.Gateway?.CredentialReference, reference, StringComparison.Ordinal)))
+            // gateway reference, so shared credentials survive the deletion of one profile. The
+            // list may still hold the deleted profile, before the deletion is reloaded, so that
+            // one is skipped.
+            if (all.Any(other => other.ProfileId != deleted.ProfileId &&
+                                 (string.Equals(other.CredentialReference, reference, StringComparison.Ordinal) ||
+                                  string.Equals(other.Options.Gateway?.CredentialReference, reference, StringComparison.Ordinal))))
                 continue;
             PlatformCredentialDeleteResult removed;
             // CancellationToken.None lets credential cleanup finish even while the window is

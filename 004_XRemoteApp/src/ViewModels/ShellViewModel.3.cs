@@ -41,7 +41,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                     !string.Equals(
                         latest.CredentialReference, reference, StringComparison.Ordinal))
                 {
-                    return;
+                    break;
                 }
 
                 var basis = latest;

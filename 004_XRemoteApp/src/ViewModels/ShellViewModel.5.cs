@@ -159,6 +159,12 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             ValidationMessage = null;
             ConnectionState = "자격 증명 삭제됨";
         });
+        // The secure-store entry is kept while another connection's host or gateway still uses it.
+        lock (profilesGate)
+        {
+            if (all.Any(x => x.CredentialReference == reference || x.Options.Gateway?.CredentialReference == reference))
+                return;
+        }
         PlatformCredentialDeleteResult deleted;
         try
         {

@@ -20,7 +20,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             ? null
             : all.FirstOrDefault(profile => profile.ProfileId == connecting.ProfileId);
         var target = known ?? (kind == PlatformCredentialKind.Host ? CredentialTargetProfile : SelectedProfile?.Profile);
-        if (connecting is not null && known is null && kind == PlatformCredentialKind.Host)
+        if (connecting is not null && known is null)
         {
             // The connecting profile is no longer known: never attach its credential to another one.
             target = null;

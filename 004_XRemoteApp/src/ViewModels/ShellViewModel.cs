@@ -227,9 +227,13 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             return;
         }
 
-        // Only a profile from the current attempt can receive the stored selection; an unsaved
-        // endpoint has no profile id.
-        Guid? stored = attemptProfile?.ProfileId;
+        // Only a profile from the current attempt that the list holds can receive the stored
+        // selection; an unsaved endpoint is not in it.
+        Guid? stored;
+        lock (profilesGate)
+        {
+            stored = all.FirstOrDefault(x => x.ProfileId == attemptProfile?.ProfileId)?.ProfileId;
+        }
         bool storedChanged = false;
         if (stored is not null)
         {

@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-
 namespace XRemote.Windows;
 
 /// <summary>ActiveX registration identity and emitted client generation.</summary>

@@ -1,11 +1,4 @@
-using System.Collections;
-using System.Buffers.Binary;
-using Microsoft.Win32;
-using System.Diagnostics.CodeAnalysis;
-using System.Runtime.InteropServices;
-using System.Collections.Concurrent;
 using XRemote.Abstractions;
-using System.Security.Cryptography;
 
 namespace XRemote.Windows;
 

@@ -1,8 +1,3 @@
-using XRemote.Generated.MSTSCLib;
-using XRemote.Windows.Events;
-using XRemote.Windows.Hosting;
-using XRemote.Windows.Interop;
-
 namespace XRemote.Windows;
 
 /// <summary>

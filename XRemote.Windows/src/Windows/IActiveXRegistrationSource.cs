@@ -1,7 +1,3 @@
-using System.Runtime.InteropServices;
-using XRemote.Generated.MSTSCLib;
-using Microsoft.Win32;
-
 namespace XRemote.Windows;
 
 /// <summary>

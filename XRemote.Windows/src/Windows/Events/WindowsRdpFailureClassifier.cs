@@ -7,7 +7,7 @@ public static class WindowsRdpFailureClassifier
     /// <summary>
     /// Keys are uint because these status values exceed int.MaxValue.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<uint, (FailureKind Kind, string Message)> LogonStatuses = new()
+    private static readonly Dictionary<uint, (FailureKind Kind, string Message)> LogonStatuses = new()
     {
         [0xC0000064] = (FailureKind.AuthenticationFailed, "사용자 이름을 찾을 수 없습니다. 사용자 이름과 도메인을 확인하십시오."),
         [0xC000006A] = (FailureKind.AuthenticationFailed, "암호가 올바르지 않습니다. 사용자 이름과 암호를 다시 확인하십시오."),

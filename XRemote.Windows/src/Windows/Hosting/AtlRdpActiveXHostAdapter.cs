@@ -956,7 +956,7 @@ internal sealed partial class AtlRdpActiveXHostAdapter : IActiveXHostAdapter
         // All supported non-scriptable settings are booleans; other value types are rejected.
         if (item.Value is not bool enabled) throw new InvalidCastException();
 
-        var nonScriptable = QueryInterface<Interop.IMsRdpClientNonScriptable5>(
+        var nonScriptable = QueryInterface<IMsRdpClientNonScriptable5>(
             "4F6996D5-D7B1-412C-B0FF-063718566907");
 
         try

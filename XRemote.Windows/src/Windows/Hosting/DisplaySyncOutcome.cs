@@ -1,7 +1,3 @@
-using XRemote.Generated.MSTSCLib;
-using XRemote.Windows.Events;
-using XRemote.Windows.Interop;
-
 namespace XRemote.Windows.Hosting;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using XRemote.Abstractions;
-
 namespace XRemote.Windows.Validation;
 
 /**

@@ -1,4 +1,5 @@
-using XRemote.Windows.Displays; using XRemote.Abstractions; using XRemote.Windows.Audit; using XRemote.Windows.Validation;
+using XRemote.Windows.Displays;
+using XRemote.Windows.Audit;
 using System.Runtime.InteropServices;
 namespace XRemote.Windows.Validation;
 /// <summary>

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json;
 namespace XRemote.Windows.Validation;
 public sealed record ManualValidationOutcome(string Id, ManualValidationStatus Status, string EvidenceSha256, string? ReasonCode = null);

@@ -1,6 +1,3 @@
-using System.Runtime.Versioning;
-using XRemote.Windows.Events;
-
 namespace XRemote.Windows.Validation;
 
 /// <summary>

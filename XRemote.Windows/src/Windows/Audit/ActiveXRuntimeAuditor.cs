@@ -44,8 +44,8 @@ public sealed partial class ActiveXRuntimeAuditor
                 var present = lookup.TryGetValue(pair.Value.Interface, out var descriptor);
                 // A feature counts only when its interface is present and one listed member
                 // matches.
-                var member = present && descriptor.Members.Any(name => MemberMatches(name, pair.Value.Member));
-                return new ActiveXRuntimeInventoryEvidence(pair.Key.ToString(), pair.Value.Interface, pair.Value.Member, present, member, pair.Value.Disposition.ToString());
+                var memberObserved = present && descriptor.Members.Any(name => MemberMatches(name, pair.Value.Member));
+                return new ActiveXRuntimeInventoryEvidence(pair.Key.ToString(), pair.Value.Interface, pair.Value.Member, present, memberObserved, pair.Value.Disposition.ToString());
             }).ToArray();
             return new ActiveXRuntimeAuditResult(true, os.ToString(), os.Build, generation, version, interfaces, inventory, truncated, null);
         }

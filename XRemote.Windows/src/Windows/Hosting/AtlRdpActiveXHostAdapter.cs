@@ -387,7 +387,7 @@ internal sealed partial class AtlRdpActiveXHostAdapter : IActiveXHostAdapter
             // a result.
             secret.UseBytes(bytes =>
             {
-                var setPasswordResult = NativeMethods.V5SetAutoLogonPassword(
+                var setPasswordResult = NativeMethods.PutClearTextPassword(
                     passwordPointer,
                     bytes);
 
@@ -488,13 +488,13 @@ internal sealed partial class AtlRdpActiveXHostAdapter : IActiveXHostAdapter
                 ActiveXSessionFailure.PropertyValueRejected);
         }
 
-        object? quickLaunch = null;
+        object? remoteProgramObject = null;
         try
         {
             // Prefer the RemoteProgram2 interface. Fall back to
             // the standard interface for older RDP controls.
-            quickLaunch = Get(["RemoteProgram2", "RemoteProgram"]);
-            var remoteProgram = (ITSRemoteProgram)quickLaunch;
+            remoteProgramObject = Get(["RemoteProgram2", "RemoteProgram"]);
+            var remoteProgram = (ITSRemoteProgram)remoteProgramObject;
             // The control must already be in remote program mode; otherwise the request is
             // rejected without calling the server.
             if (!remoteProgram.RemoteProgramMode)
@@ -537,9 +537,9 @@ internal sealed partial class AtlRdpActiveXHostAdapter : IActiveXHostAdapter
         finally
         {
             // The fetched interface wrapper is released on every path, including early returns.
-            if (quickLaunch is not null && Marshal.IsComObject(quickLaunch))
+            if (remoteProgramObject is not null && Marshal.IsComObject(remoteProgramObject))
             {
-                Marshal.FinalReleaseComObject(quickLaunch);
+                Marshal.FinalReleaseComObject(remoteProgramObject);
             }
         }
     }

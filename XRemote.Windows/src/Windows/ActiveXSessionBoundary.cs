@@ -319,7 +319,7 @@ public sealed class ActiveXSessionBoundary : IAsyncDisposable
         }
         // The size cap counts UTF-16 chars (1,048,576), not bytes.
         if (!StaticVirtualChannelContract.IsValidName(channelName) ||
-            data is null || data.Length > 1048576)
+            data is null || data.Length > StaticVirtualChannelContract.MaximumPayloadLength)
         {
             return ValueTask.FromResult(new ActiveXSessionResult(false,
                 ActiveXSessionFailure.PropertyValueRejected));

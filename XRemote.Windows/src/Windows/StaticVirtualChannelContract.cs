@@ -5,7 +5,7 @@ namespace XRemote.Windows;
 */
 public static class StaticVirtualChannelContract
 {
-	/** <summary>Maximum UTF-8 payload accepted by the generic bridge.</summary> */
+	/** <summary>Maximum payload, in characters, accepted by the generic bridge.</summary> */
 	public const int MaximumPayloadLength = 1048576;
 
 	/**

@@ -452,7 +452,7 @@ internal sealed partial class AtlRdpActiveXHostAdapter : IActiveXHostAdapter
         // Rejects invalid channel names, null data and data longer than 1048576 characters before
         // calling the control.
         if (!StaticVirtualChannelContract.IsValidName(channelName) || data is null ||
-            data.Length > 1048576)
+            data.Length > StaticVirtualChannelContract.MaximumPayloadLength)
         {
             return new ActiveXSessionResult(false, ActiveXSessionFailure.PropertyValueRejected);
         }

@@ -129,7 +129,7 @@ public sealed class ActiveXConnectionOptionMapper
             new("IMsRdpClientSecuredSettings", "KeyboardHookMode",
                 options.Session.EnableWindowsKey
                     ? (int)options.Display.KeyboardHook
-                    : 0),
+                    : (int)KeyboardHookMode.Local),
             new("IMsRdpClientAdvancedSettings", "Compress", options.Experience.Compression ? 1 : 0),
             new("IMsRdpClientAdvancedSettings", "BandwidthDetection", options.Experience.DetectBandwidthAutomatically),
             new("IMsRdpClientAdvancedSettings", "NetworkConnectionType", (uint)options.Experience.ConnectionType),

@@ -418,7 +418,7 @@ public sealed class ActiveXConnectionOptionMapper
     }
 
     /// <summary>
-    /// Password maps to 0, SmartCard to 1 and Negotiate to 4. Any other enum value throws instead
+    /// Password maps to 0, SmartCard to 1 and Prompt to 4. Any other enum value throws instead
     /// of passing an unmapped number to the control.
     /// </summary>
     private static uint GatewayAuthenticationValue(GatewayAuthenticationMethod method) => method switch

@@ -18,11 +18,12 @@ public sealed record WindowsRdpEvent
 
     /// <summary>
     /// Gets the stable failure class when <see cref="Kind" /> is
-    /// <see cref="WindowsRdpEventKind.Failed" />.
+    /// <see cref="WindowsRdpEventKind.LoginFailed" />, <see cref="WindowsRdpEventKind.FatalError" /> or
+    /// <see cref="WindowsRdpEventKind.Disconnected" />.
     /// </summary>
     public FailureKind? Failure { get; init; }
 
-    /// <summary>Gets the concise English status or failure message.</summary>
+    /// <summary>Gets the concise status or failure message shown to the user.</summary>
     public required string UserMessage { get; init; }
 
     /// <summary>
@@ -53,10 +54,10 @@ public sealed record WindowsRdpEvent
     /// <summary>Gets the raw negotiated round-trip time value.</summary>
     public int? RoundTripTime { get; init; }
 
-    /// <summary>Gets the number attached to the web-access error event.</summary>
+    /// <summary>Gets the maximum attempt count of the automatic reconnection event.</summary>
     public int? MaximumAttemptCount { get; init; }
 
-    /// <summary>Gets whether the web-access event reports the network available.</summary>
+    /// <summary>Gets whether the automatic reconnection event reports the network available.</summary>
     public bool? NetworkAvailable { get; init; }
 
     /// <summary>Gets the remote server identity being monitored when known.</summary>

@@ -52,7 +52,7 @@ public static class WindowsRdpFailureClassifier
             }
         }
 
-        // Unlisted codes are Authentication. Only the message differs between 0 and any other
+        // Unlisted codes are AuthenticationFailed. Only the message differs between 0 and any other
         // value.
         return code == 0
             ? (FailureKind.AuthenticationFailed, "로그인을 완료하지 못했습니다. 자격 증명과 서버 인증 설정을 확인하세요.")
@@ -61,7 +61,7 @@ public static class WindowsRdpFailureClassifier
 
     public static (FailureKind Kind, string Message) FromFatalError(int hresult)
     {
-        // Unlisted HRESULTs become ClientInternal. The hex constants exceed int.MaxValue, so they
+        // Unlisted HRESULTs become LocalApiFailure. The hex constants exceed int.MaxValue, so they
         // need unchecked to convert to int.
         return hresult switch
         {
@@ -79,7 +79,7 @@ public static class WindowsRdpFailureClassifier
     public static (FailureKind Kind, string Message) FromDisconnect(int reason, int extendedReason)
     {
         // Runs before every other check, so a reason or extendedReason of 1 or 2 gives
-        // ExpectedDisconnect even when the other value matches a case below.
+        // RemoteDisconnected even when the other value matches a case below.
         var remoteDisconnect = reason is 1 or 2
             || extendedReason is 1 or 2;
         if (remoteDisconnect)

@@ -21,7 +21,10 @@ public sealed partial class ActiveXRuntimeAuditor
     public ActiveXRuntimeAuditResult Audit()
     {
         // Declared outside the try so the finally can release it on every path.
-        var os = Environment.OSVersion.Version; var generation = new ActiveXCapabilityProbe().Probe(new WindowsRegistryActiveXRegistrationSource()).Generation; var file = Path.Combine(Environment.SystemDirectory, "mstscax.dll"); ITypeLib library = null;
+        var os = Environment.OSVersion.Version;
+        var generation = new ActiveXCapabilityProbe().Probe(new WindowsRegistryActiveXRegistrationSource()).Generation;
+        var file = Path.Combine(Environment.SystemDirectory, "mstscax.dll");
+        ITypeLib library = null;
         try
         {
             // RegKind.None loads the library without writing registry entries.
@@ -33,7 +36,13 @@ public sealed partial class ActiveXRuntimeAuditor
             finally { Marshal.Release(pointer); }
             // The attribute block is copied out first because ReleaseTLibAttr frees it on every
             // path.
-            library.GetLibAttr(out nint attrPointer); string version; try { var attr = Marshal.PtrToStructure<TYPELIBATTR>(attrPointer); version = $"{attr.wMajorVerNum}.{attr.wMinorVerNum}"; }
+            library.GetLibAttr(out nint attrPointer);
+            string version;
+            try
+            {
+                var attr = Marshal.PtrToStructure<TYPELIBATTR>(attrPointer);
+                version = $"{attr.wMajorVerNum}.{attr.wMinorVerNum}";
+            }
             finally { library.ReleaseTLibAttr(attrPointer); }
             var interfaces = ReadInterfaces(library, out var truncated);
             // Keys ignore case, so two interfaces whose names differ only by case would throw
@@ -56,7 +65,8 @@ public sealed partial class ActiveXRuntimeAuditor
     {
         // The full report is tried first; the fallback drops every interface and keeps at most 128
         // inventory rows.
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(result); if (bytes.Length <= MaximumJsonBytes) return bytes;
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(result);
+        if (bytes.Length <= MaximumJsonBytes) return bytes;
         bytes = JsonSerializer.SerializeToUtf8Bytes(result with { Interfaces = Array.Empty<ActiveXRuntimeInterfaceEvidence>(), Inventory = result.Inventory.Take(128).ToArray(), Truncated = true });
         // Even the reduced report must fit the byte cap, or serialization fails loudly.
         if (bytes.Length > MaximumJsonBytes) throw new InvalidOperationException("Bounded ActiveX audit exceeded its invariant.");
@@ -65,14 +75,19 @@ public sealed partial class ActiveXRuntimeAuditor
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static IReadOnlyList<ActiveXRuntimeInterfaceEvidence> ReadInterfaces(ITypeLib library, out bool truncated)
     {
-        var values = new List<ActiveXRuntimeInterfaceEvidence>(); int members = 0; truncated = false;
+        var values = new List<ActiveXRuntimeInterfaceEvidence>();
+        int members = 0;
+        truncated = false;
         // Stops at 512 type infos or once 4096 function slots have been counted.
         for (var index = 0; index < Math.Min(library.GetTypeInfoCount(), MaximumInterfaces) && members < MaximumMembers; index++)
         {
             library.GetTypeInfo(index, out var info);
             try
             {
-                info.GetTypeAttr(out var attrPointer); TYPEATTR attr; try { attr = Marshal.PtrToStructure<TYPEATTR>(attrPointer); } finally { info.ReleaseTypeAttr(attrPointer); }
+                info.GetTypeAttr(out var attrPointer);
+                TYPEATTR attr;
+                try { attr = Marshal.PtrToStructure<TYPEATTR>(attrPointer); }
+                finally { info.ReleaseTypeAttr(attrPointer); }
                 // Other kinds are skipped, and the finally still releases their type info.
                 if (attr.typekind is not TYPEKIND.TKIND_INTERFACE and not TYPEKIND.TKIND_DISPATCH) continue;
                 info.GetDocumentation(-1, out var name, out _, out _, out _);
@@ -96,7 +111,8 @@ public sealed partial class ActiveXRuntimeAuditor
             finally { if (Marshal.IsComObject(info)) Marshal.FinalReleaseComObject(info); }
         }
         // Reaching exactly 4096 slots also reports truncation.
-        truncated = library.GetTypeInfoCount() > MaximumInterfaces || members >= MaximumMembers; return values;
+        truncated = library.GetTypeInfoCount() > MaximumInterfaces || members >= MaximumMembers;
+        return values;
     }
     /// <summary>
     /// For example, "Foo/Bar" matches "Bar", "get_Bar" or "put_Foo".

@@ -1,5 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-
 namespace XRemote.Abstractions;
 
 public sealed record RemoteApplicationOptions

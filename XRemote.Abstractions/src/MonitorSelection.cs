@@ -4,8 +4,8 @@ namespace XRemote.Abstractions;
 /// Validates physical desktop coordinates for explicit RDP multi-monitor spans.
 /// </summary>
 /// <remarks>
-/// Coordinates are the same virtual-desktop coordinates reported by the Windows RDP monitor enumeration
-/// use, including negative left/top positions on monitors left of or above the primary display.
+/// Coordinates are the same virtual-desktop coordinates that the Windows RDP monitor enumeration
+/// uses, including negative left/top positions on monitors left of or above the primary display.
 /// </remarks>
 public static class MonitorSelection
 {
@@ -74,7 +74,7 @@ public static class MonitorSelection
     }
 
     /// <summary>
-    /// Validates concrete Windows monitor IDs against CoreRDP <c>/monitors</c> and returns their selected bounds.
+    /// Validates concrete Windows monitor IDs against FreeRDP <c>/monitors</c> and returns their selected bounds.
     /// </summary>
     public static Result<MonitorSelectionBounds> Validate(IReadOnlyList<MonitorGeometry> available, IReadOnlyList<int> selectedIds)
     {

@@ -1,5 +1,3 @@
-using XRemote.Abstractions;
-
 namespace XRemote.Core;
 
 /// <summary>Microsoft .rdp 속성 하나의 보존/강제/무시 결과.</summary>

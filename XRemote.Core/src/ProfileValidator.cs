@@ -1,5 +1,3 @@
-using System;
-using System.Linq;
 using XRemote.Abstractions;
 namespace XRemote.Core;
 /// <summary>

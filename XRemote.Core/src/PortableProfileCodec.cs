@@ -26,8 +26,10 @@ public static class PortableProfileCodec
     public static Result<string> Export(ConnectionProfile profile, IReadOnlyList<RdpFileEntry> unknownRdpEntries, ProfilePlatform target)
     {
         ArgumentNullException.ThrowIfNull(profile);
-        Result<ConnectionProfile> validated = ProfileValidator.Validate(profile); if (!validated.IsSuccess) return Result<string>.Fail(validated.Failure!.Value, validated.Message);
-        IReadOnlyList<RdpFileEntry> unknown = unknownRdpEntries ?? []; if (!ValidUnknown(unknown)) return Result<string>.Fail(FailureKind.InvalidInput, "보존 RDP 설정이 안전한 이동 형식 범위를 벗어났습니다.");
+        Result<ConnectionProfile> validated = ProfileValidator.Validate(profile);
+        if (!validated.IsSuccess) return Result<string>.Fail(validated.Failure!.Value, validated.Message);
+        IReadOnlyList<RdpFileEntry> unknown = unknownRdpEntries ?? [];
+        if (!ValidUnknown(unknown)) return Result<string>.Fail(FailureKind.InvalidInput, "보존 RDP 설정이 안전한 이동 형식 범위를 벗어났습니다.");
         // The report is built from the profile before redaction, so it still records which
         // credential references are being removed.
         var items = Report(profile, target, profile.CredentialReference is not null, profile.Options.Gateway?.CredentialReference is not null);

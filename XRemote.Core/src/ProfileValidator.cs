@@ -76,7 +76,7 @@ public static class ProfileValidator
     /// Taking one item past the limit detects an oversized sequence without enumerating all of it.
     /// Duplicates are compared ignoring case.
     /// </summary>
-    private static bool ValidList(System.Collections.Generic.IEnumerable<string> values, int maximumCount, int maximumLength)
+    private static bool ValidList(IEnumerable<string> values, int maximumCount, int maximumLength)
     {
         var items = values.Take(maximumCount + 1).ToArray();
         return items.Length <= maximumCount && items.All(item => ValidRequiredText(item, maximumLength)) && items.Distinct(StringComparer.OrdinalIgnoreCase).Count() == items.Length;
@@ -92,7 +92,7 @@ public static class ProfileValidator
     /// <summary>
     /// At most 32 distinct names, compared ignoring case. Each name is 1 to 7 ASCII letters.
     /// </summary>
-    private static bool ValidVirtualChannels(System.Collections.Generic.IEnumerable<string> values)
+    private static bool ValidVirtualChannels(IEnumerable<string> values)
     {
         var items = values.Take(33).ToArray();
         return items.Length <= 32 && items.Distinct(StringComparer.OrdinalIgnoreCase).Count() == items.Length && items.All(name => name.Length is >= 1 and <= 7 && name.All(ch => ch is (>= 'a' and <= 'z') or (>= 'A' and <= 'Z'))) && string.Join(',', items).Length <= 300;

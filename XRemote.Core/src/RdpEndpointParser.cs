@@ -11,7 +11,7 @@ public static class RdpEndpointParser
     {
         if (string.IsNullOrWhiteSpace(input) || input.Length > MaximumUriLength)
             return Invalid("RDP URI가 비어 있거나 허용 길이를 초과했습니다.");
-        if (!System.Uri.TryCreate(input, UriKind.Absolute, out var uri) || !uri.Scheme.Equals("rdp", StringComparison.OrdinalIgnoreCase))
+        if (!Uri.TryCreate(input, UriKind.Absolute, out var uri) || !uri.Scheme.Equals("rdp", StringComparison.OrdinalIgnoreCase))
             return Invalid("rdp 스킴의 절대 URI가 필요합니다.");
         if (!string.IsNullOrEmpty(uri.UserInfo) || !string.IsNullOrEmpty(uri.Query) || !string.IsNullOrEmpty(uri.Fragment))
             return Invalid("사용자 정보, 쿼리 및 fragment는 RDP URI에서 허용되지 않습니다.");

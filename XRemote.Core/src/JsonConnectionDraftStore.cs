@@ -94,10 +94,10 @@ public sealed class JsonConnectionDraftStore : IConnectionDraftStore, IDisposabl
     /// but 1, is rejected.
     /// </summary>
     private static bool IsValid(ConnectionDraft? draft) =>
-        draft is { SchemaVersion: 1 } &&
+        draft is { SchemaVersion: ConnectionDraft.CurrentSchemaVersion } &&
         Safe(draft.DisplayName, 128) && Safe(draft.EndpointInput, 2048) &&
         Safe(draft.UserNameHint, 512) && Safe(draft.Domain, 256) &&
-        draft.RecentEndpoints is { Count: <= 10 } recent && recent.All(endpoint =>
+        draft.RecentEndpoints is { Count: <= ConnectionDraft.MaxRecentEndpoints } recent && recent.All(endpoint =>
             Safe(endpoint, 2048) && endpoint.Length > 0);
     private static bool Safe(string? value, int maximum) =>
         value is not null && value.Length <= maximum && !value.Any(char.IsControl);
@@ -108,9 +108,9 @@ public sealed class JsonConnectionDraftStore : IConnectionDraftStore, IDisposabl
     {
         public ConnectionDraft? Draft { get; init; }
         /// <summary>
-        /// A file with no storeVersion property keeps this default of 1 and passes the version
-        /// check.
+        /// A file with no storeVersion property keeps this default, the current StoreVersion, and
+        /// passes the version check.
         /// </summary>
-        public int StoreVersion { get; init; } = 1;
+        public int StoreVersion { get; init; } = JsonConnectionDraftStore.StoreVersion;
     }
 }

@@ -32,7 +32,7 @@ public sealed class JsonProfileStore : IProfileStore, IDisposable
 
     public sealed class ProfileDocument
     {
-        public int StoreVersion { get; init; } = 1;
+        public int StoreVersion { get; init; } = JsonProfileStore.StoreVersion;
         public List<ConnectionProfile> Profiles { get; init; } = [];
     }
 

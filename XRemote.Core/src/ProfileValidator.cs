@@ -12,7 +12,7 @@ public static class ProfileValidator
             return Invalid("프로필 ID가 필요합니다.");
         if (string.IsNullOrWhiteSpace(profile.DisplayName) || profile.DisplayName.Length > 128 || HasControl(profile.DisplayName))
             return Invalid("표시 이름은 제어 문자 없이 1~128자여야 합니다.");
-        if (profile.SchemaVersion != 1)
+        if (profile.SchemaVersion != ConnectionProfile.CurrentSchemaVersion)
             return Result<ConnectionProfile>.Fail(FailureKind.SchemaUnsupported, "지원하지 않는 프로필 스키마입니다.");
         if (profile.Endpoint is null || profile.Options is null || profile.Options.Display is null || profile.Options.Redirection is null || profile.Options.Security is null || profile.UpdatedAtUtc == default)
             return Invalid("필수 프로필 설정이 없습니다.");

@@ -162,11 +162,11 @@ public sealed class JsonProfileStore : IProfileStore, IDisposable
             }
             // Duplicate ids or any profile failing validation make the whole file corrupt. Three
             // profiles where two share an id give 2 distinct ids against a count of 3.
-            bool structural =
+            bool structurallyCorrupt =
                 document.Profiles.Select(p => p.ProfileId).Distinct().Count() !=
                 document.Profiles.Count || document.Profiles.Any(p =>
                     !ProfileValidator.Validate(p).IsSuccess);
-            if (structural) return Corrupt();
+            if (structurallyCorrupt) return Corrupt();
             // Public-mode profiles lost their stored history above; rewrite the file
             // right away so the disk no longer holds it.
             if (changed)

@@ -78,44 +78,44 @@ public static class RdpFileCodec
         if (gatewayUsage != RdpGatewayUsageMethod.None && S("gatewayhostname") is { Length: > 0 } gatewayHost && (gatewayEndpoint = Address(gatewayHost)) is null) warnings.Add("gatewayhostname 값이 올바르지 않아 무시했습니다.");
         var drives = L("drivestoredirect", ';');
         var devices = L("devicestoredirect", ';');
-        var o = new ConnectionOptions();
+        var defaults = new ConnectionOptions();
         var options = new ConnectionOptions
         {
             Display = new DisplayOptions
             {
-                Width = I("desktopwidth") ?? o.Display.Width,
-                Height = I("desktopheight") ?? o.Display.Height,
+                Width = I("desktopwidth") ?? defaults.Display.Width,
+                Height = I("desktopheight") ?? defaults.Display.Height,
                 // Screen mode 2 is full screen and 1 a window.
-                FullScreen = I("screen mode id") is { } mode ? mode == 2 : o.Display.FullScreen,
-                UseAllMonitors = B("use multimon") ?? o.Display.UseAllMonitors,
+                FullScreen = I("screen mode id") is { } mode ? mode == 2 : defaults.Display.FullScreen,
+                UseAllMonitors = B("use multimon") ?? defaults.Display.UseAllMonitors,
                 SelectedMonitors = Ints(L("selectedmonitors", ','), warnings),
-                SingleMonitorInWindowedMode = B("singlemoninwindowedmode") ?? o.Display.SingleMonitorInWindowedMode,
-                MaximizeToCurrentDisplays = B("maximizetocurrentdisplays") ?? o.Display.MaximizeToCurrentDisplays,
-                KeyboardHook = E("keyboardhook", o.Display.KeyboardHook),
-                DynamicResolution = B("dynamic resolution") ?? o.Display.DynamicResolution,
+                SingleMonitorInWindowedMode = B("singlemoninwindowedmode") ?? defaults.Display.SingleMonitorInWindowedMode,
+                MaximizeToCurrentDisplays = B("maximizetocurrentdisplays") ?? defaults.Display.MaximizeToCurrentDisplays,
+                KeyboardHook = E("keyboardhook", defaults.Display.KeyboardHook),
+                DynamicResolution = B("dynamic resolution") ?? defaults.Display.DynamicResolution,
             },
             Redirection = new RedirectionOptions
             {
-                Clipboard = B("redirectclipboard") ?? o.Redirection.Clipboard,
-                AudioPlaybackMode = E("audiomode", o.Redirection.AudioPlaybackMode),
-                AudioCapture = B("audiocapturemode") ?? o.Redirection.AudioCapture,
-                Printers = B("redirectprinters") ?? o.Redirection.Printers,
-                SmartCards = B("redirectsmartcards") ?? o.Redirection.SmartCards,
+                Clipboard = B("redirectclipboard") ?? defaults.Redirection.Clipboard,
+                AudioPlaybackMode = E("audiomode", defaults.Redirection.AudioPlaybackMode),
+                AudioCapture = B("audiocapturemode") ?? defaults.Redirection.AudioCapture,
+                Printers = B("redirectprinters") ?? defaults.Redirection.Printers,
+                SmartCards = B("redirectsmartcards") ?? defaults.Redirection.SmartCards,
                 // "*" is every current drive, DynamicDrives the drives attached later, and the
                 // rest are single drive roots such as C:\.
                 Drives = drives.Contains("*"),
                 RedirectDynamicDrives = drives.Contains("DynamicDrives", StringComparer.OrdinalIgnoreCase),
                 SelectedDrives = [.. drives.Where(item => item != "*" && !item.Equals("DynamicDrives", StringComparison.OrdinalIgnoreCase))],
-                ComPorts = B("redirectcomports") ?? o.Redirection.ComPorts,
-                Location = B("redirectlocation") ?? o.Redirection.Location,
+                ComPorts = B("redirectcomports") ?? defaults.Redirection.ComPorts,
+                Location = B("redirectlocation") ?? defaults.Redirection.Location,
                 SupportedPlugAndPlayDevices = devices.Contains("*"),
                 RedirectDynamicDevices = devices.Contains("DynamicDevices", StringComparer.OrdinalIgnoreCase),
                 SelectedDevices = [.. devices.Where(item => item != "*" && !item.Equals("DynamicDevices", StringComparison.OrdinalIgnoreCase))],
                 Cameras = [.. L("camerastoredirect", ';')],
-                EncodeRedirectedVideo = B("encode redirected video capture") ?? o.Redirection.EncodeRedirectedVideo,
-                VideoCaptureEncodingQuality = E("redirected video capture encoding quality", o.Redirection.VideoCaptureEncodingQuality),
+                EncodeRedirectedVideo = B("encode redirected video capture") ?? defaults.Redirection.EncodeRedirectedVideo,
+                VideoCaptureEncodingQuality = E("redirected video capture encoding quality", defaults.Redirection.VideoCaptureEncodingQuality),
                 UsbDevices = [.. L("usbdevicestoredirect", ';')],
-                WebAuthn = B("redirectwebauthn") ?? o.Redirection.WebAuthn,
+                WebAuthn = B("redirectwebauthn") ?? defaults.Redirection.WebAuthn,
             },
             // Detect without a host is auto-detection; detect with a host bypasses the gateway
             // for local addresses, as the export writes it.
@@ -128,24 +128,24 @@ public static class RdpFileCodec
             },
             Security = new SecurityOptions
             {
-                Domain = S("domain") ?? o.Security.Domain,
-                EnableRdsAadAuthentication = B("enablerdsaadauth") ?? o.Security.EnableRdsAadAuthentication,
-                KdcProxyName = S("kdcproxyname") ?? o.Security.KdcProxyName,
-                RequireNetworkLevelAuthentication = B("enablecredsspsupport") ?? o.Security.RequireNetworkLevelAuthentication,
+                Domain = S("domain") ?? defaults.Security.Domain,
+                EnableRdsAadAuthentication = B("enablerdsaadauth") ?? defaults.Security.EnableRdsAadAuthentication,
+                KdcProxyName = S("kdcproxyname") ?? defaults.Security.KdcProxyName,
+                RequireNetworkLevelAuthentication = B("enablecredsspsupport") ?? defaults.Security.RequireNetworkLevelAuthentication,
                 // Level 1 refuses the connection; every other level warns.
                 ServerAuthenticationFailure = authenticationLevel == 1 ? ServerAuthenticationFailure.DoNotConnect : ServerAuthenticationFailure.Warn,
             },
-            Experience = o.Experience with
+            Experience = defaults.Experience with
             {
-                DetectBandwidthAutomatically = B("bandwidthautodetect") ?? o.Experience.DetectBandwidthAutomatically,
-                Compression = B("compression") ?? o.Experience.Compression,
-                EfficientVideoPlayback = B("videoplaybackmode") ?? o.Experience.EfficientVideoPlayback,
+                DetectBandwidthAutomatically = B("bandwidthautodetect") ?? defaults.Experience.DetectBandwidthAutomatically,
+                Compression = B("compression") ?? defaults.Experience.Compression,
+                EfficientVideoPlayback = B("videoplaybackmode") ?? defaults.Experience.EfficientVideoPlayback,
             },
-            Session = o.Session with
+            Session = defaults.Session with
             {
                 AdministrativeSession = administrative,
-                DisableConnectionSharing = B("disableconnectionsharing") ?? o.Session.DisableConnectionSharing,
-                AutoReconnect = B("autoreconnection enabled") ?? o.Session.AutoReconnect,
+                DisableConnectionSharing = B("disableconnectionsharing") ?? defaults.Session.DisableConnectionSharing,
+                AutoReconnect = B("autoreconnection enabled") ?? defaults.Session.AutoReconnect,
                 StartProgram = Text("alternate shell"),
             },
             RemoteApplication = B("remoteapplicationmode") == true && Text("remoteapplicationprogram") is { } program ? new RemoteApplicationOptions

@@ -5,7 +5,7 @@ using XRemote.Abstractions;
 namespace XRemote.Core;
 
 /// <summary>
-/// UI와 보안 계약만 참조하는 압축형 JSON 프로필 저장소입니다.
+/// UI와 보안 계약만 참조하는 JSON 프로필 저장소입니다.
 /// 쓰기는 임시 파일 후 원자적 교체만 수행하고 지원하지 않는 스키마를 덮어쓰지 않습니다.
 /// </summary>
 public sealed class JsonProfileStore : IProfileStore, IDisposable

@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Reflection;
 using XLab.Report.Client;
 

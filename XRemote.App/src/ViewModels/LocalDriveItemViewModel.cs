@@ -1,8 +1,4 @@
 using System.ComponentModel;
-using Avalonia;
-using Avalonia.Controls.Platform;
-using Avalonia.Input.Platform;
-using XRemote.App.Reporting;
 
 namespace XRemote.App.ViewModels;
 

@@ -1,8 +1,4 @@
-using System;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
-using Avalonia;
-using Avalonia.Media;
 using XRemote.Abstractions;
 
 namespace XRemote.App.ViewModels;
@@ -24,7 +20,7 @@ public sealed class ProfileItemViewModel : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
-    public System.Guid ProfileId => Profile.ProfileId;
+    public Guid ProfileId => Profile.ProfileId;
     public string DisplayName => Profile.DisplayName;
     public string Endpoint => Profile.Endpoint.CanonicalUri.StartsWith("rdp://", StringComparison.OrdinalIgnoreCase) ? Profile.Endpoint.CanonicalUri[6..] : Profile.Endpoint.CanonicalUri;
     /// <summary>

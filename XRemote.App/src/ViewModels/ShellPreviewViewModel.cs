@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Windows.Input;
 using XRemote.Abstractions;
 
@@ -24,7 +22,7 @@ public sealed class ShellPreviewViewModel
         /// Accessors are empty because CanExecute never changes, so handlers are neither stored nor
         /// called.
         /// </summary>
-        public event System.EventHandler? CanExecuteChanged { add { } remove { } }
+        public event EventHandler? CanExecuteChanged { add { } remove { } }
     }
     /// <summary>
     /// Fixed feedback-panel data. The count, attachment and image texts are literals and do not
@@ -139,7 +137,7 @@ public sealed class ShellPreviewViewModel
     public string CapabilitySearch { get; set; } = "";
     public string CapabilityEnvironment => "Windows · Preview · Microsoft RDP Control";
     public IReadOnlyList<object> CapabilityItems { get; } = Array.Empty<object>();
-    public ShellPreviewViewModel.PreviewFeedbackViewModel Feedback { get; } = new();
+    public PreviewFeedbackViewModel Feedback { get; } = new();
     public IReadOnlyList<object> AvailableDrives { get; } = Array.Empty<object>();
     public object? SessionSurface => null;
     /// <summary>

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using XRemote.Abstractions;
 using XRemote.App.Platform;

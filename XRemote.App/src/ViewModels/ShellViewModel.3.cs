@@ -1,8 +1,4 @@
-using System.Collections.Generic;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
-using System.Threading;
-using XLab.Report.Client;
 using XRemote.Abstractions;
 using XRemote.App.Platform;
 

@@ -1,18 +1,6 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
-using Avalonia.Media.Imaging;
-using Avalonia.Threading;
 using XRemote.Abstractions;
 using XRemote.App.Platform;
-using Timer = System.Threading.Timer;
 
 namespace XRemote.App.ViewModels;
 

@@ -1,8 +1,4 @@
 using System.ComponentModel;
-using System.IO.Compression;
-using System.Runtime.ExceptionServices;
-using System.Text.Json;
-using XLab.Report.Client;
 using XRemote.Abstractions;
 using XRemote.App.Platform;
 using AvalonDispatcher = Avalonia.Threading.Dispatcher;
@@ -179,7 +175,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                 ConnectionProfile? basis;
                 lock (profilesGate)
                 {
-                    basis = System.Linq.Enumerable.FirstOrDefault(all, profile => profile.ProfileId == profileId);
+                    basis = all.FirstOrDefault(profile => profile.ProfileId == profileId);
                 }
                 Result<ConnectionProfile>? attempt = null;
                 // At most two writes are tried: the first on the cached profile, the second on the

@@ -1,14 +1,5 @@
 using System.Collections.ObjectModel;
-using System.Collections.Generic;
-using System.Linq;
-using System;
 using System.ComponentModel;
-using Avalonia.Threading;
-using System.Threading;
-using System.Runtime.CompilerServices;
-using System.Threading.Tasks;
-using Avalonia.Input.Platform;
-using Avalonia.Platform.Storage;
 using System.Windows.Input;
 using XRemote.Abstractions;
 using XRemote.App.Platform;

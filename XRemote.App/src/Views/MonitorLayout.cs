@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;using XRemote.Abstractions;
+using XRemote.Abstractions;
 
 namespace XRemote.App.Views;
 

@@ -1,4 +1,4 @@
-using System.Threading.Tasks;using System.Globalization;
+using System.Globalization;
 using Avalonia;
 using XRemote.App.ViewModels;
 

@@ -1,10 +1,7 @@
-using System.ComponentModel;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 using Avalonia.VisualTree;
 using XRemote.App.ViewModels;
 

@@ -8,7 +8,7 @@ namespace XRemote.App.Views;
 /// 메인 창 옆에 펼쳐지는 저장된 연결 오버레이 창.
 /// 상단에 열린 연결 목록(2개 이상일 때만 표시)을, 그 아래에 프로필 리스트/편집기(<see cref="ProfilePaneView"/>)를 노출한다.
 /// </summary>
-public sealed partial class SessionNavigationWindow : Avalonia.Controls.Window
+public sealed partial class SessionNavigationWindow : Window
 {
     private readonly ItemsControl? openSessions;
     private readonly StackPanel? openSessionsPanel;

@@ -2,14 +2,10 @@ using Avalonia.Controls;
 using XRemote.App.ViewModels;
 using Avalonia;
 using Avalonia.Automation;
-using Avalonia.Input;
 using Avalonia.Markup.Xaml;
-using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using System;
 using System.ComponentModel;
-using System.Linq;
 
 namespace XRemote.App.Views;
 

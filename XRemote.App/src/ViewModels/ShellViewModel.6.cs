@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using XRemote.Abstractions;
 using XRemote.App.Platform;
-using AvalonDispatcher = Avalonia.Threading.Dispatcher;
+using Avalonia.Threading;
 
 namespace XRemote.App.ViewModels;
 
@@ -270,7 +270,7 @@ public sealed class AvaloniaUiDispatcher : IUiDispatcher
     {
         ArgumentNullException.ThrowIfNull(action);
         // Runs the action on Avalonia's UI thread and completes once it has finished there.
-        await AvalonDispatcher.UIThread.InvokeAsync(action);
+        await Dispatcher.UIThread.InvokeAsync(action);
     }
 }
 

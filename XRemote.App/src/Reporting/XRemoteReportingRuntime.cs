@@ -261,8 +261,8 @@ public sealed partial class XRemoteReportingRuntime : IXRemoteFeedbackSender, IX
         // Only the boundary and the exception type are recorded, e.g.
         // "AppDomain.UnhandledException:System.InvalidOperationException". A non-Exception object
         // gives just the boundary.
-        var root = exception?.GetType().FullName;
-        var summary = root is null ? boundary : boundary + ":" + root;
+        var exceptionType = exception?.GetType().FullName;
+        var summary = exceptionType is null ? boundary : boundary + ":" + exceptionType;
         // Failures may happen after logWriter is closed, so the critical file retains them independently.
         CriticalLogFile.TryWrite(criticalLogPath, summary);
     }

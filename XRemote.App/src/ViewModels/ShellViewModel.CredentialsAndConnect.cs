@@ -305,9 +305,9 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             lock (profilesGate)
             {
                 // Ordinal comparison, because references are opaque keys.
-                stillReferenced = all.Any(profile =>
-                    string.Equals(profile.CredentialReference, currentReference, StringComparison.Ordinal) ||
-                    string.Equals(profile.Options.Gateway?.CredentialReference, currentReference, StringComparison.Ordinal));
+                stillReferenced = all.Any(other =>
+                    string.Equals(other.CredentialReference, currentReference, StringComparison.Ordinal) ||
+                    string.Equals(other.Options.Gateway?.CredentialReference, currentReference, StringComparison.Ordinal));
             }
 
             PlatformCredentialDeleteResult deleted;
@@ -849,9 +849,9 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
     // dropped for this attempt only. The user's selected set is never modified.
     private ConnectionProfile WithoutSingleMonitorWhileHeld(ConnectionProfile p)
     {
-        var d = p.Options.Display;
+        var display = p.Options.Display;
         // Applies only to a selected set of exactly one monitor with UseAllMonitors on.
-        if (!fullScreenHeldForConnect || !d.UseAllMonitors || d.SelectedMonitors.Count != 1)
+        if (!fullScreenHeldForConnect || !display.UseAllMonitors || display.SelectedMonitors.Count != 1)
         {
             return p;
         }
@@ -860,7 +860,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         {
             Options = p.Options with
             {
-                Display = d with { UseAllMonitors = false, SelectedMonitors = [] }
+                Display = display with { UseAllMonitors = false, SelectedMonitors = [] }
             }
         };
     }

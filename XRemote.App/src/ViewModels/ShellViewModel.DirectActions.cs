@@ -33,7 +33,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                 all.RemoveAll(x => x.ProfileId == p.ProfileId);
             }
 
-            unknown.Remove(p.ProfileId);
+            unknownRdpEntries.Remove(p.ProfileId);
             Filter();
             Editor = new();
             ConnectionState = "프로필 삭제됨";
@@ -85,7 +85,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         await ConnectCoreAsync(updated);
     }
 
-    public async Task EditCredentialsAsync(PlatformCredentialKind kind)
+    public async Task DeleteStoredCredentialAsync(PlatformCredentialKind kind)
     {
         // RDP credentials may target a profile other than the selected one; gateway credentials
         // always come from the selected profile.

@@ -503,7 +503,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         AreOptionsVisible = true;
         // Unrecognized RDP entries are held in memory under the new profile id so a later export
         // of this profile can write them back.
-        unknown[profileId] = import.UnknownEntries;
+        unknownRdpEntries[profileId] = import.UnknownEntries;
         var signature = import.SecurityInfo.SignatureState switch
         {
             RdpFileSignatureState.Unsigned => "서명되지 않은 RDP 파일입니다.",
@@ -522,7 +522,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         // A gateway set to auto-detect or to bypass local addresses exports as Detect; any other
         // configured gateway exports as Always.
         var gateway = p.Options.Gateway is null ? RdpGatewayUsageMethod.None : p.Options.Gateway.AutoDetect || p.Options.Gateway.BypassForLocalAddresses ? RdpGatewayUsageMethod.Detect : RdpGatewayUsageMethod.Always;
-        var data = new RdpFileImport { Endpoint = p.Endpoint, UserNameHint = p.UserNameHint, Options = p.Options, AdministrativeSession = p.Options.Session.AdministrativeSession, GatewayUsageMethod = gateway, UnknownEntries = unknown.GetValueOrDefault(p.ProfileId) ?? [] };
+        var data = new RdpFileImport { Endpoint = p.Endpoint, UserNameHint = p.UserNameHint, Options = p.Options, AdministrativeSession = p.Options.Session.AdministrativeSession, GatewayUsageMethod = gateway, UnknownEntries = unknownRdpEntries.GetValueOrDefault(p.ProfileId) ?? [] };
         var result = await Task.Run(() => RdpFileCodec.Write(data), lifetime.Token);
         if (!result.IsSuccess) { ValidationMessage = result.Message; ConnectionState = "RDP 파일 내보내기 실패"; return; }
         try

@@ -30,8 +30,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         if (e.RemoteCredentialGuard && e.RestrictedAdmin) return Invalid("보안 모드는 동시에 선택할 수 없습니다.");
         // An empty monitor list is always allowed. A non-empty list is accepted only together with
         // UseAllMonitors, and unparsable entries fail too.
-        if (!Ints(e.SelectedMonitors, out var monitors) || (monitors.Count > 0 && !e.UseAllMonitors)) return Invalid("선택 모니터 설정이 올바르지 않습니다.");
-        if (!Strings(e.SelectedDevices, out var devices) || !Strings(e.Cameras, out var cameras) || !Strings(e.UsbDevices, out var usb)) return Invalid("장치 목록이 올바르지 않습니다.");
+        if (!MonitorIds(e.SelectedMonitors, out var monitors) || (monitors.Count > 0 && !e.UseAllMonitors)) return Invalid("선택 모니터 설정이 올바르지 않습니다.");
+        if (!DeviceNames(e.SelectedDevices, out var devices) || !DeviceNames(e.Cameras, out var cameras) || !DeviceNames(e.UsbDevices, out var usb)) return Invalid("장치 목록이 올바르지 않습니다.");
         // Fails when the drive list does not parse, or when all drives are redirected and
         // individual drives are also listed.
         if (!DriveRoots(e.SelectedDrives, out var drives) || (e.Drives && drives.Count > 0)) return Invalid("전체 드라이브와 개별 드라이브는 동시에 선택할 수 없습니다. 개별 드라이브는 C:\\ 형식으로 입력하세요.");
@@ -55,7 +55,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             {
                 Endpoint = gatewayEndpoint,
                 AutoDetect = e.GatewayAutoDetect,
-                UserNameHint = e.GatewayAutoDetect ? null : Null(e.GatewayUserNameHint),
+                UserNameHint = e.GatewayAutoDetect ? null : TrimToNull(e.GatewayUserNameHint),
                 CredentialReference = e.GatewayAutoDetect ? null : e.GatewayCredentialReference,
                 BypassForLocalAddresses = !e.GatewayAutoDetect && e.GatewayBypassLocal,
                 AuthenticationMethod = e.GatewayAuthentication,
@@ -73,7 +73,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             ProfileId = e.ProfileId ?? Guid.NewGuid(),
             DisplayName = display,
             Endpoint = endpoint.Value,
-            UserNameHint = Null(e.UserNameHint),
+            UserNameHint = TrimToNull(e.UserNameHint),
             CredentialReference = e.CredentialReference,
             WindowsManagesHostCredential = e.CredentialReference is null && e.WindowsManagesHostCredential,
             UpdatedAtUtc = DateTimeOffset.UtcNow,
@@ -109,7 +109,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                 {
                     AdministrativeSession = e.AdministrativeSession, PublicMode = e.PublicMode,
                     DisableConnectionSharing = e.DisableConnectionSharing, AutoReconnect = e.AutoReconnect,
-                    StartProgram = Null(e.StartProgram), WorkingDirectory = Null(e.WorkingDirectory),
+                    StartProgram = TrimToNull(e.StartProgram), WorkingDirectory = TrimToNull(e.WorkingDirectory),
                     ShowConnectionBar = e.ShowConnectionBar, PinConnectionBar = e.PinConnectionBar,
                     ShowConnectionBarMinimizeButton = e.ShowConnectionBarMinimizeButton,
                     ShowConnectionBarRestoreButton = e.ShowConnectionBarRestoreButton,
@@ -119,16 +119,16 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                 Gateway = gateway,
                 Security = new SecurityOptions
                 {
-                    Domain = Null(e.Domain), EnableRdsAadAuthentication = e.EnableRdsAadAuthentication,
-                    KdcProxyName = Null(e.KdcProxyName), RequireNetworkLevelAuthentication = e.RequireNla,
+                    Domain = TrimToNull(e.Domain), EnableRdsAadAuthentication = e.EnableRdsAadAuthentication,
+                    KdcProxyName = TrimToNull(e.KdcProxyName), RequireNetworkLevelAuthentication = e.RequireNla,
                     EnableRemoteCredentialGuard = e.RemoteCredentialGuard, EnableRestrictedAdmin = e.RestrictedAdmin,
                     PromptForCredentials = e.PromptForCredentials, AutoLogonWithoutNla = e.AutoLogonWithoutNla,
                     ServerAuthenticationFailure = e.ServerAuthenticationFailure,
                 },
                 RemoteApplication = !e.RemoteAppEnabled ? null : new RemoteApplicationOptions
                 {
-                    Program = e.RemoteAppProgram.Trim(), Name = Null(e.RemoteAppName), Icon = Null(e.RemoteAppIcon),
-                    File = Null(e.RemoteAppFile), Guid = Null(e.RemoteAppGuid), CommandLine = Null(e.RemoteAppCommandLine),
+                    Program = e.RemoteAppProgram.Trim(), Name = TrimToNull(e.RemoteAppName), Icon = TrimToNull(e.RemoteAppIcon),
+                    File = TrimToNull(e.RemoteAppFile), Guid = TrimToNull(e.RemoteAppGuid), CommandLine = TrimToNull(e.RemoteAppCommandLine),
                     CommandLineSetting = e.RemoteAppCommandLineSetting,
                 },
             },
@@ -198,19 +198,19 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         // empty.
         var selectedId = SelectedProfile?.Profile.ProfileId;
         Profiles.Clear();
-        var q = SearchText.Trim();
+        var query = SearchText.Trim();
         // An empty search matches everything. Otherwise it matches name, canonical URI or user
         // hint, ignoring case. RecentOnly keeps only profiles that have a recent connection.
-        IEnumerable<ConnectionProfile> q2 = all.Where(p => (!RecentOnly || p.RecentConnection is not null) &&
-            (q.Length == 0 || p.DisplayName.Contains(q, StringComparison.OrdinalIgnoreCase) ||
-             p.Endpoint.CanonicalUri.Contains(q, StringComparison.OrdinalIgnoreCase) ||
-             (p.UserNameHint?.Contains(q, StringComparison.OrdinalIgnoreCase) ?? false)));
+        IEnumerable<ConnectionProfile> matches = all.Where(p => (!RecentOnly || p.RecentConnection is not null) &&
+            (query.Length == 0 || p.DisplayName.Contains(query, StringComparison.OrdinalIgnoreCase) ||
+             p.Endpoint.CanonicalUri.Contains(query, StringComparison.OrdinalIgnoreCase) ||
+             (p.UserNameHint?.Contains(query, StringComparison.OrdinalIgnoreCase) ?? false)));
         // Profiles never connected sort as MinValue, so they go last in Recent mode. Ties are
         // broken by name, ignoring case.
-        q2 = SortMode == ProfileSortMode.Recent
-            ? q2.OrderByDescending(p => p.RecentConnection?.AttemptedAtUtc ?? DateTimeOffset.MinValue).ThenBy(p => p.DisplayName, StringComparer.OrdinalIgnoreCase)
-            : q2.OrderBy(p => p.DisplayName, StringComparer.OrdinalIgnoreCase);
-        foreach (var p in q2) Profiles.Add(new ProfileItemViewModel(p) { IsConnected = connectedEndpoints.Contains(p.Endpoint.CanonicalUri) });
+        matches = SortMode == ProfileSortMode.Recent
+            ? matches.OrderByDescending(p => p.RecentConnection?.AttemptedAtUtc ?? DateTimeOffset.MinValue).ThenBy(p => p.DisplayName, StringComparer.OrdinalIgnoreCase)
+            : matches.OrderBy(p => p.DisplayName, StringComparer.OrdinalIgnoreCase);
+        foreach (var p in matches) Profiles.Add(new ProfileItemViewModel(p) { IsConnected = connectedEndpoints.Contains(p.Endpoint.CanonicalUri) });
         SelectedProfile = Profiles.FirstOrDefault(x => x.Profile.ProfileId == selectedId) ?? Profiles.FirstOrDefault();
 
         RefreshRecentEndpoints();
@@ -425,7 +425,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
     private bool HasSelection() => SelectedProfile is not null && !IsBusy;
     private static AsyncDelegateCommand Cmd(Func<Task> execute, Func<bool> can) => new(execute, can);
 
-    private ConnectionProfile? ShouldAskAgainForStoredCredential(PlatformSessionEvent value)
+    private ConnectionProfile? ProfileToAskAgainForStoredCredential(PlatformSessionEvent value)
     {
         // A re-prompt happens only when the credential was rejected before login and the user did
         // not ask to disconnect.

@@ -24,7 +24,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
     private readonly CancellationTokenSource lifetime;
     private readonly List<ConnectionProfile> all;
     public bool SkipDraftRestore { get; set; }
-    private readonly Dictionary<Guid, IReadOnlyList<RdpFileEntry>> unknown;
+    private readonly Dictionary<Guid, IReadOnlyList<RdpFileEntry>> unknownRdpEntries;
     private readonly TimeProvider timeProvider;
     private readonly IConnectionErrorPresenter errors;
     private readonly IMonitorInventory monitors;
@@ -242,7 +242,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         // Cleared before connecting so that the disconnect caused by reconnecting is not treated
         // as one the user asked for.
         disconnectRequestedByUser = false;
-        await ConnectSecureAsync(CancellationToken.None);
+        await ReconnectFromFormAsync(CancellationToken.None);
     }
 
     /// <summary>
@@ -288,11 +288,11 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
     /// </summary>
     private static int[] ResolveSpanMonitorIds(
         DisplayOptions display,
-        IReadOnlyList<MonitorGeometry> all)
+        IReadOnlyList<MonitorGeometry> available)
     {
         // Any non-spanning display, or an empty monitor inventory, means a plain full-screen or
         // windowed session with no explicit ids.
-        if (!display.FullScreen || !display.UseAllMonitors || all.Count == 0)
+        if (!display.FullScreen || !display.UseAllMonitors || available.Count == 0)
         {
             return Array.Empty<int>();
         }
@@ -300,10 +300,10 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         // An empty explicit selection means every monitor.
         int[] selected = display.SelectedMonitors.Count > 0
             ? display.SelectedMonitors.ToArray()
-            : all.Select(monitor => monitor.Id).ToArray();
+            : available.Select(monitor => monitor.Id).ToArray();
         // An explicit selection may hold a single monitor; spanning every monitor needs at least two.
         int minimum = display.SelectedMonitors.Count > 0 ? 1 : 2;
-        if (selected.Length < minimum || !MonitorSelection.Validate(all, selected).IsSuccess)
+        if (selected.Length < minimum || !MonitorSelection.Validate(available, selected).IsSuccess)
         {
             // The selection cannot be honored → fall back to a plain full-screen session rather than
             // failing the whole connect.

@@ -40,8 +40,8 @@ public static class MonitorLayout
         }
 
         var placements = new List<MonitorLayoutPlacement>(monitors.Count);
-        double maximumWidth = 0;
-        double maximumHeight = 0;
+        double extentWidth = 0;
+        double extentHeight = 0;
         foreach (var monitor in monitors.OrderBy(monitor => monitor.Id))
         {
             var left = (monitor.Left - bounds.Left) * scale;
@@ -51,10 +51,10 @@ public static class MonitorLayout
             var width = Math.Max(MinimumTileSize, monitor.Width * scale);
             var height = Math.Max(MinimumTileSize, monitor.Height * scale);
             placements.Add(new MonitorLayoutPlacement(monitor.Id, left, top, width, height));
-            maximumWidth = Math.Max(maximumWidth, left + width);
-            maximumHeight = Math.Max(maximumHeight, top + height);
+            extentWidth = Math.Max(extentWidth, left + width);
+            extentHeight = Math.Max(extentHeight, top + height);
         }
 
-        return new MonitorLayoutResult(maximumWidth, maximumHeight, placements);
+        return new MonitorLayoutResult(extentWidth, extentHeight, placements);
     }
 }

@@ -199,7 +199,7 @@ public sealed partial class ShellView : UserControl
 
     private void UpdateLayoutMode(double width)
     {
-        var metrics = Measure(width, OperatingSystem.IsAndroid());
+        var metrics = ComputeLayoutMetrics(width, OperatingSystem.IsAndroid());
         IsCompact = metrics.IsCompact;
         IsWide = !metrics.IsCompact;
         ProfilePaneWidth = metrics.ProfilePaneWidth;
@@ -211,7 +211,7 @@ public sealed partial class ShellView : UserControl
         Classes.Set("compact", metrics.IsCompact);
     }
 
-    public static ShellLayoutMetrics Measure(double width, bool isTouch)
+    public static ShellLayoutMetrics ComputeLayoutMetrics(double width, bool isTouch)
     {
         // A zero or negative width, as before the first layout pass, counts as compact. Example:
         // width 1000 is compact on desktop (under 1280) but not on touch (under 900 fails).

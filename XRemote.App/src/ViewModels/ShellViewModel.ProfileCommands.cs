@@ -3,6 +3,7 @@ using System.Windows.Input;
 using XRemote.Abstractions;
 using XRemote.App.Platform;
 using XRemote.Core;
+using XRemote.Core.Diagnostics;
 
 namespace XRemote.App.ViewModels;
 
@@ -140,7 +141,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             var bytes = await diagnostics.BuildAsync(
                 new DiagnosticBundleContext(sessionActive, reconnecting, capabilityReport.Items.Count), lifetime.Token);
             // The bundle is limited to 256 KiB of bytes, before decoding to UTF-8 text for saving.
-            if (bytes.Length > 256 * 1024)
+            if (bytes.Length > DiagnosticBundleBuilder.MaximumBundleBytes)
             {
                 ValidationMessage = "진단 번들이 허용 크기를 초과했습니다.";
                 ConnectionState = "진단 번들 내보내기 실패";

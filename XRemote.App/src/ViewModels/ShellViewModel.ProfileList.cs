@@ -235,7 +235,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
             if (string.IsNullOrWhiteSpace(endpoint) || recentComputers.Contains(endpoint, StringComparer.OrdinalIgnoreCase)) continue;
             recentComputers.Add(endpoint);
             // The list holds at most 10 entries.
-            if (recentComputers.Count == 10) break;
+            if (recentComputers.Count == ConnectionDraft.MaxRecentEndpoints) break;
         }
         // With nothing else to show, the last typed endpoint is used, but only if it parses.
         if (recentComputers.Count == 0 && NormalizedEndpoint(lastEndpointInput) is { } last) recentComputers.Add(last);
@@ -261,8 +261,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         // instead of being duplicated. The list is then cut back to 10.
         recentComputers.RemoveAll(existing => string.Equals(existing, endpoint, StringComparison.OrdinalIgnoreCase));
         recentComputers.Insert(0, endpoint);
-        if (recentComputers.Count > 10)
-            recentComputers.RemoveRange(10, recentComputers.Count - 10);
+        if (recentComputers.Count > ConnectionDraft.MaxRecentEndpoints)
+            recentComputers.RemoveRange(ConnectionDraft.MaxRecentEndpoints, recentComputers.Count - ConnectionDraft.MaxRecentEndpoints);
         RefreshRecentEndpoints();
         ScheduleDraftSave();
     }

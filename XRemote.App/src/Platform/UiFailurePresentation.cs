@@ -22,7 +22,7 @@ public sealed class RedactedDiagnosticBundleProvider : IDiagnosticBundleProvider
             // between scheduling and execution.
             cancellationToken.ThrowIfCancellationRequested();
             var builder = new XRemote.Core.Diagnostics.DiagnosticBundleBuilder();
-            // Only flags and a count go in, all marked PublicSafe, so no host, user or message
+            // Only flags and a count go in, all marked Public, so no host, user or message
             // text reaches the bundle.
             builder.Add(new XRemote.Core.Diagnostics.DiagnosticRecord(
                 DateTimeOffset.UtcNow,

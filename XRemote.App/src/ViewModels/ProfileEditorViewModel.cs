@@ -727,7 +727,7 @@ public sealed class ProfileEditorViewModel : INotifyPropertyChanged
     /// </summary>
     private void ApplyExperiencePreset(ConnectionType value)
     {
-        // AutoDetect only re-enables bandwidth detection and leaves the effect flags as they are.
+        // Automatic only re-enables bandwidth detection and leaves the effect flags as they are.
         if (value == ConnectionType.Automatic)
         {
             DetectBandwidthAutomatically = true;

@@ -49,7 +49,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
                 };
 
                 // The save passes the revision it was based on, so the store rejects it with
-                // StorageConflict if another writer got there first.
+                // Conflict if another writer got there first.
                 saved = await Task.Run(
                     () => store.SaveAsync(updated, basis.UpdatedAtUtc, lifetime.Token),
                     lifetime.Token);

@@ -418,13 +418,13 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         : IsFullScreen ? $"전체 화면 · {ConnectionState}" : ConnectionState;
     public string DisplayName
     {
-     get => Editor.DisplayName;
-     set
-     {
-      Editor.DisplayName = value;
-      OnPropertyChanged(nameof(DisplayName));
-      RaiseCommands();
-     }
+        get => Editor.DisplayName;
+        set
+        {
+            Editor.DisplayName = value;
+            OnPropertyChanged(nameof(DisplayName));
+            RaiseCommands();
+        }
     }
     public string EndpointInput
     {
